@@ -134,9 +134,11 @@ public class FirewallManager : IFirewallManager
         {
             File.WriteAllLines(scriptPath, commands);
             var elevate = !IsRunningAsAdministrator();
+            // An elevated start needs the shell, which cannot redirect output.
             var startInfo = new ProcessStartInfo("netsh", $"-f \"{scriptPath}\"")
             {
                 UseShellExecute = elevate,
+                RedirectStandardOutput = !elevate,
                 CreateNoWindow = true
             };
             if (elevate)
@@ -149,8 +151,9 @@ public class FirewallManager : IFirewallManager
             {
                 return false;
             }
+            var output = elevate ? "" : process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-            _logger.Info($"netsh script ({commands.Count} commands, elevated={elevate}) exited with {process.ExitCode}");
+            _logger.Info($"netsh script ({commands.Count} commands, elevated={elevate}) exited with {process.ExitCode}: {output.Trim()}");
             return process.ExitCode == 0;
         }
         catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)

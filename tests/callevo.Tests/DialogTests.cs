@@ -1,0 +1,417 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using RemoteViewer;
+using RemoteViewer.Models;
+using RemoteViewer.Networking;
+using callevo.Models;
+using callevo.Protocol;
+using callevo.Services;
+using callevo.UX;
+using Xunit;
+
+namespace callevo.Tests;
+
+/// <summary>
+/// The Queue tab, the exit dialog, the two hotkey dialogs and the firewall manager. Forms run on
+/// their own STA thread with a WinForms synchronization context (xvfb-run supplies the display).
+/// </summary>
+public class DialogTests
+{
+    // ---------- Queue tab ----------
+
+    [Fact]
+    public void QueueTab_ShowsThePlayersNowPlayingList()
+    {
+        using var player = new FakePlayer();
+        RunUi(() =>
+        {
+            using var provider = ConnectToPlayer(player);
+            using var view = new AdvancedQueueView(provider.GetRequiredService<RemoteController>(), provider);
+            view.Show();
+
+            var list = Find<ListView>(view).Single();
+            WaitFor(() => list.Items.Count == 3);
+            Assert.Contains(player.Received, m => (string?)m["context"] == "nowplayinglist" && (int?)m["data"]?["limit"] == 500);
+            Assert.Equal(new[] { "1", "▶ 2", "3" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+            Assert.Equal(new[] { "Two", "Bee", "B", "3:05" }, list.Items[1].SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(s => s.Text));
+        });
+    }
+
+    [Theory]
+    [InlineData("play", "nowplayinglistplay", "2")]
+    [InlineData("remove", "nowplayinglistremove", "1")]
+    [InlineData("move", "nowplayinglistmove", "{\"from\":0,\"to\":2}")]
+    [InlineData("clear", "nowplayinglistclear", "null")]
+    public void QueueTab_CommandsReachThePlayer(string action, string context, string data)
+    {
+        using var player = new FakePlayer();
+        RunUi(() =>
+        {
+            using var provider = ConnectToPlayer(player);
+            using var view = new AdvancedQueueView(provider.GetRequiredService<RemoteController>(), provider);
+            view.Show();
+            var list = Find<ListView>(view).Single();
+            WaitFor(() => list.Items.Count == 3);
+            var listRequests = player.Received.Count(m => (string?)m["context"] == "nowplayinglist");
+
+            Button Header(string text) => Find<Button>(view).Single(b => b.Text == text);
+            switch (action)
+            {
+                case "play":
+                    list.Items[1].Selected = true;
+                    Header("▶️").PerformClick();
+                    break;
+                case "remove":
+                    list.Items[1].Selected = true;
+                    Header("➖").PerformClick();
+                    break;
+                case "move":
+                    // Drop the first row on the third, as a drag-and-drop ends.
+                    var target = list.PointToScreen(new System.Drawing.Point(list.Items[2].Bounds.Left + 5, list.Items[2].Bounds.Top + 2));
+                    var drop = new DragEventArgs(new DataObject(list.Items[0]), 0, target.X, target.Y, DragDropEffects.Move, DragDropEffects.Move);
+                    typeof(Control).GetMethod("OnDragDrop", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(list, new object[] { drop });
+                    break;
+                case "clear":
+                    Header("🗑️").PerformClick();
+                    break;
+            }
+
+            WaitFor(() => player.Received.Any(m => (string?)m["context"] == context));
+            var sent = player.Received.First(m => (string?)m["context"] == context);
+            Assert.Equal(data, sent["data"]!.ToString(Newtonsoft.Json.Formatting.None));
+            // Every command is followed by a fresh list request.
+            WaitFor(() => player.Received.Count(m => (string?)m["context"] == "nowplayinglist") > listRequests);
+        });
+    }
+
+    // ---------- Closing the main window ----------
+
+    [Theory]
+    [InlineData(false, false, DialogResult.OK, CloseAction.MinimizeToTray, false)]
+    [InlineData(true, true, DialogResult.OK, CloseAction.Exit, true)]
+    [InlineData(true, true, DialogResult.Cancel, CloseAction.MinimizeToTray, false)]
+    public void ExitDialog_ReportsTheChoice(bool exit, bool remember, DialogResult button, CloseAction action, bool remembered)
+    {
+        RunUi(() =>
+        {
+            using var dialog = new ExitConfirmationDialog();
+            dialog.Shown += (s, e) =>
+            {
+                Find<RadioButton>(dialog).Single(r => r.Text.Contains(exit ? "Exit" : "tray")).Checked = true;
+                Find<CheckBox>(dialog).Single().Checked = remember;
+                Find<Button>(dialog).Single(b => b.DialogResult == button).PerformClick();
+            };
+
+            Assert.Equal(button, dialog.ShowDialog());
+            Assert.Equal(action, dialog.SelectedAction);
+            Assert.Equal(remembered, dialog.RememberChoice);
+        });
+    }
+
+    // ---------- Settings -> Hotkeys ----------
+
+    [Fact]
+    public void CustomizeHotkeys_EditsAndSavesTheBindings()
+    {
+        WithSettingsFile(() => RunUi(() =>
+        {
+            var settings = AppSettings.Load();
+            settings.HotkeyBindings.Clear();
+            using var dialog = new HotkeyCustomizationDialog(settings);
+            dialog.Shown += (s, e) =>
+            {
+                var list = Find<ListView>(dialog).Single();
+                var mute = list.Items.Cast<ListViewItem>().Single(i => i.Text == "Mute");
+                mute.Selected = true;
+                PressKey(Find<TextBox>(dialog).Single(), Keys.M | Keys.Control | Keys.Shift);
+                list.Items.Cast<ListViewItem>().Single(i => i.Text == "Stop").Checked = false;
+                Find<Button>(dialog).Single(b => b.Text.Contains("Save")).PerformClick();
+            };
+
+            Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+            var saved = AppSettings.Load().HotkeyBindings;
+            Assert.Equal(8, saved.Count);
+            Assert.Equal("Ctrl+Shift+M", saved.Single(h => h.Name == "Mute").GetDisplayString());
+            Assert.False(saved.Single(h => h.Name == "Stop").IsEnabled);
+            Assert.Equal(Keys.M, settings.HotkeyBindings.Single(h => h.Name == "Mute").Key);
+        }));
+    }
+
+    [Fact]
+    public void CustomizeHotkeys_RefusesTwoBindingsWithOneCombination()
+    {
+        WithSettingsFile(() => RunUi(() =>
+        {
+            var settings = AppSettings.Load();
+            settings.HotkeyBindings.Clear();
+            using var dialog = new HotkeyCustomizationDialog(settings);
+            dialog.Show();
+            var list = Find<ListView>(dialog).Single();
+            list.Items.Cast<ListViewItem>().Single(i => i.Text == "Mute").Selected = true;
+            PressKey(Find<TextBox>(dialog).Single(), Keys.F9 | Keys.Control);
+            Find<Button>(dialog).Single(b => b.Text.Contains("Save")).PerformClick();
+
+            Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
+            Assert.Contains(Find<Label>(dialog), l => l.Text == "Ctrl+F9 is used by Volume Down and Mute");
+            Assert.Empty(settings.HotkeyBindings);
+        }));
+    }
+
+    [Fact]
+    public void InitiatorActions_EditsACopyAndReturnsIt()
+    {
+        RunUi(() =>
+        {
+            var original = new List<InitiatorAction>
+            {
+                new InitiatorAction { Name = "RIA1", Hotkey = "CTRL ALT A", ActionScript = "sndKeys(CTRL ALT A)", IsEnabled = true, IsGlobal = true }
+            };
+            using var dialog = new RemoteViewer.UX.InitiatorActionsDialog(original, null);
+            dialog.Shown += (s, e) =>
+            {
+                var grid = Find<DataGridView>(dialog).Single();
+                grid.Rows[0].Cells["Hotkey"].Value = "CTRL SHIFT Q";
+                Find<Button>(dialog).Single(b => b.Text == "Add").PerformClick();
+                grid.Rows[1].Cells["Hotkey"].Value = "Ctrl+Alt+F5";
+                grid.Rows[1].Cells["ActionScript"].Value = "sndKeys(F5)";
+                Find<Button>(dialog).Single(b => b.Text == "OK").PerformClick();
+            };
+
+            Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+            Assert.Equal(new[] { "CTRL SHIFT Q", "Ctrl+Alt+F5" }, dialog.Actions.Select(a => a.Hotkey));
+            Assert.Equal("sndKeys(F5)", dialog.Actions[1].ActionScript);
+            Assert.Equal("CTRL ALT A", original[0].Hotkey);
+        });
+    }
+
+    [Theory]
+    [InlineData("CTRL ALT", "is not a hotkey")]
+    [InlineData("CTRL ALT B", "already used by RIA2")]
+    [InlineData("Ctrl+Alt+Space", "already used by Play/Pause")]
+    public void InitiatorActions_RefusesUnusableHotkeys(string hotkey, string message)
+    {
+        RunUi(() =>
+        {
+            using var provider = new ServiceCollection().AddSingleton<SocketClient>().AddSingleton<RemoteController>().BuildServiceProvider();
+            var manager = new GlobalHotkeyManager(provider.GetRequiredService<RemoteController>(), new AppSettings());
+            manager.Initialize(IntPtr.Zero);
+            var actions = new List<InitiatorAction>
+            {
+                new InitiatorAction { Name = "RIA2", Hotkey = "CTRL+ALT+B", IsEnabled = true, IsGlobal = true },
+                new InitiatorAction { Name = "Off", Hotkey = "CTRL ALT SPACE", IsEnabled = false, IsGlobal = true },
+                new InitiatorAction { Name = "RIA1", Hotkey = hotkey, IsEnabled = true, IsGlobal = true }
+            };
+            using var dialog = new RemoteViewer.UX.InitiatorActionsDialog(actions, manager);
+            dialog.Show();
+            Find<Button>(dialog).Single(b => b.Text == "OK").PerformClick();
+
+            Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
+            Assert.Contains(Find<Label>(dialog), l => l.Text.StartsWith("RIA1: ") && l.Text.Contains(message));
+        });
+    }
+
+    // ---------- Settings -> Firewall ----------
+
+    [Fact]
+    public void Firewall_ChecksAddsAndRemovesTheRules()
+    {
+        WithNetshStandIn(store =>
+        {
+            var firewall = new FirewallManager();
+            Assert.False(firewall.CheckFirewallRules());
+
+            Assert.True(firewall.AddFirewallRules(8080));
+            Assert.True(firewall.AddFirewallRules(8080));
+            Assert.True(firewall.CheckFirewallRules());
+            var rules = JObject.Parse(File.ReadAllText(store))["rules"]!;
+            Assert.Equal(new[] { "udp 5900", "tcp 3000-3010", "tcp 8080" }, rules.Select(r => $"{r["protocol"]} {r["localport"]}"));
+
+            firewall.RemoveFirewallRules(8080);
+            Assert.False(firewall.CheckFirewallRules());
+            Assert.Empty(JObject.Parse(File.ReadAllText(store))["rules"]!);
+        });
+    }
+
+    [Theory]
+    [InlineData("on", true)]
+    [InlineData("off", false)]
+    public void Firewall_ReportsTheFirewallState(string state, bool enabled)
+    {
+        WithNetshStandIn(store =>
+        {
+            using (var netsh = Process.Start(new ProcessStartInfo("netsh", $"advfirewall set allprofiles state {state}") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                netsh!.WaitForExit();
+            }
+            Assert.Equal(enabled, new FirewallManager().IsFirewallEnabled());
+        });
+    }
+
+    // ---------- helpers ----------
+
+    /// <summary>
+    /// Socket client, controller and message handler as Program registers them, connected to the
+    /// fake player; socket lines are fed to the handler the way the Now Playing form joins them.
+    /// </summary>
+    private static ServiceProvider ConnectToPlayer(FakePlayer player)
+    {
+        var provider = new ServiceCollection()
+            .AddSingleton<SocketClient>()
+            .AddSingleton<RemoteController>()
+            .AddSingleton<MessageHandler>()
+            .BuildServiceProvider();
+        var client = provider.GetRequiredService<SocketClient>();
+        var handler = provider.GetRequiredService<MessageHandler>();
+        client.MessageReceived += (s, json) => handler.ProcessMessage(json);
+        var connect = client.ConnectAsync("127.0.0.1", player.Port);
+        WaitFor(() => connect.IsCompleted && client.IsConnected);
+        return provider;
+    }
+
+    /// <summary>
+    /// Answers "nowplayinglist" with three tracks, the second playing, and records every line.
+    /// </summary>
+    private sealed class FakePlayer : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        public ConcurrentQueue<JObject> Received { get; } = new();
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        public FakePlayer()
+        {
+            _listener.Start();
+            Task.Run(async () =>
+            {
+                using var socket = await _listener.AcceptTcpClientAsync();
+                using var stream = socket.GetStream();
+                using var reader = new StreamReader(stream);
+                using var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+                string? line;
+                while ((line = await reader.ReadLineAsync()) != null)
+                {
+                    var message = JObject.Parse(line.TrimStart('\uFEFF'));
+                    Received.Enqueue(message);
+                    if ((string?)message["context"] == "nowplayinglist")
+                    {
+                        await writer.WriteLineAsync("{\"context\":\"nowplayinglist\",\"data\":{\"playingIndex\":1,\"total\":3,\"data\":[" +
+                            "{\"title\":\"One\",\"artist\":\"Ay\",\"album\":\"A\",\"path\":\"/m/1.mp3\",\"position\":1,\"duration\":61000}," +
+                            "{\"title\":\"Two\",\"artist\":\"Bee\",\"album\":\"B\",\"path\":\"/m/2.mp3\",\"position\":2,\"duration\":185000}," +
+                            "{\"title\":\"Three\",\"artist\":\"Cee\",\"album\":\"C\",\"path\":\"/m/3.mp3\",\"position\":3,\"duration\":0}]}}");
+                    }
+                }
+            });
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
+
+    private static void RunUi(Action body) => UiThread.Run(body);
+
+    /// <summary>
+    /// Pumps the UI thread's messages until the condition holds (10 s at most).
+    /// </summary>
+    private static void WaitFor(Func<bool> condition)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "timed out");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    private static IEnumerable<T> Find<T>(Control root) where T : Control =>
+        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(Find<T>(c)));
+
+    private static void PressKey(Control control, Keys keyData) =>
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, new object[] { new KeyEventArgs(keyData) });
+
+    /// <summary>
+    /// AppSettings.Save writes &lt;exe dir&gt;/logs/settings.json; the file is put back afterwards.
+    /// </summary>
+    private static void WithSettingsFile(Action body)
+    {
+        var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "settings.json");
+        var before = File.Exists(path) ? File.ReadAllText(path) : null;
+        try { body(); }
+        finally
+        {
+            if (before != null) File.WriteAllText(path, before);
+            else File.Delete(path);
+        }
+    }
+
+    /// <summary>
+    /// Puts stubs/bin (the netsh stand-in) on PATH unless the test command already did, with a
+    /// fresh rule store for the test.
+    /// </summary>
+    private static void WithNetshStandIn(Action<string> body)
+    {
+        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "callevo.sln"))) dir = dir.Parent!;
+        var bin = Path.Combine(dir.FullName, "stubs", "bin");
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.Split(Path.PathSeparator).Contains(bin))
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+
+        var store = Path.Combine(Path.GetTempPath(), $"netsh-{Guid.NewGuid():N}.json");
+        var previous = Environment.GetEnvironmentVariable("NETSH_STANDIN_STORE");
+        Environment.SetEnvironmentVariable("NETSH_STANDIN_STORE", store);
+        try { body(store); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("NETSH_STANDIN_STORE", previous);
+            File.Delete(store);
+        }
+    }
+}
+
+/// <summary>
+/// One STA thread with a WinForms message loop for every form test: under Mono, a second thread
+/// that creates forms no longer gets its posted messages, so tests must not each start their own.
+/// </summary>
+internal static class UiThread
+{
+    private static readonly Lazy<Control> Marshal = new(() =>
+    {
+        Control? control = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            control = new Control();
+            _ = control.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true, Name = "Test UI" };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return control!;
+    });
+
+    public static void Run(Action body)
+    {
+        ExceptionDispatchInfo? failure = null;
+        Marshal.Value.Invoke(new Action(() =>
+        {
+            try { body(); }
+            catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
+        }));
+        failure?.Throw();
+    }
+}

@@ -51,7 +51,7 @@ namespace callevo.UX
 
             rbMinimize = new RadioButton
             {
-                Text = "📥 Minimize to system tray (keep running)",
+                Text = "Minimize to system tray (keep running)",
                 Font = new Font("Segoe UI", 9F),
                 Location = new Point(30, 50),
                 Size = new Size(340, 25),
@@ -60,7 +60,7 @@ namespace callevo.UX
 
             rbExit = new RadioButton
             {
-                Text = "❌ Exit the application",
+                Text = "Exit the application",
                 Font = new Font("Segoe UI", 9F),
                 Location = new Point(30, 80),
                 Size = new Size(340, 25)

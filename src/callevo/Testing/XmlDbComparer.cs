@@ -103,7 +103,7 @@ namespace callevo.Testing
         /// <summary>
         /// Compare XML library export against database cache
         /// </summary>
-        public async Task<ComparisonResult> CompareAsync(string xmlFilePath, int maxDifferences = 100)
+        public async Task<ComparisonResult> CompareAsync(string xmlFilePath, int maxDifferences = 100, int? sampleSize = null)
         {
             var result = new ComparisonResult { XmlFilePath = xmlFilePath };
             var sw = Stopwatch.StartNew();
@@ -149,8 +149,8 @@ namespace callevo.Testing
 
                 Log("Comparing tracks...");
                 
-                // Compare all tracks
-                var allKeys = xmlLookup.Keys.Union(dbLookup.Keys).ToList();
+                // Compare all tracks, or only the first sampleSize keys when a sample is asked for
+                var allKeys = xmlLookup.Keys.Union(dbLookup.Keys).Take(sampleSize ?? int.MaxValue).ToList();
                 // Counts logged non-matches, not all keys, which is what the summary compares
                 // against the totals.
                 var processed = 0;

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
@@ -33,13 +34,6 @@ namespace Microsoft.EntityFrameworkCore
 
     public static class DbContextFactoryExtensions
     {
-        public static Task<TContext> CreateDbContextAsync<TContext>(this IDbContextFactory<TContext> factory,
-            CancellationToken cancellationToken = default) where TContext : DbContext
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            return Task.FromResult(factory.CreateDbContext());
-        }
-
         /// <summary>
         /// Sends EF Core's log messages at or above <paramref name="minimumLevel"/> to <paramref name="action"/>.
         /// </summary>
@@ -121,28 +115,39 @@ namespace Microsoft.Extensions.DependencyInjection
     }
 }
 
-namespace Microsoft.Data.Sqlite
-{
-    /// <summary>
-    /// Microsoft.Data.Sqlite 3.1 has no connection pool and rejects a "Pooling" keyword, so the
-    /// value is kept beside the builder and left out of the connection string.
-    /// </summary>
-    public static class SqliteConnectionStringBuilderCompat
-    {
-        private static readonly ConditionalWeakTable<SqliteConnectionStringBuilder, object> PoolingValues =
-            new ConditionalWeakTable<SqliteConnectionStringBuilder, object>();
+// EF Core 6 has CreateDbContextAsync as an interface member and Microsoft.Data.Sqlite 6 has Pooling as a
+// property, so callers import no namespace for them; these stand-ins live in the global namespace to be
+// found the same way.
 
-        extension(SqliteConnectionStringBuilder builder)
+/// <summary>
+/// Microsoft.Data.Sqlite 3.1 has no connection pool and rejects a "Pooling" keyword, so the value is
+/// kept beside the builder and left out of the connection string.
+/// </summary>
+public static class SqliteConnectionStringBuilderCompat
+{
+    private static readonly ConditionalWeakTable<SqliteConnectionStringBuilder, object> PoolingValues =
+        new ConditionalWeakTable<SqliteConnectionStringBuilder, object>();
+
+    extension(SqliteConnectionStringBuilder builder)
+    {
+        public bool Pooling
         {
-            public bool Pooling
+            get => PoolingValues.TryGetValue(builder, out var value) && (bool)value;
+            set
             {
-                get => PoolingValues.TryGetValue(builder, out var value) && (bool)value;
-                set
-                {
-                    PoolingValues.Remove(builder);
-                    PoolingValues.Add(builder, value);
-                }
+                PoolingValues.Remove(builder);
+                PoolingValues.Add(builder, value);
             }
         }
+    }
+}
+
+public static class DbContextFactoryCompat
+{
+    public static Task<TContext> CreateDbContextAsync<TContext>(this IDbContextFactory<TContext> factory,
+        CancellationToken cancellationToken = default) where TContext : DbContext
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(factory.CreateDbContext());
     }
 }

@@ -40,7 +40,7 @@ namespace callevo.Protocol
         /// and Data start empty, not null.
         /// </summary>
         public string DataType { get; set; } = "";
-        public List<object> Data { get; set; } = new();
+        public List<dynamic> Data { get; set; } = new();
         /// <summary>
         /// Offset, Limit and Total are not checked against each other or against Data.Count here.
         /// </summary>
@@ -106,5 +106,81 @@ namespace callevo.Protocol
         /// </summary>
         public int Volume { get; set; }
         public bool IsMuted { get; set; }
+    }
+    /// <summary>
+    /// Play state, shuffle and repeat. A message that carries only one of them leaves the others at
+    /// their defaults.
+    /// </summary>
+    public class PlayStateEventArgs : EventArgs
+    {
+        public string State { get; set; } = "";
+        public bool Shuffle { get; set; }
+        public string Repeat { get; set; } = "none";
+        public bool Scrobble { get; set; }
+    }
+
+    /// <summary>
+    /// Common part of the live library events: which event, which file, when.
+    /// </summary>
+    public abstract class LibraryEventArgs : EventArgs
+    {
+        public string EventType { get; set; } = "";
+        public string FilePath { get; set; } = "";
+        public DateTime Timestamp { get; set; }
+    }
+
+    /// <summary>
+    /// Tag values are null when the event does not carry them; Changes maps field name to new value.
+    /// </summary>
+    public class LibraryTagChangedEventArgs : LibraryEventArgs
+    {
+        public string? Artist { get; set; }
+        public string? Album { get; set; }
+        public string? Title { get; set; }
+        public string? Genre { get; set; }
+        public string? Year { get; set; }
+        public Dictionary<string, string> Changes { get; set; } = new();
+    }
+
+    public class LibraryFileAddedEventArgs : LibraryEventArgs
+    {
+        public string? Artist { get; set; }
+        public string? Album { get; set; }
+        public string? Title { get; set; }
+        public string? Genre { get; set; }
+        public string? Year { get; set; }
+        /// <summary>Milliseconds.</summary>
+        public int Duration { get; set; }
+        public int TrackNo { get; set; }
+        public int DiscNo { get; set; }
+        public float Rating { get; set; }
+        public string? Loved { get; set; }
+    }
+
+    public class LibraryFileDeletedEventArgs : LibraryEventArgs
+    {
+    }
+
+    public class LibraryRatingChangedEventArgs : LibraryEventArgs
+    {
+        public float Rating { get; set; }
+    }
+
+    public class LibraryPlayCountChangedEventArgs : LibraryEventArgs
+    {
+        public int PlayCount { get; set; }
+        public int SkipCount { get; set; }
+        public DateTime? LastPlayed { get; set; }
+    }
+
+    public class LibrarySubscriptionEventArgs : EventArgs
+    {
+        public bool Success { get; set; }
+        public List<string> SubscribedEvents { get; set; } = new();
+    }
+
+    public class InstanceIdEventArgs : EventArgs
+    {
+        public string InstanceId { get; set; } = "";
     }
 }

@@ -4,46 +4,6 @@ using RemoteViewer;
 namespace callevo.Services;
 
 /// <summary>
-/// Represents the result of showing a toast notification.
-/// </summary>
-public enum ToastResult {
-    /// <summary>
-    /// Toast was shown successfully.
-    /// </summary>
-    Success,
-    
-    /// <summary>
-    /// Toast notifications are not available on this system.
-    /// </summary>
-    NotSupported,
-    
-    /// <summary>
-    /// Toast failed to show for a general reason.
-    /// </summary>
-    Failed
-}
-
-/// <summary>
-/// Represents the reason a toast was dismissed.
-/// </summary>
-public enum ToastDismissalReason {
-    /// <summary>
-    /// User explicitly dismissed the toast.
-    /// </summary>
-    UserCanceled,
-    
-    /// <summary>
-    /// Toast expired after its timeout.
-    /// </summary>
-    TimedOut,
-    
-    /// <summary>
-    /// Toast was replaced by another toast.
-    /// </summary>
-    ApplicationHidden
-}
-
-/// <summary>
 /// Event args for toast activation (button click or tap).
 /// </summary>
 public class ToastActivatedEventArgs : EventArgs {

@@ -128,7 +128,7 @@ namespace callevo.Services
         }
 
         // Extract actual hotkey combinations from settings file
-        public static Dictionary<string, (bool exists, string actualKey)> GetActualHotkeys(string settingsPath)
+        public static Dictionary<string, (bool configured, string value)> GetActualHotkeys(string settingsPath)
         {
             // Unmatched names keep exists false with the expected description; matched names
             // report the key actually bound, which can differ from the expected one.

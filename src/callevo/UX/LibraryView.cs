@@ -61,6 +61,11 @@ public class LibraryView : UserControl
     private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
     /// <summary>
+    /// Control.Invoke&lt;T&gt;(Func&lt;T&gt;) of .NET Core, which net48's Control lacks.
+    /// </summary>
+    private T Invoke<T>(Func<T> method) => (T)base.Invoke(method)!;
+
+    /// <summary>
     /// Thread-safe helper to get virtual list size
     /// </summary>
     private int GetVirtualListSafe(ListView lv)

@@ -35,7 +35,7 @@ namespace callevo.ViewModels;
         
         public PlayerState Player { get; }
         public TrackInfo Track { get; }
-        public ConnectionState Connection { get; }
+        public RemoteViewer.Models.ConnectionState Connection { get; }
         
         #endregion
         
@@ -112,7 +112,7 @@ namespace callevo.ViewModels;
             // Initialize models
             Player = new PlayerState();
             Track = new TrackInfo();
-            Connection = new ConnectionState();
+            Connection = new RemoteViewer.Models.ConnectionState();
             
             // Initialize sub-ViewModels
             ConnectionManager = new ConnectionManagerViewModel(connectionManager);

@@ -1,3 +1,4 @@
+using Timer = System.Windows.Forms.Timer;
 using System;
 using System.Drawing;
 using System.Windows.Forms;

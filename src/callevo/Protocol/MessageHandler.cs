@@ -445,9 +445,10 @@ namespace callevo.Protocol
                     }
                 }
 
-                // Items keep the order they arrived in. Each one becomes an anonymous object, so
-                // the property names below are the shape consumers read. Renaming one changes what
-                // they get.
+                // Items keep the order they arrived in. A JSON object is passed on as it came, since
+                // LibraryService reads the plug-in's own key spellings from it; any other item
+                // becomes an anonymous object, so the property names below are the shape consumers
+                // read. Renaming one changes what they get.
                 if (itemsArray != null && itemsArray.Count > 0)
                 {
                     if (dataType == "Artists" || dataType == "Genres")
@@ -456,6 +457,11 @@ namespace callevo.Protocol
                     }
                     foreach (var item in itemsArray)
                     {
+                        if (item is JObject)
+                        {
+                            eventArgs.Data.Add(item);
+                            continue;
+                        }
                         switch (dataType)
                         {
                             case "Artists":

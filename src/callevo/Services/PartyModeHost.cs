@@ -18,6 +18,7 @@ using Microsoft.Extensions.Logging;
 using NLog;
 using NLog.Extensions.Logging;
 using PartyMode;
+using PartyMode.Endpoints;
 using static PartyMode.PartyModePages;
 using PartyMode.Services;
 using RemoteViewer;
@@ -74,7 +75,7 @@ public class PartyModeHost : IDisposable
     /// <summary>Returns a fresh access token. Used to refresh the QR code periodically.</summary>
     public string GenerateAccessToken()
     {
-        _pinService ??= new PinService(Microsoft.Extensions.Logging.Abstractions.NullLogger<PinService>.Instance, _settings.PartyModePin);
+        _pinService ??= new PinService(Microsoft.Extensions.Logging.Abstractions.NullLogger<PinService>.Instance, _settings.PartyModePin, PartyInviteDialog.GenerateAccessToken);
         return _pinService.GenerateAccessToken();
     }
 
@@ -290,7 +291,26 @@ public class PartyModeHost : IDisposable
         }
 
         // Pin service for authentication
-        _pinService ??= new PinService(Microsoft.Extensions.Logging.Abstractions.NullLogger<PinService>.Instance, _settings.PartyModePin);
+        _pinService ??= new PinService(Microsoft.Extensions.Logging.Abstractions.NullLogger<PinService>.Instance, _settings.PartyModePin, PartyInviteDialog.GenerateAccessToken);
+
+        // Services the JSON API endpoints take
+        builder.Services.AddMemoryCache();
+        builder.Services.AddSingleton(_pinService);
+        builder.Services.AddSingleton<SessionStore>();
+        builder.Services.AddSingleton(new PartyModeOptions
+        {
+            MaxQueuePerSession = _settings.PartyModeMaxQueuePerSession,
+            RateLimitPerMinute = _settings.PartyModeRateLimitPerMinute
+        });
+        if (dbExists)
+        {
+            builder.Services.AddSingleton<IQueueService>(sp => new RemoteQueueService(
+                sp.GetRequiredService<ILogger<RemoteQueueService>>(),
+                sp.GetRequiredService<IDbContextFactory<AppDbContext>>(),
+                _remoteController,
+                _settings.PartyModeMaxQueuePerSession,
+                _settings.PartyModeRateLimitPerMinute));
+        }
 
         var app = builder.Build();
 
@@ -304,6 +324,16 @@ public class PartyModeHost : IDisposable
         }));
 
         var dbFactory = dbExists ? app.Services.GetRequiredService<IDbContextFactory<AppDbContext>>() : null;
+
+        // ==================== JSON API ENDPOINTS ====================
+        // Mapped only with a database: their handlers take the AppDbContext factory and the queue service.
+        if (dbExists)
+        {
+            app.MapSessionEndpoints();
+            app.MapLibraryEndpoints();
+            app.MapNowPlayingEndpoints();
+            app.MapQueueEndpoints();
+        }
 
         // ==================== SSR ENDPOINTS ====================
 
@@ -620,17 +650,18 @@ public class PartyModeHost : IDisposable
             // Default return to browse
             if (string.IsNullOrEmpty(returnUrl)) returnUrl = "/browse";
             if (string.IsNullOrEmpty(mode)) mode = "queue";
+            var msgSep = returnUrl.Contains("?") ? "&" : "?";
 
             if (!int.TryParse(trackIdStr, out var trackId))
             {
-                return Results.Redirect(returnUrl + "?msg=Invalid+track");
+                return Results.Redirect(returnUrl + msgSep + "msg=Invalid+track");
             }
 
             await using var db = await dbFactory.CreateDbContextAsync();
             var track = await db.Tracks.FindAsync(trackId);
             if (track == null || string.IsNullOrEmpty(track.FilePath))
             {
-                return Results.Redirect(returnUrl + "?msg=Track+not+found");
+                return Results.Redirect(returnUrl + msgSep + "msg=Track+not+found");
             }
 
             try
@@ -668,12 +699,12 @@ public class PartyModeHost : IDisposable
                     requesterIp);
 
                 Logger.Info($"{message}: {track.Title}");
-                return Results.Redirect($"{returnUrl}?msg={message}:+{Uri.EscapeDataString(track.Title ?? "Track")}");
+                return Results.Redirect($"{returnUrl}{msgSep}msg={message}:+{Uri.EscapeDataString(track.Title ?? "Track")}");
             }
             catch (Exception ex)
             {
                 Logger.Error(ex, "Request failed");
-                return Results.Redirect(returnUrl + "?msg=Request+failed");
+                return Results.Redirect(returnUrl + msgSep + "msg=Request+failed");
             }
         });
 

@@ -9,6 +9,7 @@ public enum RequestStatus
     /// Pending is value 0, so an unset status reads as Pending.
     /// </summary>
     Pending,
+    Queued,
     Played,
     PlayedImmediately,
     Removed

@@ -79,6 +79,10 @@ namespace RemoteViewer
         public int ConnectionTimeout { get; set; } = 5000;
         public int RetryAttempts { get; set; } = 3;
         public int DiscoveryPort { get; set; } = 5900;
+        // Where discovery requests go; runs and tests point these at 127.0.0.1 / 127.0.0
+        public string DiscoveryBroadcastAddress { get; set; } = "255.255.255.255";
+        public string ProtocolTesterMulticastAddress { get; set; } = "239.1.5.10";
+        public string ScanSubnetPrefix { get; set; } = ""; // favorites Scan: "" = every local /24
         
         // UI settings
         public int Theme { get; set; } = 0;

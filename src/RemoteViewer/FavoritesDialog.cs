@@ -271,7 +271,7 @@ public class FavoritesDialog : Form
 
         try
         {
-            var localIPs = GetLocalIPAddresses();
+            var localIPs = _settings.ScanSubnetPrefix == "" ? GetLocalIPAddresses() : new List<IPAddress> { IPAddress.Parse(_settings.ScanSubnetPrefix + ".0") };
 
             // Scan local subnet
             foreach (var localIP in localIPs)

@@ -11,7 +11,7 @@ namespace RemoteViewer.Networking;
 
 public class ServiceDiscovery : IDisposable
 {
-    private const int DiscoveryPort = 5900;
+    private readonly AppSettings _settings;
     private const string DiscoveryMessage = "discovery";
     private const int TimeoutMs = 3000;
     private UdpClient? _udpClient;
@@ -23,6 +23,11 @@ public class ServiceDiscovery : IDisposable
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
     public event EventHandler<DiscoveredService>? ServiceFound;
+
+    public ServiceDiscovery(AppSettings settings)
+    {
+        _settings = settings;
+    }
 
     public async Task StartDiscoveryAsync()
     {
@@ -62,8 +67,7 @@ public class ServiceDiscovery : IDisposable
             // The request is JSON followed by a CRLF terminator.
             var sendBytes = Encoding.UTF8.GetBytes(requestJson + "\r\n");
             
-            // Always use IPAddress.Broadcast (255.255.255.255) for discovery
-            var endpoint = new IPEndPoint(IPAddress.Broadcast, DiscoveryPort);
+            var endpoint = new IPEndPoint(IPAddress.Parse(_settings.DiscoveryBroadcastAddress), _settings.DiscoveryPort);
             await _udpClient.SendAsync(sendBytes, sendBytes.Length, endpoint);
             Logger.Debug($"Sent discovery broadcast: {requestJson}");
 

@@ -830,13 +830,12 @@ public class ProtocolTester : IDisposable
             var requestBytes = System.Text.Encoding.UTF8.GetBytes(request);
 
             // Send multicast discovery request
-            var multicastEndpoint = new System.Net.IPEndPoint(
-                System.Net.IPAddress.Parse("239.1.5.10"),
-                45345
-            );
+            var group = System.Net.IPAddress.Parse(RemoteViewer.AppSettings.Load().ProtocolTesterMulticastAddress);
+            var isMulticast = (group.GetAddressBytes()[0] & 0xF0) == 224;
+            var multicastEndpoint = new System.Net.IPEndPoint(group, 45345);
 
             // The client must join the multicast group to receive responses
-            udpClient.JoinMulticastGroup(System.Net.IPAddress.Parse("239.1.5.10"));
+            if (isMulticast) udpClient.JoinMulticastGroup(group);
 
             Log($"  Sending: {request}");
             await udpClient.SendAsync(requestBytes, requestBytes.Length, multicastEndpoint);
@@ -973,7 +972,7 @@ public class ProtocolTester : IDisposable
             }
 
             // Leave multicast group
-            udpClient.DropMulticastGroup(System.Net.IPAddress.Parse("239.1.5.10"));
+            if (isMulticast) udpClient.DropMulticastGroup(group);
         }
         catch (Exception ex)
         {

@@ -1690,7 +1690,7 @@ namespace callevo.UX
                         var discoveryMessage = System.Text.Encoding.UTF8.GetBytes("{\"context\":\"discovery\",\"data\":\"PC\"}");
                         // Success only means the datagram was handed to the socket without an
                         // exception. No reply is awaited, so it does not prove a server heard it.
-                        udpClient.Send(discoveryMessage, discoveryMessage.Length, "255.255.255.255", 5900);
+                        udpClient.Send(discoveryMessage, discoveryMessage.Length, _settings.DiscoveryBroadcastAddress, _settings.DiscoveryPort);
                         return "UDP Port 5900: Can send discovery broadcasts\n";
                     }
                     catch

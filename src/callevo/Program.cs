@@ -157,7 +157,9 @@ namespace callevo
             services.AddSingleton<ISystemTrayManager, SystemTrayManager>();
             services.AddSingleton<IGlobalHotkeyManager, GlobalHotkeyManager>();
             services.AddSingleton<IAutoConnectionService, AutoConnectionService>();
-            services.AddSingleton<IThemeManager>(sp => new ThemeManager(sp.GetRequiredService<RemoteViewer.AppSettings>()));
+            // Registered as the class too, which TabbedMainForm and LibraryView ask for; both names give one instance.
+            services.AddSingleton(sp => new ThemeManager(sp.GetRequiredService<RemoteViewer.AppSettings>()));
+            services.AddSingleton<IThemeManager>(sp => sp.GetRequiredService<ThemeManager>());
             services.AddSingleton<INavigationManager, NavigationManager>();
             
             // Add missing dependencies for RemoteController

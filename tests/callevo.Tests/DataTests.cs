@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -86,6 +87,45 @@ namespace callevo.Tests
 
         private static string Line(string context, string data) => $"{{\"context\":\"{context}\",\"data\":{data}}}";
 
+        /// <summary>
+        /// The player stand-in (stubs/Player, built with callevo.sln) on a free loopback port.
+        /// </summary>
+        private sealed class PlayerProcess : IDisposable
+        {
+            private readonly Process _process;
+            public int Port { get; }
+
+            private PlayerProcess(Process process, int port)
+            {
+                _process = process;
+                Port = port;
+            }
+
+            public static PlayerProcess Start(string libraryJson)
+            {
+                var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+                var root = output;
+                while (root != null && !File.Exists(Path.Combine(root.FullName, "callevo.sln"))) root = root.Parent;
+                var exe = Path.Combine(root!.FullName, "stubs", "Player", "bin", output.Parent!.Name, output.Name, "Player.exe");
+                Assert.True(File.Exists(exe), $"{exe} missing: build callevo.sln first");
+                var process = Process.Start(new ProcessStartInfo("mono",
+                    $"\"{exe}\" --port 0 --discovery-port 0 --library \"{libraryJson}\" --parent-pid {Process.GetCurrentProcess().Id}")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                })!;
+                var listening = process.StandardOutput.ReadLine() ?? "";
+                return new PlayerProcess(process, int.Parse(listening.Substring(listening.LastIndexOf(':') + 1)));
+            }
+
+            public void Dispose()
+            {
+                if (!_process.HasExited) _process.Kill();
+                _process.WaitForExit();
+                _process.Dispose();
+            }
+        }
+
         [Fact]
         public async Task StartupCreatesTheDatabaseInAppDataAndRecreatesAnUnusableOne()
         {
@@ -93,12 +133,15 @@ namespace callevo.Tests
             await InitializeDatabaseAsync();
             Assert.True(File.Exists(path));
             Assert.Equal(path, DatabaseUtilities.GetDatabasePath());
+            var manager = Get<IConnectionManager>();
+            await manager.AddConnectionAsync("127.0.0.1", 3000, "Den");
 
+            // A usable file is kept as it is; an unusable one is replaced by an empty database.
+            await InitializeDatabaseAsync();
+            Assert.Equal("Den", Assert.Single(await manager.GetConnectionsAsync()).Name);
             File.WriteAllText(path, new string('x', 8192));
             await InitializeDatabaseAsync();
-
-            await Get<IConnectionManager>().AddConnectionAsync("127.0.0.1", 3000, "Den");
-            Assert.Equal("Den", Assert.Single(await Get<IConnectionManager>().GetConnectionsAsync()).Name);
+            Assert.Empty(await manager.GetConnectionsAsync());
         }
 
         [Fact]
@@ -117,36 +160,48 @@ namespace callevo.Tests
         }
 
         [Fact]
-        public async Task LibraryRepliesFromThePlayerLandInTheCache()
+        public async Task LibrarySyncFromThePlayerFillsTheCache()
         {
             await InitializeDatabaseAsync();
-            using var scope = _services.CreateScope();
-            scope.ServiceProvider.GetRequiredService<ILibraryService>();
-            var handler = Get<MessageHandler>();
-
-            async Task Receive(string line, Func<DatabaseStats, bool> landed)
+            var libraryJson = Path.Combine(_configHome, "library.json");
+            File.WriteAllText(libraryJson, Newtonsoft.Json.JsonConvert.SerializeObject(new
             {
-                handler.ProcessMessage(line);
-                await WaitUntilAsync(async () => landed(await DatabaseUtilities.GetStatsAsync()));
-            }
+                name = "Test player",
+                tracks = new[]
+                {
+                    new { src = @"C:\Music\Blur\Blur\01 Beetlebum.mp3", title = "Beetlebum", artist = "Blur", albumArtist = "Blur", album = "Blur", genre = "Britpop", year = "1997", trackNo = 1, discNo = 1, duration = 304000, rating = 4.0, playCount = 7 },
+                    new { src = @"C:\Music\Blur\Blur\02 Song 2.mp3", title = "Song 2", artist = "Blur", albumArtist = "Blur", album = "Blur", genre = "Britpop", year = "1997", trackNo = 2, discNo = 1, duration = 122000, rating = 5.0, playCount = 0 },
+                    new { src = @"C:\Music\ABBA\Waterloo\01 Waterloo.mp3", title = "Waterloo", artist = "ABBA", albumArtist = "ABBA", album = "Waterloo", genre = "Pop", year = "1974", trackNo = 1, discNo = 1, duration = 164000, rating = 0.0, playCount = 2 },
+                },
+                playlists = new[] { new { name = "Road trip", url = "Road trip.m3u", tracks = new[] { @"C:\Music\ABBA\Waterloo\01 Waterloo.mp3" } } }
+            }));
+            using var player = PlayerProcess.Start(libraryJson);
+            var manager = Get<IConnectionManager>();
+            Assert.True(await manager.ConnectAsync(await manager.AddConnectionAsync("127.0.0.1", player.Port, "Player")));
 
-            await Receive(Line("browsegenres", "{\"offset\":0,\"limit\":5000,\"total\":2,\"data\":[{\"genre\":\"Pop\",\"count\":1},{\"genre\":\"Rock\",\"count\":1}]}"),
-                s => s.GenreCount == 2);
-            await Receive(Line("browsealbums", "{\"offset\":0,\"limit\":5000,\"total\":1,\"data\":[{\"album\":\"Blur\",\"Name\":\"Blur\",\"artist\":\"Blur\",\"Artist\":\"Blur\",\"year\":\"1997\",\"Year\":\"1997\",\"count\":2,\"TrackCount\":2}]}"),
-                s => s.AlbumCount == 1);
-            await Receive(Line("browseartists", "{\"offset\":0,\"limit\":5000,\"total\":2,\"data\":[{\"artist\":\"ABBA\",\"count\":1},{\"artist\":\"Blur\",\"count\":2}]}"),
-                s => s.ArtistCount == 2);
-            await Receive(Line("browsetracks", "{\"offset\":0,\"limit\":5000,\"total\":2,\"data\":[" +
-                "{\"src\":\"C:\\\\Music\\\\Blur\\\\01 Beetlebum.mp3\",\"title\":\"Beetlebum\",\"artist\":\"Blur\",\"album\":\"Blur\",\"genre\":\"Rock\",\"year\":\"1997\",\"trackno\":1,\"trackNo\":1,\"disc\":1,\"duration\":304000,\"rating\":4,\"playCount\":7}," +
-                "{\"src\":\"C:\\\\Music\\\\ABBA\\\\01 Waterloo.mp3\",\"title\":\"Waterloo\",\"artist\":\"ABBA\",\"album\":\"Waterloo\",\"genre\":\"Pop\",\"trackno\":1,\"duration\":164000}]}"),
-                s => s.TrackCount == 2);
-            await Receive(Line("playlistlist", "[{\"name\":\"Road trip\",\"url\":\"Road trip.mbp\",\"trackCount\":12}]"),
-                s => s.PlaylistCount == 1);
+            using var scope = _services.CreateScope();
+            var library = scope.ServiceProvider.GetRequiredService<ILibraryService>();
+            var progress = new List<(string Stage, int Progress)>();
+            var completed = new List<string>();
+            library.SyncProgress += (s, e) => { lock (progress) progress.Add((e.Stage, e.Progress)); };
+            library.SyncCompleted += (s, e) => completed.Add(e.Message);
+            await library.SyncLibraryAsync();
 
+            Assert.Equal(new[] { "Library sync completed successfully" }, completed);
+            Assert.Equal(new[] { "Genres synced", "Albums synced", "Artists synced", "Tracks synced", "Playlists synced" },
+                progress.Where(p => p.Stage.EndsWith(" synced")).Select(p => p.Stage));
+            Assert.Equal(("Finalizing", 100), progress.Last());
+            var stats = await DatabaseUtilities.GetStatsAsync();
+            Assert.Equal((3, 2, 2, 2, 1), (stats.TrackCount, stats.GenreCount, stats.AlbumCount, stats.ArtistCount, stats.PlaylistCount));
+            // Syncing again updates the cached rows in place.
+            await library.SyncLibraryAsync();
+            stats = await DatabaseUtilities.GetStatsAsync();
+            Assert.Equal((3, 1), (stats.TrackCount, stats.PlaylistCount));
             var beetlebum = (await Get<ILibraryRepository>().SearchTracksAsync("beetlebum")).Single();
-            Assert.Equal((@"C:\Music\Blur\01 Beetlebum.mp3", "Blur", "Rock", 304000L, 4, 7),
-                (beetlebum.Src, beetlebum.Album, beetlebum.Genre, beetlebum.Duration, beetlebum.Rating, beetlebum.PlayCount));
-            Assert.Equal(12, (await Get<ILibraryRepository>().GetPlaylistsAsync()).Single().TrackCount);
+            Assert.Equal((@"C:\Music\Blur\Blur\01 Beetlebum.mp3", "Blur", "Britpop", 304000L, 1, 4, 7),
+                (beetlebum.Src, beetlebum.Album, beetlebum.Genre, beetlebum.Duration, beetlebum.TrackNo, beetlebum.Rating, beetlebum.PlayCount));
+            Assert.Equal(("Blur", 2), (await Get<ILibraryRepository>().GetAlbumsAsync()).Select(a => (a.Name, a.TrackCount)).Last());
+            Assert.Equal(1, (await Get<ILibraryRepository>().GetPlaylistsAsync()).Single().TrackCount);
         }
 
         [Fact]

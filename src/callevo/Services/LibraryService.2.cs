@@ -968,6 +968,11 @@ namespace callevo.Services
             {
                 int processedCount = 0;
 
+                // The reply is the player's whole list (no paging), so it replaces the cached one
+                // instead of adding a second copy on every sync or playlist refresh.
+                foreach (var cached in await _libraryRepository.GetPlaylistsAsync(0, int.MaxValue))
+                    await _libraryRepository.DeletePlaylistAsync(cached.Id);
+
                 // Playlists are saved one at a time, so a failure skips only that playlist.
                 foreach (var playlist in e.Playlists)
                 {

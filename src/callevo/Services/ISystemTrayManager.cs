@@ -26,6 +26,11 @@ public interface ISystemTrayManager
     void ShowMinimizedBalloon();
     void ShowTrackChangeNotification(string artist, string title, string? albumArtPath = null);
     /// <summary>
+    /// Moves the main window back to the saved WindowLeft/WindowTop, after the caller has set the
+    /// normal state and size.
+    /// </summary>
+    void RestoreNormalWindowPosition();
+    /// <summary>
     /// The interface does not extend IDisposable, so using cannot wrap it and Dispose must be
     /// called directly.
     /// </summary>

@@ -414,6 +414,21 @@ public class SystemTrayManager : ISystemTrayManager, IDisposable
         }
     }
 
+    /// <summary>
+    /// The main window is found among the open forms, since this manager holds no form. Without a
+    /// saved position, or when the window is not in the normal state, nothing moves.
+    /// </summary>
+    public void RestoreNormalWindowPosition()
+    {
+        if (_isDisposed || !_settings.WindowLeft.HasValue || !_settings.WindowTop.HasValue) return;
+
+        var mainForm = Application.OpenForms.OfType<callevo.UX.TabbedMainForm>().FirstOrDefault();
+        if (mainForm != null && mainForm.WindowState == FormWindowState.Normal)
+        {
+            mainForm.Location = new Point(_settings.WindowLeft.Value, _settings.WindowTop.Value);
+        }
+    }
+
     private void ShowBalloonOptionsDialog()
     {
         // Modal: this blocks the calling thread until the dialog closes. Only a Yes result

@@ -56,9 +56,9 @@ public class MainForm : Form
     private Button btnPlayPause;
     private Button btnStop;
     private Button btnNext;
-    private CheckBox chkShuffle;
+    private Button btnShuffle;
     private Button btnRepeat;
-    private CheckBox chkAutoDj;
+    private Button btnAutoDj;
     private Label lblStatus;
     private ContextMenuStrip nowPlayingMenu;
     private readonly ToolTip toolTip = new ToolTip();
@@ -81,7 +81,7 @@ public class MainForm : Form
     private int _shownTotalMs = -1;
     private string _notifiedTrack = "";
 
-    private const int BaseArtSize = 300;
+    private const int BaseArtSize = 260;
     private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
     public MainForm(
@@ -302,21 +302,21 @@ public class MainForm : Form
             WrapContents = false,
             Padding = new Padding(10, 4, 10, 0)
         };
-        btnPrevious = NewButton("⏮", 50);
+        btnPrevious = NewButton("◀◀", 50);
         btnPrevious.Click += (s, e) => Run(() => _viewModel.PreviousTrackAsync());
         btnPlayPause = NewButton("▶", 60);
         btnPlayPause.Click += (s, e) => Run(() => _viewModel.PlayPauseAsync());
-        btnStop = NewButton("⏹", 50);
+        btnStop = NewButton("■", 50);
         btnStop.Click += (s, e) => Run(() => _viewModel.StopPlaybackAsync());
-        btnNext = NewButton("⏭", 50);
+        btnNext = NewButton("▶▶", 50);
         btnNext.Click += (s, e) => Run(() => _viewModel.NextTrackAsync());
-        chkShuffle = NewToggle("🔀 Shuffle");
-        chkShuffle.Click += (s, e) => Run(() => _viewModel.ToggleShuffleAsync());
-        btnRepeat = NewButton("", 110);
+        btnShuffle = NewButton("", 120);
+        btnShuffle.Click += (s, e) => Run(() => _viewModel.ToggleShuffleAsync());
+        btnRepeat = NewButton("", 120);
         btnRepeat.Click += (s, e) => Run(() => _viewModel.ToggleRepeatAsync());
-        chkAutoDj = NewToggle("Auto DJ");
-        chkAutoDj.Click += (s, e) => Run(() => _viewModel.ToggleAutoDjAsync());
-        transportPanel.Controls.AddRange(new Control[] { btnPrevious, btnPlayPause, btnStop, btnNext, chkShuffle, btnRepeat, chkAutoDj });
+        btnAutoDj = NewButton("", 110);
+        btnAutoDj.Click += (s, e) => Run(() => _viewModel.ToggleAutoDjAsync());
+        transportPanel.Controls.AddRange(new Control[] { btnPrevious, btnPlayPause, btnStop, btnNext, btnShuffle, btnRepeat, btnAutoDj });
         foreach (var (button, tip) in new (Control, string)[] { (btnPrevious, "Previous"), (btnPlayPause, "Play/Pause"), (btnStop, "Stop"), (btnNext, "Next") })
         {
             button.Font = new Font("Segoe UI", 12F);
@@ -344,19 +344,6 @@ public class MainForm : Form
     {
         Text = text,
         Size = new Size(width, 32),
-        Font = new Font("Segoe UI", 9F),
-        FlatStyle = FlatStyle.Flat,
-        Margin = new Padding(2)
-    };
-
-    private static CheckBox NewToggle(string text) => new CheckBox
-    {
-        Text = text,
-        Appearance = Appearance.Button,
-        AutoCheck = false,
-        AutoSize = true,
-        MinimumSize = new Size(0, 32),
-        TextAlign = ContentAlignment.MiddleCenter,
         Font = new Font("Segoe UI", 9F),
         FlatStyle = FlatStyle.Flat,
         Margin = new Padding(2)
@@ -508,10 +495,10 @@ public class MainForm : Form
         btnLove.ForeColor = track.IsLoved ? Color.Crimson : _themeManager.CurrentColors.TextSecondary;
 
         // Playback
-        btnPlayPause.Text = player.IsPlaying ? "⏸" : "▶";
-        chkShuffle.Checked = player.IsShuffled;
-        chkAutoDj.Checked = player.IsAutoDjEnabled;
+        btnPlayPause.Text = player.IsPlaying ? "❚❚" : "▶";
+        btnShuffle.Text = player.IsShuffled ? "🔀 Shuffle: On" : "🔀 Shuffle: Off";
         btnRepeat.Text = $"🔁 Repeat: {player.RepeatMode}";
+        btnAutoDj.Text = player.IsAutoDjEnabled ? "Auto DJ: On" : "Auto DJ: Off";
         if (player.CurrentPositionMs != _shownPositionMs || player.TotalPositionMs != _shownTotalMs)
         {
             _shownPositionMs = player.CurrentPositionMs;
@@ -661,6 +648,7 @@ public class MainForm : Form
     {
         var connection = _viewModel.Connection;
         using var dialog = new FavoritesDialog(_settings, connection.Host, connection.Port);
+        _themeManager.ApplyThemeToForm(dialog);
         if (dialog.ShowDialog(TopLevelControl as Form) == DialogResult.OK && !string.IsNullOrEmpty(dialog.SelectedHost))
         {
             Run(() => ConnectToAsync(dialog.SelectedHost, dialog.SelectedPort));

@@ -446,8 +446,7 @@ public class MainForm : Form
         tray?.UpdateTrackInfo(track.Artist, track.Title);
         if (!track.HasTrack) return;
 
-        if (_lyricsDialog != null && !_lyricsDialog.IsDisposed)
-            _lyricsDialog.UpdateTrackInfo(track.Artist, track.Title);
+        _lyricsDialog?.UpdateTrackInfo(track.Artist, track.Title);
         if (_viewModel.Connection.IsConnected)
             Run(() => _controller.RequestPositionAsync());
 
@@ -705,18 +704,26 @@ public class MainForm : Form
         lock (_discovered) _discovered.Add(service);
     }
 
+    /// <summary>
+    /// The lyrics dialog closes through a DialogResult button, so it runs modal; while it is open
+    /// it follows track changes.
+    /// </summary>
     private void ShowLyrics()
     {
-        if (_lyricsDialog == null || _lyricsDialog.IsDisposed)
-        {
-            _lyricsDialog = new LyricsDialog(_controller);
-            _themeManager.ApplyThemeToForm(_lyricsDialog);
-        }
+        using var dialog = new LyricsDialog(_controller);
+        _themeManager.ApplyThemeToForm(dialog);
         var track = _viewModel.Track;
         if (track.HasTrack)
-            _lyricsDialog.UpdateTrackInfo(track.Artist, track.Title);
-        _lyricsDialog.Show(TopLevelControl as Form);
-        _lyricsDialog.BringToFront();
+            dialog.UpdateTrackInfo(track.Artist, track.Title);
+        _lyricsDialog = dialog;
+        try
+        {
+            dialog.ShowDialog(TopLevelControl as Form);
+        }
+        finally
+        {
+            _lyricsDialog = null;
+        }
     }
 
     /// <summary>
@@ -756,7 +763,6 @@ public class MainForm : Form
             _trayIcon?.Dispose();
             _trayIcon = null;
             _logWindow?.Dispose();
-            _lyricsDialog?.Dispose();
             _coverImage?.Dispose();
             _placeholderImage?.Dispose();
         }

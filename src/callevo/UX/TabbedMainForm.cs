@@ -488,11 +488,13 @@ public class TabbedMainForm : Form
         {
             // Detach the selection handler while syncing the tab control. Otherwise setting
             // SelectedIndex would call NavigateToTab again from inside this TabChanged handler and
-            // feed the change back into the navigation manager. Because the handler is off,
-            // LoadTabContent is not run from this path.
+            // feed the change back into the navigation manager. Because the handler is off, the
+            // tab's content is loaded here when this path (keys, back, forward) moved the tab.
+            var moved = mainTabControl.SelectedIndex != (int)e.ToTab;
             mainTabControl.SelectedIndexChanged -= OnTabSelectionChanged;
             mainTabControl.SelectedIndex = (int)e.ToTab;
             mainTabControl.SelectedIndexChanged += OnTabSelectionChanged;
+            if (moved) LoadTabContent(e.ToTab);
         }
     }
 

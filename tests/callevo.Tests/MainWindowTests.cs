@@ -1,0 +1,385 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using RemoteViewer;
+using RemoteViewer.UX.Controls;
+using callevo.Data;
+using callevo.Services;
+using callevo.UX;
+using callevo.UX.Controls;
+using Xunit;
+
+namespace callevo.Tests;
+
+/// <summary>
+/// The main window as Program starts it: services from Program.ConfigureServices, the database
+/// prepared by Program.InitializeDatabaseAsync, TabbedMainForm shown on its own UI thread. The
+/// player is a loopback listener that records the lines it gets and sends what a test gives it.
+/// </summary>
+public class MainWindowTests
+{
+    [Fact]
+    public void StartShowsFiveTabsWithNowPlayingAndAReadyDatabase() => OnUiThread(() =>
+    {
+        using var app = new App();
+
+        var tabs = app.Field<TabControl>(app.Window, "mainTabControl");
+        Assert.Equal(new[] { "Now Playing", "Queue", "Playlists", "Library", "Settings" },
+            tabs.TabPages.Cast<TabPage>().Select(p => p.Text.Substring(p.Text.IndexOf(' ') + 1)));
+        Assert.Same(app.NowPlaying, tabs.TabPages[0].Controls[0]);
+        Assert.True(app.NowPlaying.Visible);
+
+        using var scope = app.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<MusicBeeContext>();
+        Assert.NotNull(db.Connections.ToList());
+        Assert.True(File.Exists(DatabasePathProvider.GetDatabasePath()));
+    });
+
+    [Fact]
+    public void CtrlDigitsAndBackForwardSwitchTabsAndLoadTheirViews() => OnUiThread(() =>
+    {
+        using var app = new App();
+        var tabs = app.Field<TabControl>(app.Window, "mainTabControl");
+
+        app.Key(Keys.Control | Keys.D5);
+        Assert.Equal(4, tabs.SelectedIndex);
+        Assert.IsType<SettingsView>(tabs.TabPages[4].Controls[0]);
+
+        app.Key(Keys.Control | Keys.D3);
+        Assert.Equal(2, tabs.SelectedIndex);
+        Assert.IsType<PlaylistView>(tabs.TabPages[2].Controls[0]);
+
+        app.Field<ToolStripButton>(app.Window, "backButton").PerformClick();
+        Assert.Equal(4, tabs.SelectedIndex);
+        app.Field<ToolStripButton>(app.Window, "forwardButton").PerformClick();
+        Assert.Equal(2, tabs.SelectedIndex);
+        Assert.Contains("Playlists", app.Field<ToolStripStatusLabel>(app.Window, "statusLabel").Text);
+
+        app.Key(Keys.Control | Keys.D1);
+        Assert.Equal(0, tabs.SelectedIndex);
+    });
+
+    [Fact]
+    public void NowPlayingControlsReachThePlayer() => OnUiThread(() =>
+    {
+        using var player = new FakePlayer();
+        using var app = new App(player.Port);
+        var np = app.NowPlaying;
+
+        app.Click(np, "btnConnect");
+        Assert.True(app.Pump(() => player.Got("init")), "handshake");
+
+        foreach (var (button, context, data) in new[]
+        {
+            ("btnPlayPause", "playerplaypause", null), ("btnNext", "playernext", null),
+            ("btnPrevious", "playerprevious", null), ("btnStop", "playerstop", null),
+            ("btnShuffle", "playershuffle", "True"), ("btnRepeat", "playerrepeat", "all"),
+            ("btnAutoDj", "playerautodj", "True"), ("btnLove", "nowplayinglfmrating", "love")
+        })
+        {
+            app.Click(np, button);
+            Assert.True(app.Pump(() => player.Got(context, data)), button);
+        }
+
+        app.Raise(app.Field<Label[]>(np, "ratingStars")[2], "OnClick", EventArgs.Empty);
+        Assert.True(app.Pump(() => player.Got("nowplayingrating", "3.0")), "rating");
+
+        var volume = app.Field<CompactVolumeControl>(np, "volumeControl");
+        volume.Volume = 40;
+        Assert.True(app.Pump(() => player.Got("playervolume", "40")), "volume");
+        volume.IsMuted = true;
+        Assert.True(app.Pump(() => player.Got("playermute", "toggle")), "mute");
+        Assert.False(player.Got("playervolume", "0"));
+
+        // Seek: the player reports a 200 s track, the user drags the seek bar to its middle.
+        player.Send("{\"context\":\"nowplayingposition\",\"data\":{\"current\":1000,\"total\":200000}}");
+        var seekBar = app.Field<SeekBar>(np, "seekBar");
+        Assert.True(app.Pump(() => app.Field<TrackBar>(seekBar, "trackBar").Maximum == 1000), "duration");
+        var down = new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0);
+        app.Raise(seekBar, "TrackBar_MouseDown", null, down);
+        app.Field<TrackBar>(seekBar, "trackBar").Value = 500;
+        app.Raise(seekBar, "TrackBar_MouseUp", null, down);
+        Assert.True(app.Pump(() => player.Got("nowplayingposition", "100000")), "seek");
+    });
+
+    [Fact]
+    public void NowPlayingFollowsThePlayersState() => OnUiThread(() =>
+    {
+        using var player = new FakePlayer();
+        using var app = new App(player.Port);
+        var np = app.NowPlaying;
+        var placeholder = app.Field<PictureBox>(np, "picAlbumArt").Image;
+        app.Click(np, "btnConnect");
+        Assert.True(app.Pump(() => player.Got("init")), "handshake");
+
+        player.Send("{\"context\":\"nowplayingtrack\",\"data\":{\"title\":\"Low Tide\",\"artist\":\"The Lanterns\",\"album\":\"Harbor Lights\",\"year\":\"2015\",\"genre\":\"Indie Rock\"}}");
+        player.Send("{\"context\":\"playerstatus\",\"data\":{\"playerstate\":\"playing\",\"playervolume\":35,\"playermute\":\"off\",\"playershuffle\":\"on\",\"playerrepeat\":\"one\"}}");
+        player.Send("{\"context\":\"nowplayingcover\",\"data\":\"" + Cover() + "\"}");
+        Assert.True(app.Pump(() => app.Field<Label>(np, "lblTitle").Text == "Low Tide"
+            && app.Field<Button>(np, "btnPlayPause").Text == "❚❚"
+            && app.Field<PictureBox>(np, "picAlbumArt").Image != placeholder), "track, status and cover");
+        Assert.Equal("The Lanterns", app.Field<Label>(np, "lblArtist").Text);
+        Assert.Equal("2015 · Indie Rock", app.Field<Label>(np, "lblDetails").Text);
+        Assert.Contains("On", app.Field<Button>(np, "btnShuffle").Text);
+        Assert.Contains("One", app.Field<Button>(np, "btnRepeat").Text);
+        Assert.Equal(35, app.Field<CompactVolumeControl>(np, "volumeControl").Volume);
+        var trayMenu = app.Services.GetRequiredService<ISystemTrayManager>().NotifyIcon.ContextMenuStrip;
+        Assert.Equal("🎵 The Lanterns - Low Tide", trayMenu.Items[0].Text);
+        Assert.Equal("⏸️ Pause", trayMenu.Items[2].Text);
+        Assert.True(app.Pump(() => player.Got("nowplayingposition")), "position asked for the new track");
+
+        // The player's own state and volume messages, which the message handler parses.
+        player.Send("{\"context\":\"playerstate\",\"data\":{\"state\":\"paused\",\"shuffle\":false,\"repeat\":\"all\"}}");
+        player.Send("{\"context\":\"volume\",\"data\":{\"volume\":20,\"mute\":true}}");
+        Assert.True(app.Pump(() => app.Field<Button>(np, "btnPlayPause").Text == "▶"
+            && app.Field<CompactVolumeControl>(np, "volumeControl").IsMuted), "play state and volume");
+        Assert.Contains("All", app.Field<Button>(np, "btnRepeat").Text);
+        Assert.Equal("▶️ Play", trayMenu.Items[2].Text);
+    });
+
+    [Fact]
+    public void ThemeChoiceInSettingsRethemesTheMainWindow() => OnUiThread(() =>
+    {
+        using var app = new App();
+        app.Window.NavigateToTab(4);
+        var combo = app.Find<ComboBox>(app.Window, c => c.Items.Count == 8 && c.Items.Cast<object>().Any(i => i.ToString().Contains("Midnight")));
+
+        combo.SelectedIndex = (int)ThemeType.MidnightDark;
+        app.Pump(() => false, 300);
+
+        var colors = app.Services.GetRequiredService<IThemeManager>().GetThemeColors(ThemeType.MidnightDark);
+        Assert.Equal(colors.Background, app.Window.BackColor);
+        Assert.Equal(colors.Background, app.NowPlaying.BackColor);
+        Assert.Equal(colors.SurfaceLight, app.Field<StatusStrip>(app.Window, "statusStrip").BackColor);
+    });
+
+    [Fact]
+    public void TrayIconChoiceInSettingsSwapsTheAlbumArtPlaceholder() => OnUiThread(() =>
+    {
+        using var app = new App();
+        var art = app.Field<PictureBox>(app.NowPlaying, "picAlbumArt");
+        var before = art.Image;
+        Assert.NotNull(before);
+        app.Window.NavigateToTab(4);
+        var combo = app.Find<ComboBox>(app.Window, c => c.Items.Count == 4 && c.Items[0].ToString() == "MBXRemote (Default)");
+
+        combo.SelectedIndex = 2;
+
+        Assert.Equal(2, app.Services.GetRequiredService<AppSettings>().TrayIconMode);
+        Assert.NotNull(art.Image);
+        Assert.NotSame(before, art.Image);
+    });
+
+    [Fact]
+    public void HotkeyMessageReachesThePlayerAndShowHideShowsTheWindow() => OnUiThread(() =>
+    {
+        using var player = new FakePlayer();
+        using var app = new App(player.Port);
+        app.Click(app.NowPlaying, "btnConnect");
+        Assert.True(app.Pump(() => player.Got("init")), "handshake");
+
+        // WM_HOTKEY with the id GlobalHotkeyManager gave Play/Pause (1) and Show/Hide (6).
+        app.Raise(app.Window, "WndProc", Message.Create(app.Window.Handle, 0x0312, (IntPtr)1, IntPtr.Zero));
+        Assert.True(app.Pump(() => player.Got("playerplaypause")), "play/pause");
+        Assert.Contains("Hotkey: Play/Pause activated", app.Field<ToolStripStatusLabel>(app.Window, "statusLabel").Text);
+
+        app.Window.Hide();
+        app.Raise(app.Window, "WndProc", Message.Create(app.Window.Handle, 0x0312, (IntPtr)6, IntPtr.Zero));
+        Assert.True(app.Window.Visible);
+    });
+
+    #region Harness
+
+    private static string Cover()
+    {
+        using var bitmap = new System.Drawing.Bitmap(4, 4);
+        using var stream = new MemoryStream();
+        bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+        return Convert.ToBase64String(stream.ToArray());
+    }
+
+    /// <summary>
+    /// Forms live and die on one thread, as they would under Application.Run.
+    /// </summary>
+    private static void OnUiThread(Action test)
+    {
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            try { test(); }
+            catch (Exception ex) { failure = ex; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "test thread hung");
+        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    private sealed class App : IDisposable
+    {
+        private static readonly string SettingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "settings.json");
+        private readonly string? _savedSettings;
+        private readonly ServiceProvider _services;
+
+        public TabbedMainForm Window { get; }
+        public MainForm NowPlaying { get; }
+        public IServiceProvider Services => _services;
+
+        public App(int playerPort = 0)
+        {
+            // Closing exits without the confirmation dialog; the player is connected to only when
+            // a test clicks Connect.
+            _savedSettings = File.Exists(SettingsPath) ? File.ReadAllText(SettingsPath) : null;
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
+            File.WriteAllText(SettingsPath, new JObject
+            {
+                ["RememberedCloseAction"] = 1,
+                ["AutoConnect"] = false,
+                ["ShowNotifications"] = false,
+                ["ShowTrayBalloonOnMinimize"] = false,
+                ["LastConnection"] = playerPort == 0 ? null : new JObject { ["Host"] = "127.0.0.1", ["Port"] = playerPort }
+            }.ToString());
+
+            var program = typeof(TabbedMainForm).Assembly.GetType("callevo.Program")!;
+            var collection = new ServiceCollection();
+            program.GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { collection });
+            _services = collection.BuildServiceProvider();
+            program.GetField("_serviceProvider", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, _services);
+            ((Task)program.GetMethod("InitializeDatabaseAsync", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!).GetAwaiter().GetResult();
+
+            Window = _services.GetRequiredService<TabbedMainForm>();
+            NowPlaying = _services.GetRequiredService<MainForm>();
+            Window.Show();
+            Pump(() => false, 300);
+        }
+
+        public T Field<T>(object owner, string name)
+        {
+            for (var type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+                if (field != null) return (T)field.GetValue(owner)!;
+            }
+            throw new MissingFieldException(owner.GetType().Name, name);
+        }
+
+        public T Find<T>(Control root, Func<T, bool> match) where T : Control =>
+            root.Controls.OfType<T>().FirstOrDefault(match)
+            ?? root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c != null)!;
+
+        /// <summary>
+        /// Calls a non-public method the way WinForms would on an event.
+        /// </summary>
+        public void Raise(object target, string method, params object?[] args)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var m = type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null,
+                    args.Select(a => a?.GetType() ?? typeof(object)).ToArray(), null)
+                    ?? type.GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length && x.DeclaringType == type);
+                if (m != null)
+                {
+                    m.Invoke(target, args);
+                    Pump(() => false, 50);
+                    return;
+                }
+            }
+            throw new MissingMethodException(target.GetType().Name, method);
+        }
+
+        public void Click(object owner, string button)
+        {
+            Field<Button>(owner, button).PerformClick();
+            Pump(() => false, 50);
+        }
+
+        public void Key(Keys keys)
+        {
+            Raise(Window, "OnKeyDown", new KeyEventArgs(keys));
+        }
+
+        public bool Pump(Func<bool> done, int milliseconds = 5000)
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            while (DateTime.UtcNow < until)
+            {
+                Application.DoEvents();
+                if (done()) return true;
+                Thread.Sleep(10);
+            }
+            return done();
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Window.Close();
+                Pump(() => false, 100);
+                _services.Dispose();
+            }
+            finally
+            {
+                if (_savedSettings == null) File.Delete(SettingsPath);
+                else File.WriteAllText(SettingsPath, _savedSettings);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A player on a loopback port: one connection, every line kept.
+    /// </summary>
+    private sealed class FakePlayer : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly ConcurrentQueue<JObject> _received = new ConcurrentQueue<JObject>();
+        private volatile StreamWriter? _writer;
+
+        public int Port { get; }
+
+        public FakePlayer()
+        {
+            _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            Task.Run(() =>
+            {
+                try
+                {
+                    using var client = _listener.AcceptTcpClient();
+                    var stream = client.GetStream();
+                    _writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+                    using var reader = new StreamReader(stream);
+                    for (var line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                        _received.Enqueue(JObject.Parse(line));
+                }
+                catch (Exception)
+                {
+                    // The listener stopped or the client went away.
+                }
+            });
+        }
+
+        public bool Got(string context, string? data = null) =>
+            _received.Any(m => (string?)m["context"] == context && (data == null || m["data"]?.ToString() == data));
+
+        public void Send(string line)
+        {
+            lock (_listener) _writer!.WriteLine(line);
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
+
+    #endregion
+}

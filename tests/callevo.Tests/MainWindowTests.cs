@@ -210,19 +210,36 @@ public class MainWindowTests
     }
 
     /// <summary>
-    /// Forms live and die on one thread, as they would under Application.Run.
+    /// Every test runs on one long-lived UI thread: Mono's WindowsFormsSynchronizationContext
+    /// posts all await continuations to the thread that first used it, so a form on a second
+    /// thread would never see its async handlers finish.
     /// </summary>
+    private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        var work = new BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var action in work.GetConsumingEnumerable()) action();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
     private static void OnUiThread(Action test)
     {
         Exception? failure = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        UiWork.Add(() =>
         {
             try { test(); }
             catch (Exception ex) { failure = ex; }
+            finally { done.Set(); }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "test thread hung");
+        Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "test thread hung");
         if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
 

@@ -105,7 +105,7 @@ public class MainWindowTests
         // Seek: the player reports a 200 s track, the user drags the seek bar to its middle.
         player.Send("{\"context\":\"nowplayingposition\",\"data\":{\"current\":1000,\"total\":200000}}");
         var seekBar = app.Field<SeekBar>(np, "seekBar");
-        Assert.True(app.Pump(() => app.Field<TrackBar>(seekBar, "trackBar").Maximum == 1000), "duration");
+        Assert.True(app.Pump(() => app.Field<int>(seekBar, "_totalDurationMs") == 200000), "duration");
         var down = new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0);
         app.Raise(seekBar, "TrackBar_MouseDown", null, down);
         app.Field<TrackBar>(seekBar, "trackBar").Value = 500;

@@ -551,6 +551,7 @@ public class MainForm : Form
     {
         _themeManager.ApplyThemeToForm(this);
         volumeControl.IconColor = _themeManager.CurrentColors.TextPrimary;
+        volumeControl.Invalidate();
         picAlbumArt.BackColor = _themeManager.CurrentColors.Background;
         RefreshView();
     }

@@ -405,8 +405,9 @@ namespace callevo.Services
         {
             // A drop starts a new run only when auto-connect is on and no run is active. Task.Run
             // lets the handler return without waiting. StartAutoConnectAsync also skips when the
-            // manager reports a connection.
-            if (_isAutoConnectEnabled && !_isConnecting)
+            // manager reports a connection. An intentional disconnect has already moved the
+            // client to Disconnected, and is not undone.
+            if (_isAutoConnectEnabled && !_isConnecting && _socketClient.ConnectionState != ConnectionState.Disconnected)
             {
                 _ = Task.Run(async () =>
                 {

@@ -152,7 +152,6 @@ public class MainForm : Form
             return;
         }
 
-        Text = "MBXRemote - Now Playing";
         Icon = ResourceHelper.GetAppIcon();
         if (_trayIcon == null)
         {
@@ -185,7 +184,6 @@ public class MainForm : Form
     {
         Text = "MBXRemote - Now Playing";
         Size = new Size(600, 760);
-        MinimumSize = new Size(450, 600);
         StartPosition = FormStartPosition.CenterScreen;
 
         // Connection strip

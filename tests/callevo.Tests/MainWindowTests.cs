@@ -210,9 +210,9 @@ public class MainWindowTests
     }
 
     /// <summary>
-    /// Every test runs on one long-lived UI thread: Mono's WindowsFormsSynchronizationContext
-    /// posts all await continuations to the thread that first used it, so a form on a second
-    /// thread would never see its async handlers finish.
+    /// Every test runs on one long-lived UI thread whose await continuations come back to it.
+    /// Mono's WindowsFormsSynchronizationContext would post them to whichever thread first made a
+    /// control in this process, so it is kept from installing itself while a test runs.
     /// </summary>
     private static readonly BlockingCollection<Action> UiWork = StartUiThread();
 
@@ -221,12 +221,27 @@ public class MainWindowTests
         var work = new BlockingCollection<Action>();
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            foreach (var action in work.GetConsumingEnumerable()) action();
+            var invoker = new Control();
+            invoker.CreateControl();
+            var context = new UiContext(invoker);
+            foreach (var action in work.GetConsumingEnumerable())
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+                action();
+            }
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         return work;
+    }
+
+    private sealed class UiContext : SynchronizationContext
+    {
+        private readonly Control _invoker;
+        public UiContext(Control invoker) => _invoker = invoker;
+        public override void Post(SendOrPostCallback d, object? state) => _invoker.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => _invoker.Invoke(d, state);
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     private static void OnUiThread(Action test)
@@ -235,9 +250,15 @@ public class MainWindowTests
         using var done = new ManualResetEventSlim();
         UiWork.Add(() =>
         {
+            var autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             try { test(); }
             catch (Exception ex) { failure = ex; }
-            finally { done.Set(); }
+            finally
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+                done.Set();
+            }
         });
         Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "test thread hung");
         if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();

@@ -182,7 +182,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void HotkeyMessageReachesThePlayerAndShowHideShowsTheWindow() => OnUiThread(() =>
+    public void HotkeyMessageReachesThePlayerAndShowHideRestoresTheWindow() => OnUiThread(() =>
     {
         using var player = new FakePlayer();
         using var app = new App(player.Port);
@@ -194,9 +194,14 @@ public class MainWindowTests
         Assert.True(app.Pump(() => player.Got("playerplaypause")), "play/pause");
         Assert.Contains("Hotkey: Play/Pause activated", app.Field<ToolStripStatusLabel>(app.Window, "statusLabel").Text);
 
+        // Show/Hide brings the hidden window back at its saved place.
         app.Window.Hide();
+        var settings = app.Services.GetRequiredService<AppSettings>();
+        settings.WindowLeft = 40;
+        settings.WindowTop = 30;
         app.Raise(app.Window, "WndProc", Message.Create(app.Window.Handle, 0x0312, (IntPtr)6, IntPtr.Zero));
         Assert.True(app.Window.Visible);
+        Assert.Equal(new System.Drawing.Point(40, 30), app.Window.Location);
     });
 
     #region Harness

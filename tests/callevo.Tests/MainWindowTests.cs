@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -24,13 +23,14 @@ namespace callevo.Tests;
 
 /// <summary>
 /// The main window as Program starts it: services from Program.ConfigureServices, the database
-/// prepared by Program.InitializeDatabaseAsync, TabbedMainForm shown on its own UI thread. The
-/// player is a loopback listener that records the lines it gets and sends what a test gives it.
+/// prepared by Program.InitializeDatabaseAsync, TabbedMainForm shown on the tests' one UI thread
+/// (UiThread). The player is a loopback listener that records the lines it gets and sends what a
+/// test gives it.
 /// </summary>
 public class MainWindowTests
 {
     [Fact]
-    public void StartShowsFiveTabsWithNowPlayingAndAReadyDatabase() => OnUiThread(() =>
+    public void StartShowsFiveTabsWithNowPlayingAndAReadyDatabase() => UiThread.Run(() =>
     {
         using var app = new App();
 
@@ -47,7 +47,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void CtrlDigitsAndBackForwardSwitchTabsAndLoadTheirViews() => OnUiThread(() =>
+    public void CtrlDigitsAndBackForwardSwitchTabsAndLoadTheirViews() => UiThread.Run(() =>
     {
         using var app = new App();
         var tabs = app.Field<TabControl>(app.Window, "mainTabControl");
@@ -71,7 +71,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void NowPlayingControlsReachThePlayer() => OnUiThread(() =>
+    public void NowPlayingControlsReachThePlayer() => UiThread.Run(() =>
     {
         using var player = new FakePlayer();
         using var app = new App(player.Port);
@@ -114,7 +114,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void NowPlayingFollowsThePlayersState() => OnUiThread(() =>
+    public void NowPlayingFollowsThePlayersState() => UiThread.Run(() =>
     {
         using var player = new FakePlayer();
         using var app = new App(player.Port);
@@ -149,7 +149,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void ThemeChoiceInSettingsRethemesTheMainWindow() => OnUiThread(() =>
+    public void ThemeChoiceInSettingsRethemesTheMainWindow() => UiThread.Run(() =>
     {
         using var app = new App();
         app.Window.NavigateToTab(4);
@@ -165,7 +165,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void TrayIconChoiceInSettingsSwapsTheAlbumArtPlaceholder() => OnUiThread(() =>
+    public void TrayIconChoiceInSettingsSwapsTheAlbumArtPlaceholder() => UiThread.Run(() =>
     {
         using var app = new App();
         var art = app.Field<PictureBox>(app.NowPlaying, "picAlbumArt");
@@ -182,7 +182,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void HotkeyMessageReachesThePlayerAndShowHideRestoresTheWindow() => OnUiThread(() =>
+    public void HotkeyMessageReachesThePlayerAndShowHideRestoresTheWindow() => UiThread.Run(() =>
     {
         using var player = new FakePlayer();
         using var app = new App(player.Port);
@@ -212,61 +212,6 @@ public class MainWindowTests
         using var stream = new MemoryStream();
         bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
         return Convert.ToBase64String(stream.ToArray());
-    }
-
-    /// <summary>
-    /// Every test runs on one long-lived UI thread whose await continuations come back to it.
-    /// Mono's WindowsFormsSynchronizationContext would post them to whichever thread first made a
-    /// control in this process, so it is kept from installing itself while a test runs.
-    /// </summary>
-    private static readonly BlockingCollection<Action> UiWork = StartUiThread();
-
-    private static BlockingCollection<Action> StartUiThread()
-    {
-        var work = new BlockingCollection<Action>();
-        var thread = new Thread(() =>
-        {
-            var invoker = new Control();
-            invoker.CreateControl();
-            var context = new UiContext(invoker);
-            foreach (var action in work.GetConsumingEnumerable())
-            {
-                SynchronizationContext.SetSynchronizationContext(context);
-                action();
-            }
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return work;
-    }
-
-    private sealed class UiContext : SynchronizationContext
-    {
-        private readonly Control _invoker;
-        public UiContext(Control invoker) => _invoker = invoker;
-        public override void Post(SendOrPostCallback d, object? state) => _invoker.BeginInvoke(d, state);
-        public override void Send(SendOrPostCallback d, object? state) => _invoker.Invoke(d, state);
-        public override SynchronizationContext CreateCopy() => this;
-    }
-
-    private static void OnUiThread(Action test)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        UiWork.Add(() =>
-        {
-            var autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
-            WindowsFormsSynchronizationContext.AutoInstall = false;
-            try { test(); }
-            catch (Exception ex) { failure = ex; }
-            finally
-            {
-                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
-                done.Set();
-            }
-        });
-        Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "test thread hung");
-        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
     private sealed class App : IDisposable

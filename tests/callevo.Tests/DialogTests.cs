@@ -379,39 +379,3 @@ public class DialogTests
         }
     }
 }
-
-/// <summary>
-/// One STA thread with a WinForms message loop for every form test: under Mono, a second thread
-/// that creates forms no longer gets its posted messages, so tests must not each start their own.
-/// </summary>
-internal static class UiThread
-{
-    private static readonly Lazy<Control> Marshal = new(() =>
-    {
-        Control? control = null;
-        using var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            control = new Control();
-            _ = control.Handle;
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true, Name = "Test UI" };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-        return control!;
-    });
-
-    public static void Run(Action body)
-    {
-        ExceptionDispatchInfo? failure = null;
-        Marshal.Value.Invoke(new Action(() =>
-        {
-            try { body(); }
-            catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
-        }));
-        failure?.Throw();
-    }
-}

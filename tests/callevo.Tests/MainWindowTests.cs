@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -23,14 +24,13 @@ namespace callevo.Tests;
 
 /// <summary>
 /// The main window as Program starts it: services from Program.ConfigureServices, the database
-/// prepared by Program.InitializeDatabaseAsync, TabbedMainForm shown on the tests' one UI thread
-/// (UiThread). The player is a loopback listener that records the lines it gets and sends what a
-/// test gives it.
+/// prepared by Program.InitializeDatabaseAsync, TabbedMainForm shown on its own UI thread. The
+/// player is a loopback listener that records the lines it gets and sends what a test gives it.
 /// </summary>
 public class MainWindowTests
 {
     [Fact]
-    public void StartShowsFiveTabsWithNowPlayingAndAReadyDatabase() => UiThread.Run(() =>
+    public void StartShowsFiveTabsWithNowPlayingAndAReadyDatabase() => OnUiThread(() =>
     {
         using var app = new App();
 
@@ -47,7 +47,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void CtrlDigitsAndBackForwardSwitchTabsAndLoadTheirViews() => UiThread.Run(() =>
+    public void CtrlDigitsAndBackForwardSwitchTabsAndLoadTheirViews() => OnUiThread(() =>
     {
         using var app = new App();
         var tabs = app.Field<TabControl>(app.Window, "mainTabControl");
@@ -71,7 +71,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void NowPlayingControlsReachThePlayer() => UiThread.Run(() =>
+    public void NowPlayingControlsReachThePlayer() => OnUiThread(() =>
     {
         using var player = new FakePlayer();
         using var app = new App(player.Port);
@@ -114,7 +114,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void NowPlayingFollowsThePlayersState() => UiThread.Run(() =>
+    public void NowPlayingFollowsThePlayersState() => OnUiThread(() =>
     {
         using var player = new FakePlayer();
         using var app = new App(player.Port);
@@ -149,7 +149,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void ThemeChoiceInSettingsRethemesTheMainWindow() => UiThread.Run(() =>
+    public void ThemeChoiceInSettingsRethemesTheMainWindow() => OnUiThread(() =>
     {
         using var app = new App();
         app.Window.NavigateToTab(4);
@@ -165,7 +165,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void TrayIconChoiceInSettingsSwapsTheAlbumArtPlaceholder() => UiThread.Run(() =>
+    public void TrayIconChoiceInSettingsSwapsTheAlbumArtPlaceholder() => OnUiThread(() =>
     {
         using var app = new App();
         var art = app.Field<PictureBox>(app.NowPlaying, "picAlbumArt");
@@ -182,7 +182,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void HotkeyMessageReachesThePlayerAndShowHideRestoresTheWindow() => UiThread.Run(() =>
+    public void HotkeyMessageReachesThePlayerAndShowHideRestoresTheWindow() => OnUiThread(() =>
     {
         using var player = new FakePlayer();
         using var app = new App(player.Port);
@@ -213,6 +213,8 @@ public class MainWindowTests
         bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
         return Convert.ToBase64String(stream.ToArray());
     }
+
+    private static void OnUiThread(Action test) => UiThread.Run(test);
 
     private sealed class App : IDisposable
     {

@@ -68,6 +68,9 @@ namespace RemoteViewer
             {
                 Dock = DockStyle.Top,
                 Height = 75,
+                // The form's width, so the right-anchored header buttons keep their place when
+                // the panel is docked (a new panel is 200 wide, which put them past its right edge).
+                Width = this.ClientSize.Width,
                 BackColor = Color.FromArgb(240, 240, 240),
                 Padding = new Padding(15, 15, 15, 10)
             };

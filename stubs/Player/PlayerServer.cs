@@ -264,7 +264,13 @@ namespace PlayerStub
 
             lock (_lock)
             {
-                Dispatch(session, context, data, outbox);
+                // Data of another shape than a command reads (e.g. "" where an object is read)
+                // gets an error reply; it must not end the player.
+                try { Dispatch(session, context, data, outbox); }
+                catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException || ex is FormatException)
+                {
+                    outbox.Add(new Outgoing { To = session, Line = Line("error", new { context, message = ex.Message }) });
+                }
             }
             Deliver(outbox);
         }

@@ -273,7 +273,8 @@ namespace callevo.UX
             // Wait a moment for response
             await Task.Delay(500);
 
-            return "";
+            // MessageHandler keeps the "nowplayinglyrics" reply in NowPlayingStateService.
+            return callevo.Services.NowPlayingStateService.Instance.Lyrics;
         }
 
         private async Task<string> FetchFromGenius()

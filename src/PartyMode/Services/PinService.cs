@@ -8,7 +8,7 @@ namespace PartyMode.Services;
 public class PinService
 {
     private readonly ILogger<PinService> _logger;
-    private readonly string _pin;
+    private readonly Func<string> _pin;
     private readonly Func<string, string> _accessTokenFor;
     private readonly ConcurrentDictionary<string, int> _failedAttempts = new();
 
@@ -17,16 +17,23 @@ public class PinService
     /// tokens issued here are the ones the login page accepts.
     /// </param>
     public PinService(ILogger<PinService> logger, string pin, Func<string, string> accessTokenFor)
+        : this(logger, () => pin, accessTokenFor)
+    {
+    }
+
+    /// <param name="pin">Read at every check, so a PIN regenerated while the server runs applies at once.</param>
+    public PinService(ILogger<PinService> logger, Func<string> pin, Func<string, string> accessTokenFor)
     {
         _logger = logger;
-        _pin = pin ?? "";
+        _pin = () => pin() ?? "";
         _accessTokenFor = accessTokenFor;
     }
 
     /// <summary>True when <paramref name="pin"/> equals the configured PIN; an unset PIN accepts nothing.</summary>
     public bool ValidatePin(string pin)
     {
-        return _pin.Length > 0 && string.Equals(pin, _pin, StringComparison.Ordinal);
+        var expected = _pin();
+        return expected.Length > 0 && string.Equals(pin, expected, StringComparison.Ordinal);
     }
 
     /// <summary>Counts and logs a failed PIN attempt from <paramref name="clientIp"/>.</summary>
@@ -37,5 +44,5 @@ public class PinService
     }
 
     /// <summary>The access token for the configured PIN, as carried in the invite URL (?t=).</summary>
-    public string GenerateAccessToken() => _accessTokenFor(_pin);
+    public string GenerateAccessToken() => _accessTokenFor(_pin());
 }

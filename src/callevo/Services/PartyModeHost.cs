@@ -75,7 +75,7 @@ public class PartyModeHost : IDisposable
     /// <summary>Returns a fresh access token. Used to refresh the QR code periodically.</summary>
     public string GenerateAccessToken()
     {
-        _pinService ??= new PinService(Microsoft.Extensions.Logging.Abstractions.NullLogger<PinService>.Instance, _settings.PartyModePin, PartyInviteDialog.GenerateAccessToken);
+        _pinService ??= new PinService(Microsoft.Extensions.Logging.Abstractions.NullLogger<PinService>.Instance, () => _settings.PartyModePin, PartyInviteDialog.GenerateAccessToken);
         return _pinService.GenerateAccessToken();
     }
 
@@ -291,7 +291,7 @@ public class PartyModeHost : IDisposable
         }
 
         // Pin service for authentication
-        _pinService ??= new PinService(Microsoft.Extensions.Logging.Abstractions.NullLogger<PinService>.Instance, _settings.PartyModePin, PartyInviteDialog.GenerateAccessToken);
+        _pinService ??= new PinService(Microsoft.Extensions.Logging.Abstractions.NullLogger<PinService>.Instance, () => _settings.PartyModePin, PartyInviteDialog.GenerateAccessToken);
 
         // Services the JSON API endpoints take
         builder.Services.AddMemoryCache();

@@ -429,6 +429,19 @@ namespace callevo.UX
 
         private void LoadSettings()
         {
+            // Each tab's controls take their values from _settings when built. The constructor has
+            // just built them; later calls (after a reset) build them again from the new values.
+            if (!IsHandleCreated)
+                return;
+            foreach (var page in new[] { generalTab, hotkeyTab, appearanceTab, firewallTab, databaseTab })
+                foreach (var control in page.Controls.Cast<Control>().ToList())
+                    control.Dispose();
+            CreateGeneralTab();
+            CreateHotkeyTab();
+            CreateAppearanceTab();
+            CreateFirewallTab();
+            CreateDatabaseTab();
+            ApplyCurrentTheme();
         }
 
         private void SaveSettings()
@@ -857,7 +870,7 @@ namespace callevo.UX
                             // A fresh copy is started from this executable's path.
                             // Environment.Exit then ends this process at once, without the usual
                             // form closing. If the path is empty, the process just exits.
-                            var exePath = Process.GetCurrentProcess().MainModule?.FileName;
+                            var exePath = Application.ExecutablePath;
                             if (!string.IsNullOrEmpty(exePath))
                             {
                                 Process.Start(exePath);

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -36,7 +35,7 @@ public class DialogTests
     public void QueueTab_ShowsThePlayersNowPlayingList()
     {
         using var player = new FakePlayer();
-        RunUi(() =>
+        UiThread.Run(() =>
         {
             using var provider = ConnectToPlayer(player);
             using var view = new AdvancedQueueView(provider.GetRequiredService<RemoteController>(), provider);
@@ -58,7 +57,7 @@ public class DialogTests
     public void QueueTab_CommandsReachThePlayer(string action, string context, string data)
     {
         using var player = new FakePlayer();
-        RunUi(() =>
+        UiThread.Run(() =>
         {
             using var provider = ConnectToPlayer(player);
             using var view = new AdvancedQueueView(provider.GetRequiredService<RemoteController>(), provider);
@@ -99,26 +98,62 @@ public class DialogTests
 
     // ---------- Closing the main window ----------
 
+    /// <summary>
+    /// Closing the main window asks once; with "remember my choice" the answer is saved and the
+    /// next close acts on it without asking. Cancel keeps the window open.
+    /// </summary>
     [Theory]
-    [InlineData(false, false, DialogResult.OK, CloseAction.MinimizeToTray, false)]
-    [InlineData(true, true, DialogResult.OK, CloseAction.Exit, true)]
-    [InlineData(true, true, DialogResult.Cancel, CloseAction.MinimizeToTray, false)]
-    public void ExitDialog_ReportsTheChoice(bool exit, bool remember, DialogResult button, CloseAction action, bool remembered)
+    [InlineData("tray")]
+    [InlineData("exit")]
+    [InlineData("cancel")]
+    public void ClosingTheMainWindow_AsksOnceAndRemembersTheChoice(string choice)
     {
-        RunUi(() =>
+        WithSettingsFile(() => UiThread.Run(() =>
         {
-            using var dialog = new ExitConfirmationDialog();
-            dialog.Shown += (s, e) =>
-            {
-                Find<RadioButton>(dialog).Single(r => r.Text.Contains(exit ? "Exit" : "tray")).Checked = true;
-                Find<CheckBox>(dialog).Single().Checked = remember;
-                Find<Button>(dialog).Single(b => b.DialogResult == button).PerformClick();
-            };
+            File.WriteAllText(SettingsPath, new JObject { ["AutoConnect"] = false, ["ShowNotifications"] = false, ["ShowTrayBalloonOnMinimize"] = false }.ToString());
+            var program = typeof(TabbedMainForm).Assembly.GetType("callevo.Program")!;
+            var services = new ServiceCollection();
+            program.GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { services });
+            using var provider = services.BuildServiceProvider();
+            program.GetField("_serviceProvider", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, provider);
+            ((Task)program.GetMethod("InitializeDatabaseAsync", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!).GetAwaiter().GetResult();
+            var window = provider.GetRequiredService<TabbedMainForm>();
+            window.Show();
 
-            Assert.Equal(button, dialog.ShowDialog());
-            Assert.Equal(action, dialog.SelectedAction);
-            Assert.Equal(remembered, dialog.RememberChoice);
-        });
+            // The dialog is modal, so a timer answers it from inside its message loop.
+            var asked = 0;
+            using var answer = new System.Windows.Forms.Timer { Interval = 50 };
+            answer.Tick += (s, e) =>
+            {
+                var dialog = Application.OpenForms.OfType<ExitConfirmationDialog>().FirstOrDefault(d => d.Visible);
+                if (dialog == null) return;
+                asked++;
+                Find<RadioButton>(dialog).Single(r => r.Text.StartsWith(choice == "exit" ? "Exit" : "Minimize")).Checked = true;
+                Find<CheckBox>(dialog).Single().Checked = true;
+                Find<Button>(dialog).Single(b => b.DialogResult == (choice == "cancel" ? DialogResult.Cancel : DialogResult.OK)).PerformClick();
+            };
+            answer.Start();
+
+            window.Close();
+            Assert.Equal(1, asked);
+            Assert.Equal(choice == "exit", window.IsDisposed);
+            Assert.Equal(choice == "cancel", window.Visible);
+            Assert.Equal(choice switch { "tray" => CloseAction.MinimizeToTray, "exit" => CloseAction.Exit, _ => (CloseAction?)null },
+                AppSettings.Load().RememberedCloseAction);
+
+            if (choice == "tray")
+            {
+                window.Show();
+                window.Close();
+                Assert.Equal(1, asked);
+                Assert.False(window.Visible);
+            }
+            if (!window.IsDisposed)
+            {
+                provider.GetRequiredService<AppSettings>().RememberedCloseAction = CloseAction.Exit;
+                window.Close();
+            }
+        }));
     }
 
     // ---------- Settings -> Hotkeys ----------
@@ -126,7 +161,7 @@ public class DialogTests
     [Fact]
     public void CustomizeHotkeys_EditsAndSavesTheBindings()
     {
-        WithSettingsFile(() => RunUi(() =>
+        WithSettingsFile(() => UiThread.Run(() =>
         {
             var settings = AppSettings.Load();
             settings.HotkeyBindings.Clear();
@@ -153,7 +188,7 @@ public class DialogTests
     [Fact]
     public void CustomizeHotkeys_RefusesTwoBindingsWithOneCombination()
     {
-        WithSettingsFile(() => RunUi(() =>
+        WithSettingsFile(() => UiThread.Run(() =>
         {
             var settings = AppSettings.Load();
             settings.HotkeyBindings.Clear();
@@ -173,7 +208,7 @@ public class DialogTests
     [Fact]
     public void InitiatorActions_EditsACopyAndReturnsIt()
     {
-        RunUi(() =>
+        UiThread.Run(() =>
         {
             var original = new List<InitiatorAction>
             {
@@ -203,7 +238,7 @@ public class DialogTests
     [InlineData("Ctrl+Alt+Space", "already used by Play/Pause")]
     public void InitiatorActions_RefusesUnusableHotkeys(string hotkey, string message)
     {
-        RunUi(() =>
+        UiThread.Run(() =>
         {
             using var provider = new ServiceCollection().AddSingleton<SocketClient>().AddSingleton<RemoteController>().BuildServiceProvider();
             var manager = new GlobalHotkeyManager(provider.GetRequiredService<RemoteController>(), new AppSettings());
@@ -318,8 +353,6 @@ public class DialogTests
         public void Dispose() => _listener.Stop();
     }
 
-    private static void RunUi(Action body) => UiThread.Run(body);
-
     /// <summary>
     /// Pumps the UI thread's messages until the condition holds (10 s at most).
     /// </summary>
@@ -343,15 +376,17 @@ public class DialogTests
     /// <summary>
     /// AppSettings.Save writes &lt;exe dir&gt;/logs/settings.json; the file is put back afterwards.
     /// </summary>
+    private static readonly string SettingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "settings.json");
+
     private static void WithSettingsFile(Action body)
     {
-        var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "settings.json");
-        var before = File.Exists(path) ? File.ReadAllText(path) : null;
+        var before = File.Exists(SettingsPath) ? File.ReadAllText(SettingsPath) : null;
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
         try { body(); }
         finally
         {
-            if (before != null) File.WriteAllText(path, before);
-            else File.Delete(path);
+            if (before != null) File.WriteAllText(SettingsPath, before);
+            else File.Delete(SettingsPath);
         }
     }
 
@@ -377,41 +412,5 @@ public class DialogTests
             Environment.SetEnvironmentVariable("NETSH_STANDIN_STORE", previous);
             File.Delete(store);
         }
-    }
-}
-
-/// <summary>
-/// One STA thread with a WinForms message loop for every form test: under Mono, a second thread
-/// that creates forms no longer gets its posted messages, so tests must not each start their own.
-/// </summary>
-internal static class UiThread
-{
-    private static readonly Lazy<Control> Marshal = new(() =>
-    {
-        Control? control = null;
-        using var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            control = new Control();
-            _ = control.Handle;
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true, Name = "Test UI" };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-        return control!;
-    });
-
-    public static void Run(Action body)
-    {
-        ExceptionDispatchInfo? failure = null;
-        Marshal.Value.Invoke(new Action(() =>
-        {
-            try { body(); }
-            catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
-        }));
-        failure?.Throw();
     }
 }

@@ -295,6 +295,47 @@ public class DialogTests
         });
     }
 
+    // ---------- PartyMode test dialog (Ctrl+Shift+Alt+P) ----------
+
+    [Theory]
+    [InlineData("13572468", "4/4 checks passed")]
+    [InlineData("00000000", "2/4 checks passed")]
+    public void PartyModeTestDialog_ChecksTheRunningServer(string pin, string outcome)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var settings = new AppSettings { PartyModeEnabled = true, PartyModePort = port, PartyModePin = "13572468", PartyModeAutoFirewall = false };
+        using var host = new PartyModeHost(settings, new RemoteController(new SocketClient()), new ServiceCollection().BuildServiceProvider());
+        host.StartAsync().GetAwaiter().GetResult();
+        try
+        {
+            UiThread.Run(() =>
+            {
+                using var dialog = new callevo.Testing.PartyModeTestDialog($"http://127.0.0.1:{port}", pin);
+                dialog.Show();
+                var status = Find<Label>(dialog).Single(l => l.Dock == DockStyle.Bottom);
+                var watch = Stopwatch.StartNew();
+                do
+                {
+                    // The server may still be starting: run again until /health answers.
+                    Find<Button>(dialog).Single(b => b.Text == "Run Tests").PerformClick();
+                    WaitFor(() => status.Text.Contains("checks passed"));
+                } while (status.Text.Contains("0/4") && watch.Elapsed < TimeSpan.FromSeconds(10));
+
+                Assert.Equal(outcome, status.Text.Trim());
+                var report = Find<RichTextBox>(dialog).Single().Text;
+                Assert.Contains("✅ GET /health → 200 OK", report);
+                Assert.Contains(pin == settings.PartyModePin ? "✅ POST /login → 200 OK at /browse" : "❌ POST /login → 200 OK at /login", report);
+            });
+        }
+        finally
+        {
+            host.StopAsync().GetAwaiter().GetResult();
+        }
+    }
+
     // ---------- helpers ----------
 
     /// <summary>

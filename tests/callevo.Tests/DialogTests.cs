@@ -120,19 +120,15 @@ public class DialogTests
             var window = provider.GetRequiredService<TabbedMainForm>();
             window.Show();
 
-            // The dialog is modal, so a timer answers it from inside its message loop.
             var asked = 0;
-            using var answer = new System.Windows.Forms.Timer { Interval = 50 };
-            answer.Tick += (s, e) =>
+            using var answer = Answer(form =>
             {
-                var dialog = Application.OpenForms.OfType<ExitConfirmationDialog>().FirstOrDefault(d => d.Visible);
-                if (dialog == null) return;
+                if (form is not ExitConfirmationDialog dialog) return;
                 asked++;
                 Find<RadioButton>(dialog).Single(r => r.Text.StartsWith(choice == "exit" ? "Exit" : "Minimize")).Checked = true;
                 Find<CheckBox>(dialog).Single().Checked = true;
                 Find<Button>(dialog).Single(b => b.DialogResult == (choice == "cancel" ? DialogResult.Cancel : DialogResult.OK)).PerformClick();
-            };
-            answer.Start();
+            });
 
             window.Close();
             Assert.Equal(1, asked);
@@ -159,29 +155,30 @@ public class DialogTests
     // ---------- Settings -> Hotkeys ----------
 
     [Fact]
-    public void CustomizeHotkeys_EditsAndSavesTheBindings()
+    public void SettingsHotkeys_CustomizeEditsAndSavesTheBindings()
     {
         WithSettingsFile(() => UiThread.Run(() =>
         {
             var settings = AppSettings.Load();
-            settings.HotkeyBindings.Clear();
-            using var dialog = new HotkeyCustomizationDialog(settings);
-            dialog.Shown += (s, e) =>
+            using var view = new SettingsView(settings);
+            view.Show();
+            using var answer = Answer(form =>
             {
+                if (form is not HotkeyCustomizationDialog dialog) return;
                 var list = Find<ListView>(dialog).Single();
-                var mute = list.Items.Cast<ListViewItem>().Single(i => i.Text == "Mute");
-                mute.Selected = true;
+                list.Items.Cast<ListViewItem>().Single(i => i.Text == "Mute").Selected = true;
                 PressKey(Find<TextBox>(dialog).Single(), Keys.M | Keys.Control | Keys.Shift);
                 list.Items.Cast<ListViewItem>().Single(i => i.Text == "Stop").Checked = false;
                 Find<Button>(dialog).Single(b => b.Text.Contains("Save")).PerformClick();
-            };
+            });
+            Click(Find<Button>(view).Single(b => b.Text.Contains("Customize Hotkeys")));
 
-            Assert.Equal(DialogResult.OK, dialog.ShowDialog());
             var saved = AppSettings.Load().HotkeyBindings;
             Assert.Equal(8, saved.Count);
             Assert.Equal("Ctrl+Shift+M", saved.Single(h => h.Name == "Mute").GetDisplayString());
             Assert.False(saved.Single(h => h.Name == "Stop").IsEnabled);
-            Assert.Equal(Keys.M, settings.HotkeyBindings.Single(h => h.Name == "Mute").Key);
+            var shown = Find<ListView>(view).Single(l => l.Items.Cast<ListViewItem>().Any(i => i.Text == "Mute"));
+            Assert.Equal("Ctrl+Shift+M", shown.Items.Cast<ListViewItem>().Single(i => i.Text == "Mute").SubItems[1].Text);
         }));
     }
 
@@ -206,30 +203,33 @@ public class DialogTests
     }
 
     [Fact]
-    public void InitiatorActions_EditsACopyAndReturnsIt()
+    public void SettingsHotkeys_InitiatorActionsEditsAndSavesTheActions()
     {
-        UiThread.Run(() =>
+        WithSettingsFile(() => UiThread.Run(() =>
         {
-            var original = new List<InitiatorAction>
+            var settings = AppSettings.Load();
+            var before = settings.InitiatorActions;
+            using var view = new SettingsView(settings);
+            view.Show();
+            using var answer = Answer(form =>
             {
-                new InitiatorAction { Name = "RIA1", Hotkey = "CTRL ALT A", ActionScript = "sndKeys(CTRL ALT A)", IsEnabled = true, IsGlobal = true }
-            };
-            using var dialog = new RemoteViewer.UX.InitiatorActionsDialog(original, null);
-            dialog.Shown += (s, e) =>
-            {
+                if (form is not RemoteViewer.UX.InitiatorActionsDialog dialog) return;
                 var grid = Find<DataGridView>(dialog).Single();
                 grid.Rows[0].Cells["Hotkey"].Value = "CTRL SHIFT Q";
                 Find<Button>(dialog).Single(b => b.Text == "Add").PerformClick();
-                grid.Rows[1].Cells["Hotkey"].Value = "Ctrl+Alt+F5";
-                grid.Rows[1].Cells["ActionScript"].Value = "sndKeys(F5)";
+                var added = grid.Rows[grid.Rows.Count - 1];
+                added.Cells["Hotkey"].Value = "Ctrl+Alt+F5";
+                added.Cells["ActionScript"].Value = "sndKeys(F5)";
                 Find<Button>(dialog).Single(b => b.Text == "OK").PerformClick();
-            };
+            });
+            Click(Find<Button>(view).Single(b => b.Text.Contains("Initiator Actions")));
 
-            Assert.Equal(DialogResult.OK, dialog.ShowDialog());
-            Assert.Equal(new[] { "CTRL SHIFT Q", "Ctrl+Alt+F5" }, dialog.Actions.Select(a => a.Hotkey));
-            Assert.Equal("sndKeys(F5)", dialog.Actions[1].ActionScript);
-            Assert.Equal("CTRL ALT A", original[0].Hotkey);
-        });
+            var saved = AppSettings.Load().InitiatorActions;
+            Assert.Equal(before.Count + 1, saved.Count);
+            Assert.Equal("CTRL SHIFT Q", saved[0].Hotkey);
+            Assert.Equal(("Ctrl+Alt+F5", "sndKeys(F5)", true), (saved.Last().Hotkey, saved.Last().ActionScript, saved.Last().IsEnabled));
+            Assert.Equal("CTRL ALT A", before[0].Hotkey);
+        }));
     }
 
     [Theory]
@@ -261,23 +261,37 @@ public class DialogTests
     // ---------- Settings -> Firewall ----------
 
     [Fact]
-    public void Firewall_ChecksAddsAndRemovesTheRules()
+    public void SettingsFirewall_ChecksAddsAndRemovesTheRules()
     {
-        WithNetshStandIn(store =>
+        WithNetshStandIn(store => UiThread.Run(() =>
         {
-            var firewall = new FirewallManager();
-            Assert.False(firewall.CheckFirewallRules());
+            using var view = new SettingsView(new AppSettings { PartyModePort = 8080 });
+            view.Show();
+            // Confirmations are answered Yes, results OK; their captions are kept.
+            var boxes = new List<string>();
+            using var answer = Answer(form =>
+            {
+                if (form.GetType().Name != "MessageBoxForm") return;
+                boxes.Add(form.Text);
+                var buttons = Find<Button>(form).ToList();
+                (buttons.FirstOrDefault(b => b.Text.Contains("Yes")) ?? buttons.First(b => b.Text.Contains("OK"))).PerformClick();
+            });
+            var status = Find<Label>(view).Single(l => l.Parent is GroupBox g && g.Text.EndsWith("Connection Firewall") && l.Font.Bold);
+            void Press(string text) => Click(Find<Button>(view).Single(b => b.Text == text && b.Parent?.Parent is GroupBox));
 
-            Assert.True(firewall.AddFirewallRules(8080));
-            Assert.True(firewall.AddFirewallRules(8080));
-            Assert.True(firewall.CheckFirewallRules());
+            Press("Check");
+            Assert.StartsWith("No firewall rules found", status.Text);
+            Press("Add");
+            Press("Check");
+            Assert.Equal("Firewall rules are configured for CALLEVO/MusicBee", status.Text);
             var rules = JObject.Parse(File.ReadAllText(store))["rules"]!;
             Assert.Equal(new[] { "udp 5900", "tcp 3000-3010", "tcp 8080" }, rules.Select(r => $"{r["protocol"]} {r["localport"]}"));
-
-            firewall.RemoveFirewallRules(8080);
-            Assert.False(firewall.CheckFirewallRules());
+            Press("Remove");
+            Press("Check");
+            Assert.StartsWith("No firewall rules found", status.Text);
             Assert.Empty(JObject.Parse(File.ReadAllText(store))["rules"]!);
-        });
+            Assert.DoesNotContain("Error", boxes);
+        }));
     }
 
     [Theory]
@@ -406,6 +420,34 @@ public class DialogTests
             Application.DoEvents();
             Thread.Sleep(10);
         }
+    }
+
+    /// <summary>
+    /// Answers modal windows from inside their message loop: every tick hands each visible modal
+    /// form to the callback.
+    /// </summary>
+    private static System.Windows.Forms.Timer Answer(Action<Form> answer)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList()) answer(form);
+        };
+        timer.Start();
+        return timer;
+    }
+
+    /// <summary>
+    /// Brings the button's settings tab to the front (a hidden button ignores clicks), then clicks.
+    /// </summary>
+    private static void Click(Button button)
+    {
+        for (var c = button.Parent; c != null; c = c.Parent)
+        {
+            if (c is TabPage page && page.Parent is TabControl tabs) tabs.SelectedTab = page;
+        }
+        Application.DoEvents();
+        button.PerformClick();
     }
 
     private static IEnumerable<T> Find<T>(Control root) where T : Control =>

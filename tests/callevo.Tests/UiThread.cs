@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -8,28 +9,46 @@ namespace callevo.Tests;
 
 /// <summary>
 /// The one thread every form test runs on. Mono's WindowsFormsSynchronizationContext posts all
-/// await continuations to the thread that first created a control in the process, so forms on any
-/// other thread never see their async handlers finish. This thread runs a message loop between tests.
+/// await continuations to one control made by the first thread that creates a control in the
+/// process, so forms on any other thread never see their async handlers finish. This thread is
+/// started when the test assembly loads, before any test can create a control, and runs a message
+/// loop between tests.
 /// </summary>
 internal static class UiThread
 {
     private static readonly Lazy<Control> Marshal = new(() =>
     {
         Control? control = null;
+        Exception? failure = null;
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            control = new Control();
-            _ = control.Handle;
+            try
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                control = new Control();
+                _ = control.Handle;
+            }
+            catch (Exception ex)
+            {
+                failure = ex;
+            }
             ready.Set();
-            Application.Run();
+            if (failure == null) Application.Run();
         }) { IsBackground = true, Name = "Test UI" };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
+        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         return control!;
     });
+
+    [ModuleInitializer]
+    internal static void StartOnLoad()
+    {
+        // Without a display this fails; UiThread.Run then reports it in the form tests.
+        try { _ = Marshal.Value; } catch { }
+    }
 
     public static void Run(Action test)
     {

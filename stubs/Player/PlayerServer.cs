@@ -87,6 +87,8 @@ namespace PlayerStub
         public void Start()
         {
             _listener = new TcpListener(_address, Port);
+            // Lets a restarted stand-in take its port back while old links sit in TIME_WAIT.
+            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _listener.Start();
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             new Thread(AcceptLoop) { IsBackground = true, Name = "accept" }.Start();

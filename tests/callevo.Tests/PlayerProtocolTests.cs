@@ -215,7 +215,7 @@ namespace callevo.Tests
                 listed.Playlists.Select(p => (p.Name, p.Url, p.TrackCount)));
 
             await rig.After<QueueDataEventArgs>(() => rig.Controller.PlayPlaylistAsync(listed.Playlists[0].Url), q => q.TotalTracks == Tracks(0).Length);
-            Assert.Contains(rig.Seen<NowPlayingEventArgs>(e => e.Path != null), e => e.Path == Tracks(0)[0]);
+            Assert.Equal(Tracks(0)[0], rig.Seen<NowPlayingEventArgs>(e => e.Title != null).Last().Path);
             var queue = await rig.After<QueueDataEventArgs>(() => rig.Controller.QueuePlaylistAsync(listed.Playlists[1].Url),
                 q => q.TotalTracks == Tracks(0).Length + Tracks(1).Length);
             Assert.Equal(Tracks(0).Concat(Tracks(1)), queue.QueueItems.Select(i => i.Path));

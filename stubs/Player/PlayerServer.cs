@@ -4,10 +4,9 @@
 // reply from that state; commands change it and the change is broadcast to every client.
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -830,13 +829,58 @@ namespace PlayerStub
             var key = t.AlbumArtist + "\n" + t.Album;
             if (_covers.TryGetValue(key, out var cached)) return cached;
             int hash = key.Aggregate(17, (h, c) => h * 31 + c);
-            using var bitmap = new Bitmap(64, 64);
-            using (var g = Graphics.FromImage(bitmap))
-                g.Clear(Color.FromArgb(96 + (hash & 0x7F), 96 + ((hash >> 8) & 0x7F), 96 + ((hash >> 16) & 0x7F)));
-            using var ms = new MemoryStream();
-            bitmap.Save(ms, ImageFormat.Png);
-            return _covers[key] = Convert.ToBase64String(ms.ToArray());
+            return _covers[key] = Convert.ToBase64String(Png(64, (byte)(96 + (hash & 0x7F)), (byte)(96 + ((hash >> 8) & 0x7F)), (byte)(96 + ((hash >> 16) & 0x7F))));
         }
+
+        /// <summary>An 8-bit RGB PNG of one colour: signature, IHDR, one zlib IDAT, IEND.</summary>
+        private static byte[] Png(int size, byte r, byte g, byte b)
+        {
+            var pixels = new byte[size * (1 + size * 3)];
+            for (int y = 0; y < size; y++)
+                for (int x = 0; x < size; x++)
+                {
+                    int i = y * (1 + size * 3) + 1 + x * 3;
+                    pixels[i] = r;
+                    pixels[i + 1] = g;
+                    pixels[i + 2] = b;
+                }
+
+            var zlib = new MemoryStream();
+            zlib.WriteByte(0x78);
+            zlib.WriteByte(0x9C);
+            using (var deflate = new DeflateStream(zlib, CompressionMode.Compress, true)) deflate.Write(pixels, 0, pixels.Length);
+            uint a1 = 1, a2 = 0;
+            foreach (var p in pixels)
+            {
+                a1 = (a1 + p) % 65521;
+                a2 = (a2 + a1) % 65521;
+            }
+            zlib.Write(BigEndian((a2 << 16) | a1), 0, 4);
+
+            var png = new MemoryStream();
+            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
+            var header = BigEndian((uint)size).Concat(BigEndian((uint)size)).Concat(new byte[] { 8, 2, 0, 0, 0 }).ToArray();
+            Chunk(png, "IHDR", header);
+            Chunk(png, "IDAT", zlib.ToArray());
+            Chunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+
+        private static void Chunk(Stream png, string type, byte[] data)
+        {
+            var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+            uint crc = 0xFFFFFFFF;
+            foreach (var v in body)
+            {
+                crc ^= v;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+            }
+            png.Write(BigEndian((uint)data.Length), 0, 4);
+            png.Write(body, 0, body.Length);
+            png.Write(BigEndian(~crc), 0, 4);
+        }
+
+        private static byte[] BigEndian(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
 
         #endregion
 

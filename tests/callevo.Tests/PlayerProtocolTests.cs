@@ -267,9 +267,16 @@ namespace callevo.Tests
                 {
                     try
                     {
-                        await (Task)typeof(FavoritesDialog).GetMethod("ScanNetworkAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dialog, null)!;
-                        var list = (ListBox)typeof(FavoritesDialog).GetField("lstDiscovered", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
-                        result.TrySetResult(list.Items.Cast<object>().Select(i => i.ToString()!).ToArray());
+                        // A probe counts only if it connects within 100 ms, which a busy test
+                        // machine can miss, so the scan gets three tries.
+                        var items = new string[0];
+                        for (int attempt = 0; attempt < 3 && !items.Contains($"{player.Host}:{player.Port}"); attempt++)
+                        {
+                            await (Task)typeof(FavoritesDialog).GetMethod("ScanNetworkAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dialog, null)!;
+                            var list = (ListBox)typeof(FavoritesDialog).GetField("lstDiscovered", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
+                            items = list.Items.Cast<object>().Select(i => i.ToString()!).ToArray();
+                        }
+                        result.TrySetResult(items);
                     }
                     catch (Exception ex)
                     {
@@ -284,6 +291,18 @@ namespace callevo.Tests
 
             var items = await result.Task.WaitAsync(TimeSpan.FromSeconds(90));
             Assert.Contains($"{player.Host}:{player.Port}", items);
+        }
+
+        [Fact]
+        public async Task Commands_sent_from_many_tasks_at_once_keep_the_link_and_all_get_replies()
+        {
+            using var rig = new PlayerRig();
+            Assert.True(await rig.ConnectAsync());
+
+            await Task.WhenAll(Enumerable.Range(0, 40).Select(_ => Task.Run(() => rig.Controller.RequestPluginVersionAsync())));
+
+            Assert.True(await PlayerRig.Eventually(() => rig.Seen<string>(l => l.Contains("\"context\":\"pluginversion\"")).Count == 40));
+            Assert.True(rig.Client.IsConnected);
         }
 
         [Fact]

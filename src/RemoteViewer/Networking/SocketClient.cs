@@ -22,6 +22,7 @@ namespace RemoteViewer.Networking
         private NetworkStream? _stream;
         private StreamReader? _reader;
         private StreamWriter? _writer;
+        private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
         private Thread? _receiveThread;
         /// <summary>
         /// Created once per instance and cancelled only in Dispose. Every receive thread started by
@@ -373,7 +374,7 @@ namespace RemoteViewer.Networking
                 // ms gaps. _isConnected is checked again between them, so a drop mid-handshake
                 // stops further writes.
                 Logger.Info($">>> SEND [Packet 0 - Player]: {playerMessage}");
-                await writer.WriteLineAsync(playerMessage);
+                await WriteLineAsync(writer, playerMessage);
                 await Task.Delay(100);
 
                 if (!_isConnected)
@@ -386,7 +387,7 @@ namespace RemoteViewer.Networking
                 // no_broadcast set to false so we receive nowplayingposition updates
                 string protocolMessage = "{\"context\":\"protocol\",\"data\":{\"protocol_version\":4,\"no_broadcast\":false}}";
                 Logger.Info($">>> SEND [Packet 1 - Protocol]: {protocolMessage}");
-                await writer.WriteLineAsync(protocolMessage);
+                await WriteLineAsync(writer, protocolMessage);
                 await Task.Delay(100);
 
                 if (!_isConnected)
@@ -398,7 +399,7 @@ namespace RemoteViewer.Networking
                 // Packet 2: Initialization
                 string initMessage = "{\"context\":\"init\",\"data\":null}";
                 Logger.Info($">>> SEND [Init]: {initMessage}");
-                await writer.WriteLineAsync(initMessage);
+                await WriteLineAsync(writer, initMessage);
 
                 Logger.Info("========================================");
                 Logger.Info("HANDSHAKE COMPLETE - Connected!");
@@ -446,7 +447,7 @@ namespace RemoteViewer.Networking
                     if (_isConnected && writer != null)
                     {
                         string json = message.ToJson();
-                        await writer.WriteLineAsync(json);
+                        await WriteLineAsync(writer, json);
                         Logger.Debug($"Sent queued command: {message.Context}");
                     }
                 });
@@ -569,6 +570,23 @@ namespace RemoteViewer.Networking
         }
 
         /// <summary>
+        /// Writes one line at a time. Sends come from many tasks at once (UI, timers, follow-up
+        /// requests after a reply), and StreamWriter throws if a write starts before the last ends.
+        /// </summary>
+        private async Task WriteLineAsync(StreamWriter writer, string line)
+        {
+            await _writeLock.WaitAsync();
+            try
+            {
+                await writer.WriteLineAsync(line);
+            }
+            finally
+            {
+                _writeLock.Release();
+            }
+        }
+
+        /// <summary>
         /// Send a message to the server
         /// </summary>
         public async Task SendMessageAsync(SocketMessage message)
@@ -604,7 +622,7 @@ namespace RemoteViewer.Networking
                 int byteCount = Encoding.UTF8.GetByteCount(json) + 2;
 
                 Logger.Info($">>> SEND [{message.Context}]: {json}");
-                await writer.WriteLineAsync(json);
+                await WriteLineAsync(writer, json);
 
                 sw.Stop();
                 callevo.Services.DiagnosticsService.Instance.RecordBytesSent(byteCount);

@@ -22,6 +22,8 @@ namespace RemoteViewer.Networking
         private NetworkStream? _stream;
         private StreamReader? _reader;
         private StreamWriter? _writer;
+        // One write at a time: a StreamWriter throws when a second async write starts before the
+        // first has finished, and SendMessageAsync then drops the link.
         private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
         private Thread? _receiveThread;
         /// <summary>
@@ -569,10 +571,6 @@ namespace RemoteViewer.Networking
             }
         }
 
-        /// <summary>
-        /// Writes one line at a time. Sends come from many tasks at once (UI, timers, follow-up
-        /// requests after a reply), and StreamWriter throws if a write starts before the last ends.
-        /// </summary>
         private async Task WriteLineAsync(StreamWriter writer, string line)
         {
             await _writeLock.WaitAsync();

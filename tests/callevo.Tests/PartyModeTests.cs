@@ -9,7 +9,9 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using callevo.Services;
-using Microsoft.Data.Sqlite;
+using callevo.Data;
+using callevo.Data.Entities;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using RemoteViewer;
@@ -154,34 +156,17 @@ public sealed class PartyModeFixture : IAsyncLifetime
     // Tracks 1-4 are named; 55 filler tracks on their own albums make the album and track lists page.
     private static void CreateLibrary(string dbPath)
     {
-        using var conn = new SqliteConnection($"Data Source={dbPath}");
-        conn.Open();
-        using var create = conn.CreateCommand();
-        create.CommandText = "CREATE TABLE CachedTracks (Id INTEGER PRIMARY KEY, Src TEXT, Title TEXT, Artist TEXT, " +
-                             "Album TEXT, Genre TEXT, Duration INTEGER NOT NULL, TrackNo INTEGER NOT NULL)";
-        create.ExecuteNonQuery();
-        var rows = new List<(string? src, string title, string artist, string album, string genre, long ms, int no)>
-        {
-            ("C:\\Music\\alpha.mp3", "Alpha Song", "Ann", "First Light", "Rock", 185000, 2),
-            ("C:\\Music\\beta.mp3", "Beta Song", "Ann", "First Light", "Rock", 200000, 1),
-            ("C:\\Music\\gamma.mp3", "Gamma <Co>", "Bob & Sons", "Second <Album>", "Jazz", 61000, 1),
-            (null, "No Path", "Cy", "Third", "Pop", 1000, 1)
-        };
-        for (var i = 0; i < 55; i++) rows.Add(($"C:\\Music\\f{i}.mp3", $"Filler {i:D2}", "Filler", $"Filler {i:D2}", "Filler", 1000, 1));
-        foreach (var r in rows)
-        {
-            using var insert = conn.CreateCommand();
-            insert.CommandText = "INSERT INTO CachedTracks (Src, Title, Artist, Album, Genre, Duration, TrackNo) " +
-                                 "VALUES ($src, $title, $artist, $album, $genre, $ms, $no)";
-            insert.Parameters.AddWithValue("$src", (object?)r.src ?? DBNull.Value);
-            insert.Parameters.AddWithValue("$title", r.title);
-            insert.Parameters.AddWithValue("$artist", r.artist);
-            insert.Parameters.AddWithValue("$album", r.album);
-            insert.Parameters.AddWithValue("$genre", r.genre);
-            insert.Parameters.AddWithValue("$ms", r.ms);
-            insert.Parameters.AddWithValue("$no", r.no);
-            insert.ExecuteNonQuery();
-        }
+        using var db = new MusicBeeContext(new DbContextOptionsBuilder<MusicBeeContext>().UseSqlite($"Data Source={dbPath}").Options);
+        db.Database.EnsureCreated();
+        CachedTrack Track(int id, string? src, string title, string artist, string album, string genre, long ms, int no) =>
+            new() { Id = id, Src = src, Title = title, Artist = artist, Album = album, Genre = genre, Duration = ms, TrackNo = no };
+        db.CachedTracks.AddRange(
+            Track(1, "C:\\Music\\alpha.mp3", "Alpha Song", "Ann", "First Light", "Rock", 185000, 2),
+            Track(2, "C:\\Music\\beta.mp3", "Beta Song", "Ann", "First Light", "Rock", 200000, 1),
+            Track(3, "C:\\Music\\gamma.mp3", "Gamma <Co>", "Bob & Sons", "Second <Album>", "Jazz", 61000, 1),
+            Track(4, null, "No Path", "Cy", "Third", "Pop", 1000, 1));
+        for (var i = 0; i < 55; i++) db.CachedTracks.Add(Track(100 + i, $"C:\\Music\\f{i}.mp3", $"Filler {i:D2}", "Filler", $"Filler {i:D2}", "Filler", 1000, 1));
+        db.SaveChanges();
     }
 }
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using callevo.Services;
@@ -21,65 +20,18 @@ using Xunit;
 namespace callevo.Tests;
 
 /// <summary>
-/// Stands in for the player's remote plug-in: accepts the app's TCP connection on loopback and
-/// collects the JSON lines it sends.
-/// </summary>
-public sealed class PlayerLineSink : IDisposable
-{
-    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-    private readonly BlockingCollection<string> _lines = new();
-
-    public PlayerLineSink()
-    {
-        _listener.Start();
-        _ = AcceptLoopAsync();
-    }
-
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-    private async Task AcceptLoopAsync()
-    {
-        try
-        {
-            while (true)
-            {
-                var client = await _listener.AcceptTcpClientAsync();
-                _ = Task.Run(() =>
-                {
-                    using var reader = new StreamReader(client.GetStream(), new UTF8Encoding(false));
-                    try { for (string? line; (line = reader.ReadLine()) != null;) _lines.Add(line); }
-                    catch (IOException) { }
-                });
-            }
-        }
-        catch (ObjectDisposedException) { }
-        catch (SocketException) { }
-    }
-
-    public void Drain() { while (_lines.TryTake(out _)) { } }
-
-    /// <summary>The next line with this context, or null after the timeout.</summary>
-    public JObject? Next(string context, int timeoutMs = 5000)
-    {
-        while (_lines.TryTake(out var line, timeoutMs))
-        {
-            var json = JObject.Parse(line);
-            if ((string?)json["context"] == context) return json;
-        }
-        return null;
-    }
-
-    public void Dispose() => _listener.Stop();
-}
-
-/// <summary>
 /// One running PartyModeHost over a small library written to the app's database path, with the
-/// app's RemoteController connected to a loopback player stand-in.
+/// app's RemoteController connected to the player stand-in; tracks 1-3 are stand-in tracks not in
+/// its starting queue.
 /// </summary>
 public sealed class PartyModeFixture : IAsyncLifetime
 {
     public const string Pin = "24681357";
-    public readonly PlayerLineSink Player = new();
+    public readonly StandIn Player = new();
+    public readonly string[] Paths = StandIn.Library["tracks"]!.Select(t => (string)t["src"]!)
+        .Except(StandIn.Library["queue"]!.Select(t => (string)t!)).Take(3).ToArray();
+    private readonly BlockingCollection<string> _received = new();
+    private readonly SocketClient _socket = new();
     public RemoteController Controller = null!;
     public PartyModeHost Host = null!;
     public string BaseUrl = "";
@@ -89,10 +41,10 @@ public sealed class PartyModeFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _setAside = SetDatabaseAside(_dbPath, ".partymode-fixture");
-        CreateLibrary(_dbPath);
-        var socket = new SocketClient();
-        Assert.True(await socket.ConnectAsync("127.0.0.1", Player.Port, skipHandshake: true));
-        Controller = new RemoteController(socket);
+        CreateLibrary(_dbPath, Paths);
+        _socket.MessageReceived += (_, line) => _received.Add(line);
+        Assert.True(await _socket.ConnectAsync(Player.Host, Player.Port));
+        Controller = new RemoteController(_socket);
         (Host, BaseUrl) = NewHost(Controller);
         await Host.StartAsync();
         await WaitUntilUpAsync(BaseUrl);
@@ -102,6 +54,7 @@ public sealed class PartyModeFixture : IAsyncLifetime
     {
         await Host.StopAsync();
         Host.Dispose();
+        _socket.Dispose();
         Player.Dispose();
         NowPlayingStateService.Instance.Clear();
         PartyModeRequestTracker.Instance.ClearAll();
@@ -109,12 +62,32 @@ public sealed class PartyModeFixture : IAsyncLifetime
         if (_setAside != null) File.Move(_setAside, _dbPath);
     }
 
+    public void DrainReceived() { while (_received.TryTake(out _)) { } }
+
+    /// <summary>The next line from the stand-in with this context, or null after the timeout.</summary>
+    public JToken? Received(string context, int timeoutMs = 5000)
+    {
+        while (_received.TryTake(out var line, timeoutMs))
+        {
+            var json = JObject.Parse(line);
+            if ((string?)json["context"] == context) return json["data"];
+        }
+        return null;
+    }
+
+    /// <summary>Runs the action and returns the stand-in's queue (paths, playing index) from the reply it brings.</summary>
+    public async Task<(List<string> paths, int playing)> PlayerQueueAfter(Func<Task> action, string context)
+    {
+        DrainReceived();
+        await action();
+        var queue = Received(context);
+        Assert.NotNull(queue);
+        return (queue!["data"]!.Select(t => (string)t["path"]!).ToList(), (int)queue["playingIndex"]!);
+    }
+
     public static (PartyModeHost host, string baseUrl) NewHost(RemoteController controller)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = TestPorts.Free();
         var settings = new AppSettings
         {
             PartyModeEnabled = true,
@@ -154,16 +127,16 @@ public sealed class PartyModeFixture : IAsyncLifetime
     }
 
     // Tracks 1-4 are named; 55 filler tracks on their own albums make the album and track lists page.
-    private static void CreateLibrary(string dbPath)
+    private static void CreateLibrary(string dbPath, string[] paths)
     {
         using var db = new MusicBeeContext(new DbContextOptionsBuilder<MusicBeeContext>().UseSqlite($"Data Source={dbPath}").Options);
         db.Database.EnsureCreated();
         CachedTrack Track(int id, string? src, string title, string artist, string album, string genre, long ms, int no) =>
             new() { Id = id, Src = src, Title = title, Artist = artist, Album = album, Genre = genre, Duration = ms, TrackNo = no };
         db.CachedTracks.AddRange(
-            Track(1, "C:\\Music\\alpha.mp3", "Alpha Song", "Ann", "First Light", "Rock", 185000, 2),
-            Track(2, "C:\\Music\\beta.mp3", "Beta Song", "Ann", "First Light", "Rock", 200000, 1),
-            Track(3, "C:\\Music\\gamma.mp3", "Gamma <Co>", "Bob & Sons", "Second <Album>", "Jazz", 61000, 1),
+            Track(1, paths[0], "Alpha Song", "Ann", "First Light", "Rock", 185000, 2),
+            Track(2, paths[1], "Beta Song", "Ann", "First Light", "Rock", 200000, 1),
+            Track(3, paths[2], "Gamma <Co>", "Bob & Sons", "Second <Album>", "Jazz", 61000, 1),
             Track(4, null, "No Path", "Cy", "Third", "Pop", 1000, 1));
         for (var i = 0; i < 55; i++) db.CachedTracks.Add(Track(100 + i, $"C:\\Music\\f{i}.mp3", $"Filler {i:D2}", "Filler", $"Filler {i:D2}", "Filler", 1000, 1));
         db.SaveChanges();
@@ -178,7 +151,7 @@ public class PartyModeTests : IClassFixture<PartyModeFixture>
     public PartyModeTests(PartyModeFixture fixture)
     {
         _f = fixture;
-        _f.Player.Drain();
+        _f.DrainReceived();
     }
 
     private HttpClient Guest() => new(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() })
@@ -244,10 +217,7 @@ public class PartyModeTests : IClassFixture<PartyModeFixture>
         // The invite URL carries the token the PIN service issues, which the login page accepts.
         Assert.EndsWith("?t=" + host.GenerateAccessToken(), events[0].UrlWithKey);
         using (var http = new HttpClient())
-        {
-            var health = JObject.Parse(await http.GetStringAsync(baseUrl + "/health"));
-            Assert.Equal("ok", (string?)health.GetValue("value", StringComparison.OrdinalIgnoreCase));
-        }
+            Assert.Equal("{\"value\":\"ok\"}", await http.GetStringAsync(baseUrl + "/health"));
 
         await host.StopAsync();
         Assert.False(host.IsRunning);
@@ -388,20 +358,22 @@ public class PartyModeTests : IClassFixture<PartyModeFixture>
     // ==================== requests ====================
 
     [Theory]
-    [InlineData("queue", "nowplayingqueue", "last", true)]
-    [InlineData("next", "nowplayingqueue", "next", true)]
-    [InlineData("now", "libraryqueuetrack", "now", false)]
-    public async Task Request_ReachesPlayerAndTracker(string mode, string context, string action, bool pending)
+    [InlineData("queue", true)]
+    [InlineData("next", true)]
+    [InlineData("now", false)]
+    public async Task Request_ReachesPlayerQueueAndTracker(string mode, bool pending)
     {
         using var guest = await LoggedInGuest();
-        var response = await guest.PostAsync("/request", Form(("trackId", "1"), ("mode", mode), ("returnUrl", "/album?name=First%20Light")));
+        var (before, playing) = await _f.PlayerQueueAfter(() => _f.Controller.RequestNowPlayingListAsync(), "nowplayinglist");
+        HttpResponseMessage response = null!;
+        var (after, nowPlaying) = await _f.PlayerQueueAfter(async () => response = await guest.PostAsync("/request",
+            Form(("trackId", "1"), ("mode", mode), ("returnUrl", "/album?name=First%20Light"))), "nowplayinglistchanged");
         Assert.StartsWith("/album?name=First%20Light&msg=", Location(response));
 
-        var sent = _f.Player.Next(context);
-        Assert.NotNull(sent);
-        var data = sent!["data"]!;
-        Assert.Equal(action, (string?)(data["action"] ?? data["operation"]));
-        Assert.Equal("C:\\Music\\alpha.mp3", (string?)(data["paths"]?[0] ?? data["filePath"]));
+        // The stand-in's queue: "queue" appends, "next" inserts after the playing track, "now" also plays it.
+        var at = mode == "queue" ? before.Count : playing + 1;
+        Assert.Equal(before.Take(at).Append(_f.Paths[0]).Concat(before.Skip(at)), after);
+        Assert.Equal(mode == "now" ? at : playing, nowPlaying);
 
         var tracked = PartyModeRequestTracker.Instance.GetRequestHistory(1).Single();
         Assert.Equal(("Alpha Song", mode), (tracked.TrackTitle, tracked.Mode));
@@ -417,7 +389,7 @@ public class PartyModeTests : IClassFixture<PartyModeFixture>
         using var guest = await LoggedInGuest();
         var response = await guest.PostAsync("/request", Form(("trackId", trackId)));
         Assert.Equal(location, Location(response));
-        Assert.Null(_f.Player.Next("nowplayingqueue", 300));
+        Assert.Null(_f.Received("nowplayinglistchanged", 300));
     }
 
     [Fact]
@@ -555,8 +527,7 @@ public class PartyModeTests : IClassFixture<PartyModeFixture>
         {
             var added = await Json(await Api(HttpMethod.Post, "/api/queue/add", token, new { trackId = 2, requester = "Zoe" }));
             Assert.Equal("queued", (string)added["status"]!);
-            var sent = _f.Player.Next("nowplayingqueue");
-            Assert.Equal("C:\\Music\\beta.mp3", (string)sent!["data"]!["paths"]![0]!);
+            Assert.Equal(_f.Paths[1], (string)_f.Received("nowplayinglistchanged")!["data"]!.Last()["path"]!);
         }
 
         var capped = await Api(HttpMethod.Post, "/api/queue/add", token, new { trackId = 2 });

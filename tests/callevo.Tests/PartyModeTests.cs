@@ -12,6 +12,8 @@ using callevo.Data;
 using callevo.Data.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using PartyMode.Services;
 using Newtonsoft.Json.Linq;
 using RemoteViewer;
 using RemoteViewer.Networking;
@@ -154,9 +156,9 @@ public class PartyModeTests : IClassFixture<PartyModeFixture>
         _f.DrainReceived();
     }
 
-    private HttpClient Guest() => new(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() })
+    private HttpClient Guest(string? baseUrl = null) => new(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() })
     {
-        BaseAddress = new Uri(_f.BaseUrl)
+        BaseAddress = new Uri(baseUrl ?? _f.BaseUrl)
     };
 
     private async Task<HttpClient> LoggedInGuest()
@@ -238,10 +240,7 @@ public class PartyModeTests : IClassFixture<PartyModeFixture>
         {
             await host.StartAsync();
             await PartyModeFixture.WaitUntilUpAsync(baseUrl);
-            using var guest = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() })
-            {
-                BaseAddress = new Uri(baseUrl)
-            };
+            using var guest = Guest(baseUrl);
             Assert.Equal("/browse", Location(await guest.PostAsync("/login", Form(("pin", Pin)))));
             foreach (var url in new[] { "/browse", "/album?name=X", "/tracks", "/search?q=a" })
                 Assert.Contains("Library Not Synced", await Html(guest, url));
@@ -279,15 +278,15 @@ public class PartyModeTests : IClassFixture<PartyModeFixture>
         Assert.Equal("/browse", Location(await guest.GetAsync("/")));
     }
 
-    [Theory]
-    [InlineData("99999999")]
-    [InlineData("")]
-    public async Task Login_WrongPin_ShowsInvalidPin_AndSetsNoSession(string pin)
+    [Fact]
+    public async Task Login_WrongPin_ShowsInvalidPin_AndSetsNoSession()
     {
         using var guest = Guest();
-        var response = await guest.PostAsync("/login", Form(("pin", pin)));
+        var response = await guest.PostAsync("/login", Form(("pin", "99999999")));
         Assert.Contains("Invalid PIN", await response.Content.ReadAsStringAsync());
         Assert.Equal("/", Location(await guest.GetAsync("/browse")));
+        // An unset party PIN (the settings default) lets nobody in.
+        Assert.False(new PinService(NullLogger<PinService>.Instance, "", callevo.UX.PartyInviteDialog.GenerateAccessToken).ValidatePin(""));
     }
 
     [Fact]

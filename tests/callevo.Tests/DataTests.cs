@@ -88,18 +88,31 @@ public sealed class DataTests : IDisposable
     private static string Line(string context, string data) => $"{{\"context\":\"{context}\",\"data\":{data}}}";
 
     /// <summary>
-    /// The player stand-in (stubs/Player, built with callevo.sln) on a free loopback port.
+    /// The player stand-in (stubs/Player, built with callevo.sln) on a free loopback port; keeps
+    /// the lines it logs as received from its clients.
     /// </summary>
-    private sealed class PlayerProcess : IDisposable
+    internal sealed class PlayerProcess : IDisposable
     {
         private readonly Process _process;
+        private readonly System.Collections.Concurrent.ConcurrentQueue<string> _received = new();
         public int Port { get; }
 
         private PlayerProcess(Process process, int port)
         {
             _process = process;
             Port = port;
+            Task.Run(() =>
+            {
+                for (var line = process.StandardOutput.ReadLine(); line != null; line = process.StandardOutput.ReadLine())
+                {
+                    if (line.Contains(" << ") && !line.EndsWith("...")) _received.Enqueue(line.Substring(line.IndexOf(" << ") + 4));
+                }
+            });
         }
+
+        /// <summary>The data of each line of this context the stand-in got, oldest first.</summary>
+        public List<Newtonsoft.Json.Linq.JToken?> Received(string context) => _received.Select(Newtonsoft.Json.Linq.JObject.Parse)
+            .Where(m => (string?)m["context"] == context).Select(m => m["data"]).ToList();
 
         public static PlayerProcess Start(string libraryJson)
         {

@@ -216,7 +216,7 @@ public class MainWindowTests
 
     private static void OnUiThread(Action test) => UiThread.Run(test);
 
-    private sealed class App : IDisposable
+    internal sealed class App : IDisposable
     {
         private static readonly string SettingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "settings.json");
         private readonly string? _savedSettings;

@@ -235,6 +235,10 @@ public class LibrarySyncService : ILibrarySyncService {
                         track.AlbumArtist = change.Value;
                         updated = true;
                         break;
+                    case "loved":
+                        track.Loved = change.Value;
+                        updated = true;
+                        break;
                 }
             }
 

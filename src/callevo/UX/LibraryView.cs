@@ -616,7 +616,8 @@ public class LibraryView : UserControl
     {
         // With no sort item selected, keys come from the Title column. Column positions follow the
         // track layout in TrackColumns: Title 1, AlbumArtist 2, Album 3, Artist 4, Genre 6.
-        string sortOrder = sortOrderComboBox.SelectedItem?.ToString() ?? "Title";
+        // The sort columns are the tracks'; artist and album rows are keyed by their own text.
+        string sortOrder = listView == tracksListView ? sortOrderComboBox.SelectedItem?.ToString() ?? "Title" : "";
         
         // Find the first item matching the letter based on current sort order
         for (int i = 0; i < listView.Items.Count; i++)
@@ -661,6 +662,10 @@ public class LibraryView : UserControl
                     itemKey = item.SubItems.Count > 6
                         ? (item.SubItems[6].Text?.Trim() ?? "")
                         : "";
+                    break;
+
+                default:
+                    itemKey = item.Text?.Trim();
                     break;
             }
             
@@ -1173,11 +1178,13 @@ public class LibraryView : UserControl
             }
             
             // Count albums per artist (distinct album names per artist)
-            var albumCountRows = await context.CachedTracks
+            // EF Core 3.1 cannot translate a distinct count inside a group, so the pairs are grouped here.
+            var albumCountRows = (await context.CachedTracks
                 .Where(t => t.Artist != null && t.Artist != "" && t.Album != null && t.Album != "")
+                .Select(t => new { t.Artist, t.Album }).ToListAsync())
                 .GroupBy(t => t.Artist.ToLower())
                 .Select(g => new { Artist = g.Key, AlbumCount = g.Select(t => t.Album.ToLower()).Distinct().Count() })
-                .ToListAsync();
+                .ToList();
 
             // The album count is the number of distinct lowercased album names per artist in the
             // tracks table, so "Greatest Hits" and "greatest hits" count once.
@@ -1362,11 +1369,12 @@ public class LibraryView : UserControl
             // Keyed by the exact Genre value and valued with the number of distinct artists in
             // that genre, which is what the second column shows. Each genre is looked up by
             // DisplayName, so a genre whose display name differs from the stored value shows 0.
-            var genreCounts = await context.CachedTracks
+            var genreCounts = (await context.CachedTracks
                 .Where(t => t.Genre != null && t.Genre != "")
+                .Select(t => new { t.Genre, t.Artist }).ToListAsync())
                 .GroupBy(t => t.Genre)
                 .Select(g => new { GenreName = g.Key, Count = g.Select(t => t.Artist).Distinct().Count() })
-                .ToDictionaryAsync(x => x.GenreName, x => x.Count);
+                .ToDictionary(x => x.GenreName, x => x.Count);
 
             foreach (var genre in safeGenres)
             {

@@ -66,18 +66,20 @@ public sealed class LibraryViewTests : IDisposable
         using var app = new MainWindowTests.App(_player.Port);
         var view = Open(app, synced: true);
         var tabs = app.Field<TabControl>(view, "tabControl");
+        var artists = app.Field<VirtualListView>(view, "artistsListView");
+        var albums = app.Field<VirtualListView>(view, "albumsListView");
+        // Lists filled on hidden pages get no window before they show: Mono never paints the
+        // column header of a list whose window was made while hidden.
+        Assert.True(app.Pump(() => artists.VirtualListSize == 3 && albums.VirtualListSize == 3), "all tabs filled");
+        Assert.False(artists.IsHandleCreated || albums.IsHandleCreated);
 
         tabs.SelectedIndex = 0;
-        var artists = app.Field<VirtualListView>(view, "artistsListView");
-        Assert.True(app.Pump(() => artists.VirtualListSize == 3), "artists");
         Assert.Equal(new[] { "ABBA|1|1", "Blur|1|2", "New Order|1|2" }, Rows(artists));
         // A-Z jump selects the first row under the letter.
         app.Raise(app.Field<AlphabetJumpBar>(view, "artistsJumpBar"), "OnKeyDown", new KeyEventArgs(Keys.N));
         Assert.Equal(new[] { 2 }, artists.SelectedIndices.Cast<int>());
 
         tabs.SelectedIndex = 1;
-        var albums = app.Field<VirtualListView>(view, "albumsListView");
-        Assert.True(app.Pump(() => albums.VirtualListSize == 3), "albums");
         Assert.Equal(new[] { "Waterloo|ABBA|1997|1 track", "Blur|Blur|1997|2 tracks", "Substance|New Order|1997|2 tracks" }, Rows(albums));
 
         tabs.SelectedIndex = 3;

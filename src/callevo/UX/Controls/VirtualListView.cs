@@ -33,6 +33,12 @@ namespace callevo.UX.Controls
 
         private const int SB_VERT = 1;
 
+        /// <summary>
+        /// CreateGraphics would make the handle of a list on a hidden tab page, and Mono then never
+        /// paints that list's column header; such a list is measured on this bitmap instead.
+        /// </summary>
+        private static readonly Bitmap MeasureSurface = new Bitmap(1, 1);
+
         public VirtualListView()
         {
             // 가상 모드 활성화
@@ -96,7 +102,7 @@ namespace callevo.UX.Controls
                     int maxWidth = 0;
                     
                     // 헤더 텍스트 너비 계산
-                    using (Graphics g = CreateGraphics())
+                    using (Graphics g = IsHandleCreated ? CreateGraphics() : Graphics.FromImage(MeasureSurface))
                     {
                         SizeF headerSize = g.MeasureString(Columns[col].Text, Font);
                         // The header gets 20 pixels of padding and cells get 10.
@@ -109,7 +115,7 @@ namespace callevo.UX.Controls
                         if (_virtualItems[i].SubItems.Count > col)
                         {
                             string text = col == 0 ? _virtualItems[i].Text : _virtualItems[i].SubItems[col].Text;
-                            using (Graphics g = CreateGraphics())
+                            using (Graphics g = IsHandleCreated ? CreateGraphics() : Graphics.FromImage(MeasureSurface))
                             {
                                 SizeF textSize = g.MeasureString(text ?? "", Font);
                                 maxWidth = Math.Max(maxWidth, (int)textSize.Width + 10);

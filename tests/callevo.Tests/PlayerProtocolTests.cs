@@ -254,42 +254,31 @@ namespace callevo.Tests
         }
 
         [Fact]
-        public async Task Favorites_scan_finds_the_player_on_the_loopback_prefix()
+        public void Favorites_scan_finds_the_player_on_the_loopback_prefix()
         {
             using var player = StandIn.OnCommonPort();
             var settings = new AppSettings { ScanSubnetPrefix = "127.0.0" };
-            var result = new TaskCompletionSource<string[]>();
+            var items = new string[0];
 
-            var ui = new Thread(() =>
+            // On the one UI thread all form tests share (a second one breaks message delivery under Mono).
+            UiThread.Run(() =>
             {
                 using var dialog = new FavoritesDialog(settings, "", 3000);
-                dialog.Shown += async (_, _) =>
+                dialog.Show();
+                // A probe counts only if it connects within 100 ms, which a busy test machine can
+                // miss, so the scan gets three tries.
+                for (int attempt = 0; attempt < 3 && !items.Contains($"{player.Host}:{player.Port}"); attempt++)
                 {
-                    try
+                    var scan = (Task)typeof(FavoritesDialog).GetMethod("ScanNetworkAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dialog, null)!;
+                    for (var until = DateTime.UtcNow.AddSeconds(60); !scan.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(10))
                     {
-                        // A probe counts only if it connects within 100 ms, which a busy test
-                        // machine can miss, so the scan gets three tries.
-                        var items = new string[0];
-                        for (int attempt = 0; attempt < 3 && !items.Contains($"{player.Host}:{player.Port}"); attempt++)
-                        {
-                            await (Task)typeof(FavoritesDialog).GetMethod("ScanNetworkAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dialog, null)!;
-                            var list = (ListBox)typeof(FavoritesDialog).GetField("lstDiscovered", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
-                            items = list.Items.Cast<object>().Select(i => i.ToString()!).ToArray();
-                        }
-                        result.TrySetResult(items);
+                        Application.DoEvents();
                     }
-                    catch (Exception ex)
-                    {
-                        result.TrySetException(ex);
-                    }
-                    dialog.Close();
-                };
-                Application.Run(dialog);
+                    scan.GetAwaiter().GetResult();
+                    var list = (ListBox)typeof(FavoritesDialog).GetField("lstDiscovered", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
+                    items = list.Items.Cast<object>().Select(i => i.ToString()!).ToArray();
+                }
             });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-
-            var items = await result.Task.WaitAsync(TimeSpan.FromSeconds(90));
             Assert.Contains($"{player.Host}:{player.Port}", items);
         }
 

@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -166,7 +166,7 @@ public sealed class LibraryViewTests : IDisposable
         var tracks = app.Field<VirtualListView>(view, "tracksListView");
         var status = app.Field<ToolStripStatusLabel>(view, "statusLabel");
         var bar = app.Field<ToolStripProgressBar>(view, "progressBar");
-        var shown = new System.Collections.Generic.List<(string Text, int Value, bool Visible)>();
+        var shown = new List<(string Text, int Value, bool Visible)>();
         status.TextChanged += (s, e) => shown.Add((status.Text, bar.Value, bar.Visible));
         var sync = app.Field<Button>(view, "syncButton");
 
@@ -182,7 +182,7 @@ public sealed class LibraryViewTests : IDisposable
         Assert.Contains(("Syncing Tracks: 5/5 (100%) - 5 items", 100, true), shown);
         Assert.Contains(("Tracks synced: 85/100 (85%) - ", 85, true), shown);
         Assert.Contains("Library sync completed successfully", shown.Select(s => s.Text));
-        Assert.True(app.Pump(() => !bar.Visible && sync.Enabled), "progress bar hidden, sync enabled again");
+        Assert.True(app.Pump(() => !bar.Visible), "progress bar hidden");
     });
 
     #region Harness

@@ -17,7 +17,7 @@ using Xunit;
 namespace callevo.Tests;
 
 /// <summary>
-/// The Library tab as the program shows it: the main window (MainWindowTests.App) makes its
+/// The Library tab as the program shows it: the main window (App) makes its
 /// LibraryView when the tab is opened, connected to the player stand-in (DataTests.PlayerProcess)
 /// with real-time sync on. Each test has its own application-data folder, so its own cache.
 /// </summary>
@@ -63,7 +63,7 @@ public sealed class LibraryViewTests : IDisposable
     [Fact]
     public void BrowseSubTabsSearchSortAndJump() => UiThread.Run(() =>
     {
-        using var app = new MainWindowTests.App(_player.Port);
+        using var app = new App(_player.Port);
         var view = Open(app, synced: true);
         var tabs = app.Field<TabControl>(view, "tabControl");
         var artists = app.Field<VirtualListView>(view, "artistsListView");
@@ -109,7 +109,7 @@ public sealed class LibraryViewTests : IDisposable
     [Fact]
     public void ContextMenuPlaysQueuesRatesAndLovesThroughThePlayer() => UiThread.Run(() =>
     {
-        using var app = new MainWindowTests.App(_player.Port);
+        using var app = new App(_player.Port);
         var view = Open(app, synced: true);
         var tabs = app.Field<TabControl>(view, "tabControl");
         var tracks = app.Field<VirtualListView>(view, "tracksListView");
@@ -161,7 +161,7 @@ public sealed class LibraryViewTests : IDisposable
     [Fact]
     public void SyncButtonAsksThenShowsProgressAndTheSyncedLibrary() => UiThread.Run(() =>
     {
-        using var app = new MainWindowTests.App(_player.Port);
+        using var app = new App(_player.Port);
         var view = Open(app, synced: false);
         var tracks = app.Field<VirtualListView>(view, "tracksListView");
         var status = app.Field<ToolStripStatusLabel>(view, "statusLabel");
@@ -203,7 +203,7 @@ public sealed class LibraryViewTests : IDisposable
     }
 
     /// <summary>Selects one row and clicks a context-menu item (through its submenus).</summary>
-    private static void Click(MainWindowTests.App app, ListView list, int row, params string[] path)
+    private static void Click(App app, ListView list, int row, params string[] path)
     {
         list.SelectedIndices.Clear();
         list.SelectedIndices.Add(row);
@@ -228,7 +228,7 @@ public sealed class LibraryViewTests : IDisposable
     /// Connects to the stand-in with real-time sync on (waiting for the subscription), fills the
     /// cache from it when asked, and opens the Library tab.
     /// </summary>
-    private LibraryView Open(MainWindowTests.App app, bool synced)
+    private LibraryView Open(App app, bool synced)
     {
         app.Services.GetRequiredService<RemoteViewer.AppSettings>().EnableRealTimeSync = true;
         app.Click(app.NowPlaying, "btnConnect");

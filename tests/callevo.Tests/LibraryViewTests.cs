@@ -17,7 +17,7 @@ using Xunit;
 namespace callevo.Tests;
 
 /// <summary>
-/// The Library tab as the program shows it: the main window (App) makes its
+/// The Library tab as the program shows it: the main window (App, AppHarness.cs) makes its
 /// LibraryView when the tab is opened, connected to the player stand-in (DataTests.PlayerProcess)
 /// with real-time sync on. Each test has its own application-data folder, so its own cache.
 /// </summary>

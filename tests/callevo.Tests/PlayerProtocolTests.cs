@@ -257,29 +257,29 @@ namespace callevo.Tests
         public void Favorites_scan_finds_the_player_on_the_loopback_prefix()
         {
             using var player = StandIn.OnCommonPort();
-            var expected = $"{player.Host}:{player.Port}";
+            var settings = new AppSettings { ScanSubnetPrefix = "127.0.0" };
+            var items = new string[0];
 
+            // On the one UI thread all form tests share (a second one breaks message delivery under Mono).
             UiThread.Run(() =>
             {
-                using var dialog = new FavoritesDialog(new AppSettings { ScanSubnetPrefix = "127.0.0" }, "", 3000);
+                using var dialog = new FavoritesDialog(settings, "", 3000);
                 dialog.Show();
-                var scan = typeof(FavoritesDialog).GetMethod("ScanNetworkAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
-                var list = (ListBox)typeof(FavoritesDialog).GetField("lstDiscovered", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
-                string[] Items() => list.Items.Cast<object>().Select(i => i.ToString()!).ToArray();
-
                 // A probe counts only if it connects within 100 ms, which a busy test machine can
                 // miss, so the scan gets three tries.
-                for (int attempt = 0; attempt < 3 && !Items().Contains(expected); attempt++)
+                for (int attempt = 0; attempt < 3 && !items.Contains($"{player.Host}:{player.Port}"); attempt++)
                 {
-                    var task = (Task)scan.Invoke(dialog, null)!;
-                    for (var until = DateTime.UtcNow.AddSeconds(60); !task.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(10))
+                    var scan = (Task)typeof(FavoritesDialog).GetMethod("ScanNetworkAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dialog, null)!;
+                    for (var until = DateTime.UtcNow.AddSeconds(60); !scan.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(10))
+                    {
                         Application.DoEvents();
-                    task.GetAwaiter().GetResult();
-                    Application.DoEvents();
+                    }
+                    scan.GetAwaiter().GetResult();
+                    var list = (ListBox)typeof(FavoritesDialog).GetField("lstDiscovered", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
+                    items = list.Items.Cast<object>().Select(i => i.ToString()!).ToArray();
                 }
-                Assert.Contains(expected, Items());
-                dialog.Close();
             });
+            Assert.Contains($"{player.Host}:{player.Port}", items);
         }
 
         [Fact]

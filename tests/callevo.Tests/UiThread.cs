@@ -1,5 +1,5 @@
 using System;
-using System.Runtime.CompilerServices;
+using System.Collections.Concurrent;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -8,58 +8,62 @@ using Xunit;
 namespace callevo.Tests;
 
 /// <summary>
-/// The one thread every form test runs on. Mono's WindowsFormsSynchronizationContext posts all
-/// await continuations to one control made by the first thread that creates a control in the
-/// process, so forms on any other thread never see their async handlers finish. This thread is
-/// started when the test assembly loads, before any test can create a control, and runs a message
-/// loop between tests.
+/// The one UI thread every form test runs on: under Mono, forms made on a second UI thread no longer
+/// get their posted messages, so no test starts its own.
 /// </summary>
 internal static class UiThread
 {
-    private static readonly Lazy<Control> Marshal = new(() =>
+    /// <summary>
+    /// Every test runs on one long-lived UI thread whose await continuations come back to it.
+    /// Mono's WindowsFormsSynchronizationContext would post them to whichever thread first made a
+    /// control in this process, so it is kept from installing itself while a test runs.
+    /// </summary>
+    private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+    private static BlockingCollection<Action> StartUiThread()
     {
-        Control? control = null;
-        Exception? failure = null;
-        using var ready = new ManualResetEventSlim();
+        var work = new BlockingCollection<Action>();
         var thread = new Thread(() =>
         {
-            try
+            var invoker = new Control();
+            invoker.CreateControl();
+            var context = new UiContext(invoker);
+            foreach (var action in work.GetConsumingEnumerable())
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                control = new Control();
-                _ = control.Handle;
+                SynchronizationContext.SetSynchronizationContext(context);
+                action();
             }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
-            ready.Set();
-            if (failure == null) Application.Run();
-        }) { IsBackground = true, Name = "Test UI" };
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        ready.Wait();
-        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
-        return control!;
-    });
+        return work;
+    }
 
-    [ModuleInitializer]
-    internal static void StartOnLoad()
+    private sealed class UiContext : SynchronizationContext
     {
-        // Without a display this fails; UiThread.Run then reports it in the form tests.
-        try { _ = Marshal.Value; } catch { }
+        private readonly Control _invoker;
+        public UiContext(Control invoker) => _invoker = invoker;
+        public override void Post(SendOrPostCallback d, object? state) => _invoker.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => _invoker.Invoke(d, state);
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     public static void Run(Action test)
     {
         Exception? failure = null;
         using var done = new ManualResetEventSlim();
-        Marshal.Value.BeginInvoke(new Action(() =>
+        UiWork.Add(() =>
         {
+            var autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             try { test(); }
             catch (Exception ex) { failure = ex; }
-            finally { done.Set(); }
-        }));
+            finally
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+                done.Set();
+            }
+        });
         Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "test thread hung");
         if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
     }

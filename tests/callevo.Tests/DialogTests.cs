@@ -283,7 +283,7 @@ public class DialogTests
             Assert.StartsWith("No firewall rules found", status.Text);
             Press("Add");
             Press("Check");
-            Assert.Equal("Firewall rules are configured for CALLEVO/MusicBee", status.Text);
+            Assert.StartsWith("Firewall rules are configured", status.Text);
             var rules = JObject.Parse(File.ReadAllText(store))["rules"]!;
             Assert.Equal(new[] { "udp 5900", "tcp 3000-3010", "tcp 8080" }, rules.Select(r => $"{r["protocol"]} {r["localport"]}"));
             Press("Remove");

@@ -33,6 +33,7 @@ namespace callevo.UX
         private Button btnRemove = null!;
         private Button btnClear = null!;
         private readonly ToolTip toolTip = new ToolTip();
+        private Font? _playingFont;
 
         public AdvancedQueueView(RemoteController controller, IServiceProvider serviceProvider)
         {
@@ -55,6 +56,7 @@ namespace callevo.UX
             {
                 if (_themeManager != null) _themeManager.ThemeChanged -= OnThemeChanged;
                 if (_messageHandler != null) _messageHandler.QueueDataReceived -= OnQueueDataReceived;
+                _playingFont?.Dispose();
             };
 
             // The first load; the tab calls RefreshQueue on every later selection.
@@ -218,7 +220,7 @@ namespace callevo.UX
                 };
                 if (playing)
                 {
-                    item.Font = new Font(lstQueue.Font, FontStyle.Bold);
+                    item.Font = _playingFont ??= new Font(lstQueue.Font, FontStyle.Bold);
                 }
                 lstQueue.Items.Add(item);
             }

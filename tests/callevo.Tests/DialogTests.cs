@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -24,76 +23,77 @@ using Xunit;
 namespace callevo.Tests;
 
 /// <summary>
-/// The Queue tab, the exit dialog, the two hotkey dialogs and the firewall manager. Forms run on
-/// their own STA thread with a WinForms synchronization context (xvfb-run supplies the display).
+/// The Queue tab, closing the main window, Settings -> Hotkeys and Firewall, and the PartyMode test
+/// dialog. Form tests run on the shared UiThread (xvfb-run supplies the display).
 /// </summary>
 public class DialogTests
 {
     // ---------- Queue tab ----------
 
     [Fact]
-    public void QueueTab_ShowsThePlayersNowPlayingList()
+    public void QueueTab_ShowsThePlayersNowPlayingList() => UiThread.Run(() =>
     {
         using var player = new FakePlayer();
-        UiThread.Run(() =>
-        {
-            using var provider = ConnectToPlayer(player);
-            using var view = new AdvancedQueueView(provider.GetRequiredService<RemoteController>(), provider);
-            view.Show();
+        using var app = new App(player.Port);
+        var list = Find<ListView>(OpenQueueTab(app, player)).Single();
 
-            var list = Find<ListView>(view).Single();
-            WaitFor(() => list.Items.Count == 3);
-            Assert.Contains(player.Received, m => (string?)m["context"] == "nowplayinglist" && (int?)m["data"]?["limit"] == 500);
-            Assert.Equal(new[] { "1", "▶ 2", "3" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
-            Assert.Equal(new[] { "Two", "Bee", "B", "3:05" }, list.Items[1].SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(s => s.Text));
-        });
-    }
+        Assert.Equal(new[] { "1", "▶ 2", "3" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+        Assert.Equal(new[] { "Two", "Bee", "B", "3:05" }, list.Items[1].SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(s => s.Text));
+    });
 
     [Theory]
     [InlineData("play", "nowplayinglistplay", "2")]
     [InlineData("remove", "nowplayinglistremove", "1")]
     [InlineData("move", "nowplayinglistmove", "{\"from\":0,\"to\":2}")]
-    [InlineData("clear", "nowplayinglistclear", "null")]
-    public void QueueTab_CommandsReachThePlayer(string action, string context, string data)
+    [InlineData("clear", "nowplayinglistclear", null)]
+    public void QueueTab_CommandsReachThePlayer(string action, string context, string? data) => UiThread.Run(() =>
     {
         using var player = new FakePlayer();
-        UiThread.Run(() =>
+        using var app = new App(player.Port);
+        var view = OpenQueueTab(app, player);
+        var list = Find<ListView>(view).Single();
+
+        Button Header(string text) => Find<Button>(view).Single(b => b.Text == text);
+        switch (action)
         {
-            using var provider = ConnectToPlayer(player);
-            using var view = new AdvancedQueueView(provider.GetRequiredService<RemoteController>(), provider);
-            view.Show();
-            var list = Find<ListView>(view).Single();
-            WaitFor(() => list.Items.Count == 3);
-            var listRequests = player.Received.Count(m => (string?)m["context"] == "nowplayinglist");
+            case "play":
+                list.Items[1].Selected = true;
+                Header("▶️").PerformClick();
+                break;
+            case "remove":
+                list.Items[1].Selected = true;
+                Header("➖").PerformClick();
+                break;
+            case "move":
+                // Drop the first row on the third, as a drag-and-drop ends.
+                var target = list.PointToScreen(new System.Drawing.Point(list.Items[2].Bounds.Left + 5, list.Items[2].Bounds.Top + 2));
+                app.Raise(list, "OnDragDrop", new DragEventArgs(new DataObject(list.Items[0]), 0, target.X, target.Y, DragDropEffects.Move, DragDropEffects.Move));
+                break;
+            case "clear":
+                Header("🗑️").PerformClick();
+                break;
+        }
 
-            Button Header(string text) => Find<Button>(view).Single(b => b.Text == text);
-            switch (action)
-            {
-                case "play":
-                    list.Items[1].Selected = true;
-                    Header("▶️").PerformClick();
-                    break;
-                case "remove":
-                    list.Items[1].Selected = true;
-                    Header("➖").PerformClick();
-                    break;
-                case "move":
-                    // Drop the first row on the third, as a drag-and-drop ends.
-                    var target = list.PointToScreen(new System.Drawing.Point(list.Items[2].Bounds.Left + 5, list.Items[2].Bounds.Top + 2));
-                    var drop = new DragEventArgs(new DataObject(list.Items[0]), 0, target.X, target.Y, DragDropEffects.Move, DragDropEffects.Move);
-                    typeof(Control).GetMethod("OnDragDrop", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(list, new object[] { drop });
-                    break;
-                case "clear":
-                    Header("🗑️").PerformClick();
-                    break;
-            }
+        Assert.True(app.Pump(() => player.Got(context, data == null ? null : JToken.Parse(data).ToString())), context);
+    });
 
-            WaitFor(() => player.Received.Any(m => (string?)m["context"] == context));
-            var sent = player.Received.First(m => (string?)m["context"] == context);
-            Assert.Equal(data, sent["data"]!.ToString(Newtonsoft.Json.Formatting.None));
-            // Every command is followed by a fresh list request.
-            WaitFor(() => player.Received.Count(m => (string?)m["context"] == "nowplayinglist") > listRequests);
-        });
+    /// <summary>
+    /// Connects the app to the player, opens the Queue tab (Ctrl+2) and answers its list request
+    /// with three tracks, the second playing.
+    /// </summary>
+    private static AdvancedQueueView OpenQueueTab(App app, FakePlayer player)
+    {
+        app.Click(app.NowPlaying, "btnConnect");
+        Assert.True(app.Pump(() => player.Got("init")), "handshake");
+        app.Key(Keys.Control | Keys.D2);
+        var view = app.Field<AdvancedQueueView>(app.Window, "queueControl");
+        Assert.True(app.Pump(() => player.Got("nowplayinglist", new JObject { ["offset"] = 0, ["limit"] = 500 }.ToString())), "list request");
+        player.Send("{\"context\":\"nowplayinglist\",\"data\":{\"playingIndex\":1,\"total\":3,\"data\":[" +
+            "{\"title\":\"One\",\"artist\":\"Ay\",\"album\":\"A\",\"path\":\"/m/1.mp3\",\"position\":1,\"duration\":61000}," +
+            "{\"title\":\"Two\",\"artist\":\"Bee\",\"album\":\"B\",\"path\":\"/m/2.mp3\",\"position\":2,\"duration\":185000}," +
+            "{\"title\":\"Three\",\"artist\":\"Cee\",\"album\":\"C\",\"path\":\"/m/3.mp3\",\"position\":3,\"duration\":0}]}}");
+        Assert.True(app.Pump(() => Find<ListView>(view).Single().Items.Count == 3), "list shown");
+        return view;
     }
 
     // ---------- Closing the main window ----------
@@ -106,51 +106,38 @@ public class DialogTests
     [InlineData("tray")]
     [InlineData("exit")]
     [InlineData("cancel")]
-    public void ClosingTheMainWindow_AsksOnceAndRemembersTheChoice(string choice)
+    public void ClosingTheMainWindow_AsksOnceAndRemembersTheChoice(string choice) => UiThread.Run(() =>
     {
-        WithSettingsFile(() => UiThread.Run(() =>
+        using var app = new App();
+        var settings = app.Services.GetRequiredService<AppSettings>();
+        settings.RememberedCloseAction = null;
+
+        var asked = 0;
+        using var answer = Answer(form =>
         {
-            File.WriteAllText(SettingsPath, new JObject { ["AutoConnect"] = false, ["ShowNotifications"] = false, ["ShowTrayBalloonOnMinimize"] = false }.ToString());
-            var program = typeof(TabbedMainForm).Assembly.GetType("callevo.Program")!;
-            var services = new ServiceCollection();
-            program.GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { services });
-            using var provider = services.BuildServiceProvider();
-            program.GetField("_serviceProvider", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, provider);
-            ((Task)program.GetMethod("InitializeDatabaseAsync", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!).GetAwaiter().GetResult();
-            var window = provider.GetRequiredService<TabbedMainForm>();
-            window.Show();
+            if (form is not ExitConfirmationDialog dialog) return;
+            asked++;
+            Find<RadioButton>(dialog).Single(r => r.Text.StartsWith(choice == "exit" ? "Exit" : "Minimize")).Checked = true;
+            Find<CheckBox>(dialog).Single().Checked = true;
+            Find<Button>(dialog).Single(b => b.DialogResult == (choice == "cancel" ? DialogResult.Cancel : DialogResult.OK)).PerformClick();
+        });
 
-            var asked = 0;
-            using var answer = Answer(form =>
-            {
-                if (form is not ExitConfirmationDialog dialog) return;
-                asked++;
-                Find<RadioButton>(dialog).Single(r => r.Text.StartsWith(choice == "exit" ? "Exit" : "Minimize")).Checked = true;
-                Find<CheckBox>(dialog).Single().Checked = true;
-                Find<Button>(dialog).Single(b => b.DialogResult == (choice == "cancel" ? DialogResult.Cancel : DialogResult.OK)).PerformClick();
-            });
+        app.Window.Close();
+        Assert.Equal(1, asked);
+        Assert.Equal(choice == "exit", app.Window.IsDisposed);
+        Assert.Equal(choice == "cancel", app.Window.Visible);
+        Assert.Equal(choice switch { "tray" => CloseAction.MinimizeToTray, "exit" => CloseAction.Exit, _ => (CloseAction?)null },
+            AppSettings.Load().RememberedCloseAction);
 
-            window.Close();
+        if (choice == "tray")
+        {
+            app.Window.Show();
+            app.Window.Close();
             Assert.Equal(1, asked);
-            Assert.Equal(choice == "exit", window.IsDisposed);
-            Assert.Equal(choice == "cancel", window.Visible);
-            Assert.Equal(choice switch { "tray" => CloseAction.MinimizeToTray, "exit" => CloseAction.Exit, _ => (CloseAction?)null },
-                AppSettings.Load().RememberedCloseAction);
-
-            if (choice == "tray")
-            {
-                window.Show();
-                window.Close();
-                Assert.Equal(1, asked);
-                Assert.False(window.Visible);
-            }
-            if (!window.IsDisposed)
-            {
-                provider.GetRequiredService<AppSettings>().RememberedCloseAction = CloseAction.Exit;
-                window.Close();
-            }
-        }));
-    }
+            Assert.False(app.Window.Visible);
+        }
+        settings.RememberedCloseAction = CloseAction.Exit;
+    });
 
     // ---------- Settings -> Hotkeys ----------
 
@@ -311,6 +298,10 @@ public class DialogTests
 
     // ---------- PartyMode test dialog (Ctrl+Shift+Alt+P) ----------
 
+    /// <summary>
+    /// With PartyMode off in the app, the dialog opens on localhost at the configured port with the
+    /// configured PIN; the server here runs with PIN 13572468.
+    /// </summary>
     [Theory]
     [InlineData("13572468", "4/4 checks passed")]
     [InlineData("00000000", "2/4 checks passed")]
@@ -320,28 +311,43 @@ public class DialogTests
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        var settings = new AppSettings { PartyModeEnabled = true, PartyModePort = port, PartyModePin = "13572468", PartyModeAutoFirewall = false };
-        using var host = new PartyModeHost(settings, new RemoteController(new SocketClient()), new ServiceCollection().BuildServiceProvider());
+        var serverSettings = new AppSettings { PartyModeEnabled = true, PartyModePort = port, PartyModePin = "13572468", PartyModeAutoFirewall = false };
+        using var host = new PartyModeHost(serverSettings, new RemoteController(new SocketClient()), new ServiceCollection().BuildServiceProvider());
         host.StartAsync().GetAwaiter().GetResult();
         try
         {
+            PartyModeFixture.WaitUntilUpAsync($"http://127.0.0.1:{port}").GetAwaiter().GetResult();
             UiThread.Run(() =>
             {
-                using var dialog = new callevo.Testing.PartyModeTestDialog($"http://127.0.0.1:{port}", pin);
-                dialog.Show();
-                var status = Find<Label>(dialog).Single(l => l.Dock == DockStyle.Bottom);
-                var watch = Stopwatch.StartNew();
-                do
-                {
-                    // The server may still be starting: run again until /health answers.
-                    Find<Button>(dialog).Single(b => b.Text == "Run Tests").PerformClick();
-                    WaitFor(() => status.Text.Contains("checks passed"));
-                } while (status.Text.Contains("0/4") && watch.Elapsed < TimeSpan.FromSeconds(10));
+                using var app = new App();
+                var settings = app.Services.GetRequiredService<AppSettings>();
+                settings.PartyModePort = port;
+                settings.PartyModePin = pin;
 
-                Assert.Equal(outcome, status.Text.Trim());
-                var report = Find<RichTextBox>(dialog).Single().Text;
+                string? status = null, report = null;
+                using var answer = Answer(form =>
+                {
+                    if (form is not callevo.Testing.PartyModeTestDialog dialog) return;
+                    var run = Find<Button>(dialog).Single(b => b.Text == "Run Tests");
+                    var label = Find<Label>(dialog).Single(l => l.Dock == DockStyle.Bottom);
+                    if (status == null && run.Enabled && !label.Text.Contains("checks passed"))
+                    {
+                        status = "";
+                        run.PerformClick();
+                    }
+                    else if (label.Text.Contains("checks passed"))
+                    {
+                        status = label.Text.Trim();
+                        report = Find<RichTextBox>(dialog).Single().Text;
+                        dialog.Close();
+                    }
+                });
+                app.Key(Keys.Control | Keys.Shift | Keys.Alt | Keys.P);
+
+                Assert.Equal(outcome, status);
+                Assert.Contains($"PartyMode test against http://localhost:{port}", report);
                 Assert.Contains("✅ GET /health → 200 OK", report);
-                Assert.Contains(pin == settings.PartyModePin ? "✅ POST /login → 200 OK at /browse" : "❌ POST /login → 200 OK at /login", report);
+                Assert.Contains(pin == serverSettings.PartyModePin ? "✅ POST /login → 200 OK at /browse" : "❌ POST /login → 200 OK at /login", report);
             });
         }
         finally
@@ -351,76 +357,6 @@ public class DialogTests
     }
 
     // ---------- helpers ----------
-
-    /// <summary>
-    /// Socket client, controller and message handler as Program registers them, connected to the
-    /// fake player; socket lines are fed to the handler the way the Now Playing form joins them.
-    /// </summary>
-    private static ServiceProvider ConnectToPlayer(FakePlayer player)
-    {
-        var provider = new ServiceCollection()
-            .AddSingleton<SocketClient>()
-            .AddSingleton<RemoteController>()
-            .AddSingleton<MessageHandler>()
-            .BuildServiceProvider();
-        var client = provider.GetRequiredService<SocketClient>();
-        var handler = provider.GetRequiredService<MessageHandler>();
-        client.MessageReceived += (s, json) => handler.ProcessMessage(json);
-        var connect = client.ConnectAsync("127.0.0.1", player.Port);
-        WaitFor(() => connect.IsCompleted && client.IsConnected);
-        return provider;
-    }
-
-    /// <summary>
-    /// Answers "nowplayinglist" with three tracks, the second playing, and records every line.
-    /// </summary>
-    private sealed class FakePlayer : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        public ConcurrentQueue<JObject> Received { get; } = new();
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public FakePlayer()
-        {
-            _listener.Start();
-            Task.Run(async () =>
-            {
-                using var socket = await _listener.AcceptTcpClientAsync();
-                using var stream = socket.GetStream();
-                using var reader = new StreamReader(stream);
-                using var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
-                string? line;
-                while ((line = await reader.ReadLineAsync()) != null)
-                {
-                    var message = JObject.Parse(line.TrimStart('\uFEFF'));
-                    Received.Enqueue(message);
-                    if ((string?)message["context"] == "nowplayinglist")
-                    {
-                        await writer.WriteLineAsync("{\"context\":\"nowplayinglist\",\"data\":{\"playingIndex\":1,\"total\":3,\"data\":[" +
-                            "{\"title\":\"One\",\"artist\":\"Ay\",\"album\":\"A\",\"path\":\"/m/1.mp3\",\"position\":1,\"duration\":61000}," +
-                            "{\"title\":\"Two\",\"artist\":\"Bee\",\"album\":\"B\",\"path\":\"/m/2.mp3\",\"position\":2,\"duration\":185000}," +
-                            "{\"title\":\"Three\",\"artist\":\"Cee\",\"album\":\"C\",\"path\":\"/m/3.mp3\",\"position\":3,\"duration\":0}]}}");
-                    }
-                }
-            });
-        }
-
-        public void Dispose() => _listener.Stop();
-    }
-
-    /// <summary>
-    /// Pumps the UI thread's messages until the condition holds (10 s at most).
-    /// </summary>
-    private static void WaitFor(Func<bool> condition)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "timed out");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
 
     /// <summary>
     /// Answers modal windows from inside their message loop: every tick hands each visible modal

@@ -248,7 +248,7 @@ public class DialogTests
     // ---------- Settings -> Firewall ----------
 
     [Fact]
-    public void SettingsFirewall_ChecksAddsAndRemovesTheRules()
+    public void SettingsFirewall_ChecksAddsOpensAndRemoves()
     {
         WithNetshStandIn(store => UiThread.Run(() =>
         {
@@ -273,6 +273,7 @@ public class DialogTests
             Assert.StartsWith("Firewall rules are configured", status.Text);
             var rules = JObject.Parse(File.ReadAllText(store))["rules"]!;
             Assert.Equal(new[] { "udp 5900", "tcp 3000-3010", "tcp 8080" }, rules.Select(r => $"{r["protocol"]} {r["localport"]}"));
+            Press("Open");
             Press("Remove");
             Press("Check");
             Assert.StartsWith("No firewall rules found", status.Text);

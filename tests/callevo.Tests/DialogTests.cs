@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -7,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -25,135 +23,156 @@ using Xunit;
 namespace callevo.Tests;
 
 /// <summary>
-/// The Queue tab, the exit dialog, the two hotkey dialogs and the firewall manager. Forms run on
-/// their own STA thread with a WinForms synchronization context (xvfb-run supplies the display).
+/// The Queue tab, closing the main window, Settings -> Hotkeys and Firewall, and the PartyMode test
+/// dialog. Form tests run on the shared UiThread (xvfb-run supplies the display).
 /// </summary>
 public class DialogTests
 {
     // ---------- Queue tab ----------
 
     [Fact]
-    public void QueueTab_ShowsThePlayersNowPlayingList()
+    public void QueueTab_ShowsThePlayersNowPlayingList() => UiThread.Run(() =>
     {
         using var player = new FakePlayer();
-        RunUi(() =>
-        {
-            using var provider = ConnectToPlayer(player);
-            using var view = new AdvancedQueueView(provider.GetRequiredService<RemoteController>(), provider);
-            view.Show();
+        using var app = new App(player.Port);
+        var list = Find<ListView>(OpenQueueTab(app, player)).Single();
 
-            var list = Find<ListView>(view).Single();
-            WaitFor(() => list.Items.Count == 3);
-            Assert.Contains(player.Received, m => (string?)m["context"] == "nowplayinglist" && (int?)m["data"]?["limit"] == 500);
-            Assert.Equal(new[] { "1", "▶ 2", "3" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
-            Assert.Equal(new[] { "Two", "Bee", "B", "3:05" }, list.Items[1].SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(s => s.Text));
-        });
-    }
+        Assert.Equal(new[] { "1", "▶ 2", "3" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+        Assert.Equal(new[] { "Two", "Bee", "B", "3:05" }, list.Items[1].SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(s => s.Text));
+    });
 
     [Theory]
     [InlineData("play", "nowplayinglistplay", "2")]
     [InlineData("remove", "nowplayinglistremove", "1")]
     [InlineData("move", "nowplayinglistmove", "{\"from\":0,\"to\":2}")]
-    [InlineData("clear", "nowplayinglistclear", "null")]
-    public void QueueTab_CommandsReachThePlayer(string action, string context, string data)
+    [InlineData("clear", "nowplayinglistclear", null)]
+    public void QueueTab_CommandsReachThePlayer(string action, string context, string? data) => UiThread.Run(() =>
     {
         using var player = new FakePlayer();
-        RunUi(() =>
+        using var app = new App(player.Port);
+        var view = OpenQueueTab(app, player);
+        var list = Find<ListView>(view).Single();
+
+        Button Header(string text) => Find<Button>(view).Single(b => b.Text == text);
+        switch (action)
         {
-            using var provider = ConnectToPlayer(player);
-            using var view = new AdvancedQueueView(provider.GetRequiredService<RemoteController>(), provider);
-            view.Show();
-            var list = Find<ListView>(view).Single();
-            WaitFor(() => list.Items.Count == 3);
-            var listRequests = player.Received.Count(m => (string?)m["context"] == "nowplayinglist");
+            case "play":
+                list.Items[1].Selected = true;
+                Header("▶️").PerformClick();
+                break;
+            case "remove":
+                list.Items[1].Selected = true;
+                Header("➖").PerformClick();
+                break;
+            case "move":
+                // Drop the first row on the third, as a drag-and-drop ends.
+                var target = list.PointToScreen(new System.Drawing.Point(list.Items[2].Bounds.Left + 5, list.Items[2].Bounds.Top + 2));
+                app.Raise(list, "OnDragDrop", new DragEventArgs(new DataObject(list.Items[0]), 0, target.X, target.Y, DragDropEffects.Move, DragDropEffects.Move));
+                break;
+            case "clear":
+                Header("🗑️").PerformClick();
+                break;
+        }
 
-            Button Header(string text) => Find<Button>(view).Single(b => b.Text == text);
-            switch (action)
-            {
-                case "play":
-                    list.Items[1].Selected = true;
-                    Header("▶️").PerformClick();
-                    break;
-                case "remove":
-                    list.Items[1].Selected = true;
-                    Header("➖").PerformClick();
-                    break;
-                case "move":
-                    // Drop the first row on the third, as a drag-and-drop ends.
-                    var target = list.PointToScreen(new System.Drawing.Point(list.Items[2].Bounds.Left + 5, list.Items[2].Bounds.Top + 2));
-                    var drop = new DragEventArgs(new DataObject(list.Items[0]), 0, target.X, target.Y, DragDropEffects.Move, DragDropEffects.Move);
-                    typeof(Control).GetMethod("OnDragDrop", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(list, new object[] { drop });
-                    break;
-                case "clear":
-                    Header("🗑️").PerformClick();
-                    break;
-            }
+        Assert.True(app.Pump(() => player.Got(context, data == null ? null : JToken.Parse(data).ToString())), context);
+    });
 
-            WaitFor(() => player.Received.Any(m => (string?)m["context"] == context));
-            var sent = player.Received.First(m => (string?)m["context"] == context);
-            Assert.Equal(data, sent["data"]!.ToString(Newtonsoft.Json.Formatting.None));
-            // Every command is followed by a fresh list request.
-            WaitFor(() => player.Received.Count(m => (string?)m["context"] == "nowplayinglist") > listRequests);
-        });
+    /// <summary>
+    /// Connects the app to the player, opens the Queue tab (Ctrl+2) and answers its list request
+    /// with three tracks, the second playing.
+    /// </summary>
+    private static AdvancedQueueView OpenQueueTab(App app, FakePlayer player)
+    {
+        app.Click(app.NowPlaying, "btnConnect");
+        Assert.True(app.Pump(() => player.Got("init")), "handshake");
+        app.Key(Keys.Control | Keys.D2);
+        var view = app.Field<AdvancedQueueView>(app.Window, "queueControl");
+        Assert.True(app.Pump(() => player.Got("nowplayinglist", new JObject { ["offset"] = 0, ["limit"] = 500 }.ToString())), "list request");
+        player.Send("{\"context\":\"nowplayinglist\",\"data\":{\"playingIndex\":1,\"total\":3,\"data\":[" +
+            "{\"title\":\"One\",\"artist\":\"Ay\",\"album\":\"A\",\"path\":\"/m/1.mp3\",\"position\":1,\"duration\":61000}," +
+            "{\"title\":\"Two\",\"artist\":\"Bee\",\"album\":\"B\",\"path\":\"/m/2.mp3\",\"position\":2,\"duration\":185000}," +
+            "{\"title\":\"Three\",\"artist\":\"Cee\",\"album\":\"C\",\"path\":\"/m/3.mp3\",\"position\":3,\"duration\":0}]}}");
+        Assert.True(app.Pump(() => Find<ListView>(view).Single().Items.Count == 3), "list shown");
+        return view;
     }
 
     // ---------- Closing the main window ----------
 
+    /// <summary>
+    /// Closing the main window asks once; with "remember my choice" the answer is saved and the
+    /// next close acts on it without asking. Cancel keeps the window open.
+    /// </summary>
     [Theory]
-    [InlineData(false, false, DialogResult.OK, CloseAction.MinimizeToTray, false)]
-    [InlineData(true, true, DialogResult.OK, CloseAction.Exit, true)]
-    [InlineData(true, true, DialogResult.Cancel, CloseAction.MinimizeToTray, false)]
-    public void ExitDialog_ReportsTheChoice(bool exit, bool remember, DialogResult button, CloseAction action, bool remembered)
+    [InlineData("tray")]
+    [InlineData("exit")]
+    [InlineData("cancel")]
+    public void ClosingTheMainWindow_AsksOnceAndRemembersTheChoice(string choice) => UiThread.Run(() =>
     {
-        RunUi(() =>
-        {
-            using var dialog = new ExitConfirmationDialog();
-            dialog.Shown += (s, e) =>
-            {
-                Find<RadioButton>(dialog).Single(r => r.Text.Contains(exit ? "Exit" : "tray")).Checked = true;
-                Find<CheckBox>(dialog).Single().Checked = remember;
-                Find<Button>(dialog).Single(b => b.DialogResult == button).PerformClick();
-            };
+        using var app = new App();
+        var settings = app.Services.GetRequiredService<AppSettings>();
+        settings.RememberedCloseAction = null;
 
-            Assert.Equal(button, dialog.ShowDialog());
-            Assert.Equal(action, dialog.SelectedAction);
-            Assert.Equal(remembered, dialog.RememberChoice);
+        var asked = 0;
+        using var answer = Answer(form =>
+        {
+            if (form is not ExitConfirmationDialog dialog) return;
+            asked++;
+            Find<RadioButton>(dialog).Single(r => r.Text.StartsWith(choice == "exit" ? "Exit" : "Minimize")).Checked = true;
+            Find<CheckBox>(dialog).Single().Checked = true;
+            Find<Button>(dialog).Single(b => b.DialogResult == (choice == "cancel" ? DialogResult.Cancel : DialogResult.OK)).PerformClick();
         });
-    }
+
+        app.Window.Close();
+        Assert.Equal(1, asked);
+        Assert.Equal(choice == "exit", app.Window.IsDisposed);
+        Assert.Equal(choice == "cancel", app.Window.Visible);
+        Assert.Equal(choice switch { "tray" => CloseAction.MinimizeToTray, "exit" => CloseAction.Exit, _ => (CloseAction?)null },
+            AppSettings.Load().RememberedCloseAction);
+
+        if (choice == "tray")
+        {
+            app.Window.Show();
+            app.Window.Close();
+            Assert.Equal(1, asked);
+            Assert.False(app.Window.Visible);
+        }
+        settings.RememberedCloseAction = CloseAction.Exit;
+    });
 
     // ---------- Settings -> Hotkeys ----------
 
     [Fact]
-    public void CustomizeHotkeys_EditsAndSavesTheBindings()
+    public void SettingsHotkeys_CustomizeEditsAndSavesTheBindings()
     {
-        WithSettingsFile(() => RunUi(() =>
+        WithSettingsFile(() => UiThread.Run(() =>
         {
             var settings = AppSettings.Load();
-            settings.HotkeyBindings.Clear();
-            using var dialog = new HotkeyCustomizationDialog(settings);
-            dialog.Shown += (s, e) =>
+            using var view = new SettingsView(settings);
+            view.Show();
+            using var answer = Answer(form =>
             {
+                if (form is not HotkeyCustomizationDialog dialog) return;
                 var list = Find<ListView>(dialog).Single();
-                var mute = list.Items.Cast<ListViewItem>().Single(i => i.Text == "Mute");
-                mute.Selected = true;
+                list.Items.Cast<ListViewItem>().Single(i => i.Text == "Mute").Selected = true;
                 PressKey(Find<TextBox>(dialog).Single(), Keys.M | Keys.Control | Keys.Shift);
                 list.Items.Cast<ListViewItem>().Single(i => i.Text == "Stop").Checked = false;
                 Find<Button>(dialog).Single(b => b.Text.Contains("Save")).PerformClick();
-            };
+            });
+            Click(Find<Button>(view).Single(b => b.Text.Contains("Customize Hotkeys")));
 
-            Assert.Equal(DialogResult.OK, dialog.ShowDialog());
             var saved = AppSettings.Load().HotkeyBindings;
             Assert.Equal(8, saved.Count);
             Assert.Equal("Ctrl+Shift+M", saved.Single(h => h.Name == "Mute").GetDisplayString());
             Assert.False(saved.Single(h => h.Name == "Stop").IsEnabled);
-            Assert.Equal(Keys.M, settings.HotkeyBindings.Single(h => h.Name == "Mute").Key);
+            var shown = Find<ListView>(view).Single(l => l.Items.Cast<ListViewItem>().Any(i => i.Text == "Mute"));
+            Assert.Equal("Ctrl+Shift+M", shown.Items.Cast<ListViewItem>().Single(i => i.Text == "Mute").SubItems[1].Text);
         }));
     }
 
     [Fact]
     public void CustomizeHotkeys_RefusesTwoBindingsWithOneCombination()
     {
-        WithSettingsFile(() => RunUi(() =>
+        WithSettingsFile(() => UiThread.Run(() =>
         {
             var settings = AppSettings.Load();
             settings.HotkeyBindings.Clear();
@@ -171,30 +190,33 @@ public class DialogTests
     }
 
     [Fact]
-    public void InitiatorActions_EditsACopyAndReturnsIt()
+    public void SettingsHotkeys_InitiatorActionsEditsAndSavesTheActions()
     {
-        RunUi(() =>
+        WithSettingsFile(() => UiThread.Run(() =>
         {
-            var original = new List<InitiatorAction>
+            var settings = AppSettings.Load();
+            var before = settings.InitiatorActions;
+            using var view = new SettingsView(settings);
+            view.Show();
+            using var answer = Answer(form =>
             {
-                new InitiatorAction { Name = "RIA1", Hotkey = "CTRL ALT A", ActionScript = "sndKeys(CTRL ALT A)", IsEnabled = true, IsGlobal = true }
-            };
-            using var dialog = new RemoteViewer.UX.InitiatorActionsDialog(original, null);
-            dialog.Shown += (s, e) =>
-            {
+                if (form is not RemoteViewer.UX.InitiatorActionsDialog dialog) return;
                 var grid = Find<DataGridView>(dialog).Single();
                 grid.Rows[0].Cells["Hotkey"].Value = "CTRL SHIFT Q";
                 Find<Button>(dialog).Single(b => b.Text == "Add").PerformClick();
-                grid.Rows[1].Cells["Hotkey"].Value = "Ctrl+Alt+F5";
-                grid.Rows[1].Cells["ActionScript"].Value = "sndKeys(F5)";
+                var added = grid.Rows[grid.Rows.Count - 1];
+                added.Cells["Hotkey"].Value = "Ctrl+Alt+F5";
+                added.Cells["ActionScript"].Value = "sndKeys(F5)";
                 Find<Button>(dialog).Single(b => b.Text == "OK").PerformClick();
-            };
+            });
+            Click(Find<Button>(view).Single(b => b.Text.Contains("Initiator Actions")));
 
-            Assert.Equal(DialogResult.OK, dialog.ShowDialog());
-            Assert.Equal(new[] { "CTRL SHIFT Q", "Ctrl+Alt+F5" }, dialog.Actions.Select(a => a.Hotkey));
-            Assert.Equal("sndKeys(F5)", dialog.Actions[1].ActionScript);
-            Assert.Equal("CTRL ALT A", original[0].Hotkey);
-        });
+            var saved = AppSettings.Load().InitiatorActions;
+            Assert.Equal(before.Count + 1, saved.Count);
+            Assert.Equal("CTRL SHIFT Q", saved[0].Hotkey);
+            Assert.Equal(("Ctrl+Alt+F5", "sndKeys(F5)", true), (saved.Last().Hotkey, saved.Last().ActionScript, saved.Last().IsEnabled));
+            Assert.Equal("CTRL ALT A", before[0].Hotkey);
+        }));
     }
 
     [Theory]
@@ -203,7 +225,7 @@ public class DialogTests
     [InlineData("Ctrl+Alt+Space", "already used by Play/Pause")]
     public void InitiatorActions_RefusesUnusableHotkeys(string hotkey, string message)
     {
-        RunUi(() =>
+        UiThread.Run(() =>
         {
             using var provider = new ServiceCollection().AddSingleton<SocketClient>().AddSingleton<RemoteController>().BuildServiceProvider();
             var manager = new GlobalHotkeyManager(provider.GetRequiredService<RemoteController>(), new AppSettings());
@@ -226,23 +248,38 @@ public class DialogTests
     // ---------- Settings -> Firewall ----------
 
     [Fact]
-    public void Firewall_ChecksAddsAndRemovesTheRules()
+    public void SettingsFirewall_ChecksAddsOpensAndRemoves()
     {
-        WithNetshStandIn(store =>
+        WithNetshStandIn(store => UiThread.Run(() =>
         {
-            var firewall = new FirewallManager();
-            Assert.False(firewall.CheckFirewallRules());
+            using var view = new SettingsView(new AppSettings { PartyModePort = 8080 });
+            view.Show();
+            // Confirmations are answered Yes, results OK; their captions are kept.
+            var boxes = new List<string>();
+            using var answer = Answer(form =>
+            {
+                if (form.GetType().Name != "MessageBoxForm") return;
+                boxes.Add(form.Text);
+                var buttons = Find<Button>(form).ToList();
+                (buttons.FirstOrDefault(b => b.Text.Contains("Yes")) ?? buttons.First(b => b.Text.Contains("OK"))).PerformClick();
+            });
+            var status = Find<Label>(view).Single(l => l.Parent is GroupBox g && g.Text.EndsWith("Connection Firewall") && l.Font.Bold);
+            void Press(string text) => Click(Find<Button>(view).Single(b => b.Text == text && b.Parent?.Parent is GroupBox));
 
-            Assert.True(firewall.AddFirewallRules(8080));
-            Assert.True(firewall.AddFirewallRules(8080));
-            Assert.True(firewall.CheckFirewallRules());
+            Press("Check");
+            Assert.StartsWith("No firewall rules found", status.Text);
+            Press("Add");
+            Press("Check");
+            Assert.StartsWith("Firewall rules are configured", status.Text);
             var rules = JObject.Parse(File.ReadAllText(store))["rules"]!;
             Assert.Equal(new[] { "udp 5900", "tcp 3000-3010", "tcp 8080" }, rules.Select(r => $"{r["protocol"]} {r["localport"]}"));
-
-            firewall.RemoveFirewallRules(8080);
-            Assert.False(firewall.CheckFirewallRules());
+            Press("Open");
+            Press("Remove");
+            Press("Check");
+            Assert.StartsWith("No firewall rules found", status.Text);
             Assert.Empty(JObject.Parse(File.ReadAllText(store))["rules"]!);
-        });
+            Assert.DoesNotContain("Error", boxes);
+        }));
     }
 
     [Theory]
@@ -260,78 +297,94 @@ public class DialogTests
         });
     }
 
+    // ---------- PartyMode test dialog (Ctrl+Shift+Alt+P) ----------
+
+    /// <summary>
+    /// With PartyMode off in the app, the dialog opens on localhost at the configured port with the
+    /// configured PIN; the server here runs with PIN 13572468.
+    /// </summary>
+    [Theory]
+    [InlineData("13572468", "4/4 checks passed")]
+    [InlineData("00000000", "2/4 checks passed")]
+    public void PartyModeTestDialog_ChecksTheRunningServer(string pin, string outcome)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var serverSettings = new AppSettings { PartyModeEnabled = true, PartyModePort = port, PartyModePin = "13572468", PartyModeAutoFirewall = false };
+        using var host = new PartyModeHost(serverSettings, new RemoteController(new SocketClient()), new ServiceCollection().BuildServiceProvider());
+        host.StartAsync().GetAwaiter().GetResult();
+        try
+        {
+            PartyModeFixture.WaitUntilUpAsync($"http://127.0.0.1:{port}").GetAwaiter().GetResult();
+            UiThread.Run(() =>
+            {
+                using var app = new App();
+                var settings = app.Services.GetRequiredService<AppSettings>();
+                settings.PartyModePort = port;
+                settings.PartyModePin = pin;
+
+                string? status = null, report = null;
+                using var answer = Answer(form =>
+                {
+                    if (form is not callevo.Testing.PartyModeTestDialog dialog) return;
+                    var run = Find<Button>(dialog).Single(b => b.Text == "Run Tests");
+                    var label = Find<Label>(dialog).Single(l => l.Dock == DockStyle.Bottom);
+                    if (status == null && run.Enabled && !label.Text.Contains("checks passed"))
+                    {
+                        status = "";
+                        run.PerformClick();
+                    }
+                    else if (label.Text.Contains("checks passed"))
+                    {
+                        status = label.Text.Trim();
+                        report = Find<RichTextBox>(dialog).Single().Text;
+                        dialog.Close();
+                    }
+                });
+                app.Key(Keys.Control | Keys.Shift | Keys.Alt | Keys.P);
+
+                Assert.Equal(outcome, status);
+                Assert.Contains($"PartyMode test against http://localhost:{port}", report);
+                Assert.Contains("✅ GET /health → 200 OK", report);
+                Assert.Contains(pin == serverSettings.PartyModePin ? "✅ POST /login → 200 OK at /browse" : "❌ POST /login → 200 OK at /login", report);
+            });
+        }
+        finally
+        {
+            host.StopAsync().GetAwaiter().GetResult();
+        }
+    }
+
     // ---------- helpers ----------
 
     /// <summary>
-    /// Socket client, controller and message handler as Program registers them, connected to the
-    /// fake player; socket lines are fed to the handler the way the Now Playing form joins them.
+    /// Answers modal windows from inside their message loop: every tick hands each visible modal
+    /// form to the callback.
     /// </summary>
-    private static ServiceProvider ConnectToPlayer(FakePlayer player)
+    private static System.Windows.Forms.Timer Answer(Action<Form> answer)
     {
-        var provider = new ServiceCollection()
-            .AddSingleton<SocketClient>()
-            .AddSingleton<RemoteController>()
-            .AddSingleton<MessageHandler>()
-            .BuildServiceProvider();
-        var client = provider.GetRequiredService<SocketClient>();
-        var handler = provider.GetRequiredService<MessageHandler>();
-        client.MessageReceived += (s, json) => handler.ProcessMessage(json);
-        var connect = client.ConnectAsync("127.0.0.1", player.Port);
-        WaitFor(() => connect.IsCompleted && client.IsConnected);
-        return provider;
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList()) answer(form);
+        };
+        timer.Start();
+        return timer;
     }
 
     /// <summary>
-    /// Answers "nowplayinglist" with three tracks, the second playing, and records every line.
+    /// Brings the button's settings tab to the front (a hidden button ignores clicks), then clicks.
     /// </summary>
-    private sealed class FakePlayer : IDisposable
+    private static void Click(Button button)
     {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        public ConcurrentQueue<JObject> Received { get; } = new();
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public FakePlayer()
+        for (var c = button.Parent; c != null; c = c.Parent)
         {
-            _listener.Start();
-            Task.Run(async () =>
-            {
-                using var socket = await _listener.AcceptTcpClientAsync();
-                using var stream = socket.GetStream();
-                using var reader = new StreamReader(stream);
-                using var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
-                string? line;
-                while ((line = await reader.ReadLineAsync()) != null)
-                {
-                    var message = JObject.Parse(line.TrimStart('\uFEFF'));
-                    Received.Enqueue(message);
-                    if ((string?)message["context"] == "nowplayinglist")
-                    {
-                        await writer.WriteLineAsync("{\"context\":\"nowplayinglist\",\"data\":{\"playingIndex\":1,\"total\":3,\"data\":[" +
-                            "{\"title\":\"One\",\"artist\":\"Ay\",\"album\":\"A\",\"path\":\"/m/1.mp3\",\"position\":1,\"duration\":61000}," +
-                            "{\"title\":\"Two\",\"artist\":\"Bee\",\"album\":\"B\",\"path\":\"/m/2.mp3\",\"position\":2,\"duration\":185000}," +
-                            "{\"title\":\"Three\",\"artist\":\"Cee\",\"album\":\"C\",\"path\":\"/m/3.mp3\",\"position\":3,\"duration\":0}]}}");
-                    }
-                }
-            });
+            if (c is TabPage page && page.Parent is TabControl tabs) tabs.SelectedTab = page;
         }
-
-        public void Dispose() => _listener.Stop();
-    }
-
-    private static void RunUi(Action body) => UiThread.Run(body);
-
-    /// <summary>
-    /// Pumps the UI thread's messages until the condition holds (10 s at most).
-    /// </summary>
-    private static void WaitFor(Func<bool> condition)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "timed out");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
+        Application.DoEvents();
+        button.PerformClick();
     }
 
     private static IEnumerable<T> Find<T>(Control root) where T : Control =>
@@ -343,15 +396,17 @@ public class DialogTests
     /// <summary>
     /// AppSettings.Save writes &lt;exe dir&gt;/logs/settings.json; the file is put back afterwards.
     /// </summary>
+    private static readonly string SettingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "settings.json");
+
     private static void WithSettingsFile(Action body)
     {
-        var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "settings.json");
-        var before = File.Exists(path) ? File.ReadAllText(path) : null;
+        var before = File.Exists(SettingsPath) ? File.ReadAllText(SettingsPath) : null;
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
         try { body(); }
         finally
         {
-            if (before != null) File.WriteAllText(path, before);
-            else File.Delete(path);
+            if (before != null) File.WriteAllText(SettingsPath, before);
+            else File.Delete(SettingsPath);
         }
     }
 

@@ -29,20 +29,23 @@ internal sealed class App : IDisposable
     public MainForm NowPlaying { get; }
     public IServiceProvider Services => _services;
 
-    public App(int playerPort = 0)
+    /// <param name="settings">further settings.json values, e.g. a saved window position</param>
+    public App(int playerPort = 0, JObject? settings = null)
     {
         // Closing exits without the confirmation dialog; the player is connected to only when
         // a test clicks Connect.
         _savedSettings = File.Exists(SettingsPath) ? File.ReadAllText(SettingsPath) : null;
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
-        File.WriteAllText(SettingsPath, new JObject
+        var written = new JObject
         {
             ["RememberedCloseAction"] = 1,
             ["AutoConnect"] = false,
             ["ShowNotifications"] = false,
             ["ShowTrayBalloonOnMinimize"] = false,
             ["LastConnection"] = playerPort == 0 ? null : new JObject { ["Host"] = "127.0.0.1", ["Port"] = playerPort }
-        }.ToString());
+        };
+        written.Merge(settings);
+        File.WriteAllText(SettingsPath, written.ToString());
 
         var program = typeof(TabbedMainForm).Assembly.GetType("callevo.Program")!;
         var collection = new ServiceCollection();

@@ -92,9 +92,9 @@ public class UIGalleryDialog : Form
         var uiElements = new[]
         {
             ("Main Form - Now Playing Tab", "Tab", "SwitchTab:0"),
-            ("Main Form - Library Tab", "Tab", "SwitchTab:1"),
+            ("Main Form - Library Tab", "Tab", "SwitchTab:3"),
             ("Main Form - Playlists Tab", "Tab", "SwitchTab:2"),
-            ("Main Form - Queue Tab", "Tab", "SwitchTab:3"),
+            ("Main Form - Queue Tab", "Tab", "SwitchTab:1"),
             ("Main Form - Settings Tab", "Tab", "SwitchTab:4"),
             ("Settings - General", "SubTab", "SettingsTab:0"),
             ("Settings - Hotkeys", "SubTab", "SettingsTab:1"),
@@ -280,7 +280,7 @@ public class UIGalleryDialog : Form
             await Task.Delay(100);
 
             // Main tabs first
-            var mainTabNames = new[] { "NowPlaying", "Library", "Playlists", "Queue", "Settings" };
+            var mainTabNames = new[] { "NowPlaying", "Queue", "Playlists", "Library", "Settings" };
             for (int i = 0; i < mainTabNames.Length; i++)
             {
                 SwitchMainTab(i);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -87,58 +86,6 @@ public sealed class DataTests : IDisposable
 
     private static string Line(string context, string data) => $"{{\"context\":\"{context}\",\"data\":{data}}}";
 
-    /// <summary>
-    /// The player stand-in (stubs/Player, built with callevo.sln) on a free loopback port; keeps
-    /// the lines it logs as received from its clients.
-    /// </summary>
-    internal sealed class PlayerProcess : IDisposable
-    {
-        private readonly Process _process;
-        private readonly System.Collections.Concurrent.ConcurrentQueue<string> _received = new();
-        public int Port { get; }
-
-        private PlayerProcess(Process process, int port)
-        {
-            _process = process;
-            Port = port;
-            Task.Run(() =>
-            {
-                for (var line = process.StandardOutput.ReadLine(); line != null; line = process.StandardOutput.ReadLine())
-                {
-                    if (line.Contains(" << ") && !line.EndsWith("...")) _received.Enqueue(line.Substring(line.IndexOf(" << ") + 4));
-                }
-            });
-        }
-
-        /// <summary>The data of each line of this context the stand-in got, oldest first.</summary>
-        public List<Newtonsoft.Json.Linq.JToken?> Received(string context) => _received.Select(Newtonsoft.Json.Linq.JObject.Parse)
-            .Where(m => (string?)m["context"] == context).Select(m => m["data"]).ToList();
-
-        public static PlayerProcess Start(string libraryJson)
-        {
-            var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var root = output;
-            while (root != null && !File.Exists(Path.Combine(root.FullName, "callevo.sln"))) root = root.Parent;
-            var exe = Path.Combine(root!.FullName, "stubs", "Player", "bin", output.Parent!.Name, output.Name, "Player.exe");
-            Assert.True(File.Exists(exe), $"{exe} missing: build callevo.sln first");
-            var process = Process.Start(new ProcessStartInfo("mono",
-                $"\"{exe}\" --port 0 --discovery-port 0 --library \"{libraryJson}\" --parent-pid {Process.GetCurrentProcess().Id}")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            })!;
-            var listening = process.StandardOutput.ReadLine() ?? "";
-            return new PlayerProcess(process, int.Parse(listening.Substring(listening.LastIndexOf(':') + 1)));
-        }
-
-        public void Dispose()
-        {
-            if (!_process.HasExited) _process.Kill();
-            _process.WaitForExit();
-            _process.Dispose();
-        }
-    }
-
     [Fact]
     public async Task StartupCreatesTheDatabaseInAppDataAndRecreatesAnUnusableOne()
     {
@@ -188,7 +135,7 @@ public sealed class DataTests : IDisposable
             },
             playlists = new[] { new { name = "Road trip", url = "Road trip.m3u", tracks = new[] { @"C:\Music\ABBA\Waterloo\01 Waterloo.mp3" } } }
         }));
-        using var player = PlayerProcess.Start(libraryJson);
+        using var player = new StandIn(library: libraryJson);
         var manager = Get<IConnectionManager>();
         Assert.True(await manager.ConnectAsync(await manager.AddConnectionAsync("127.0.0.1", player.Port, "Player")));
 

@@ -18,14 +18,14 @@ namespace callevo.Tests;
 
 /// <summary>
 /// The Library tab as the program shows it: the main window (App, AppHarness.cs) makes its
-/// LibraryView when the tab is opened, connected to the player stand-in (DataTests.PlayerProcess)
+/// LibraryView when the tab is opened, connected to the player stand-in (StandIn)
 /// with real-time sync on. Each test has its own application-data folder, so its own cache.
 /// </summary>
 public sealed class LibraryViewTests : IDisposable
 {
     private readonly string? _previousConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly string _configHome = Path.Combine(Path.GetTempPath(), "callevo-libview-" + Guid.NewGuid().ToString("N"));
-    private readonly DataTests.PlayerProcess _player;
+    private readonly StandIn _player;
 
     public LibraryViewTests()
     {
@@ -44,7 +44,7 @@ public sealed class LibraryViewTests : IDisposable
                 Track("Ceremony", "New Order", "Substance", "Electronic", 2, 0),
             }
         }));
-        _player = DataTests.PlayerProcess.Start(library);
+        _player = new StandIn(library: library);
     }
 
     public void Dispose()

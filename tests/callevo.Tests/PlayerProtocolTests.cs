@@ -310,10 +310,14 @@ namespace callevo.Tests
         }
     }
 
-    /// <summary>The stand-in player as a mono child process.</summary>
+    /// <summary>
+    /// The stand-in player as a mono child process; keeps the lines it logs as received from its clients.
+    /// </summary>
     public sealed class StandIn : IDisposable
     {
         private Process? _process;
+        private readonly string? _library;
+        private readonly System.Collections.Concurrent.ConcurrentQueue<string> _received = new();
 
         public string Host { get; }
         public int Port { get; private set; }
@@ -335,9 +339,10 @@ namespace callevo.Tests
 
         public static JObject Library => JObject.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(ExePath)!, "library.json")));
 
-        public StandIn(string host = "127.0.0.1", int port = 0)
+        public StandIn(string host = "127.0.0.1", int port = 0, string? library = null)
         {
             Host = host;
+            _library = library;
             if (!Start(port)) throw new InvalidOperationException($"stand-in did not start on {host}:{port}");
         }
 
@@ -358,9 +363,14 @@ namespace callevo.Tests
             throw new InvalidOperationException("no common port free on loopback");
         }
 
+        /// <summary>The data of each line of this context the stand-in got, oldest first.</summary>
+        public List<JToken?> Received(string context) => _received.Select(JObject.Parse)
+            .Where(m => (string?)m["context"] == context).Select(m => m["data"]).ToList();
+
         private bool Start(int port)
         {
-            var info = new ProcessStartInfo("mono", $"\"{ExePath}\" --host {Host} --port {port} --discovery-port 0 --parent-pid {Process.GetCurrentProcess().Id}")
+            var library = _library == null ? "" : $" --library \"{_library}\"";
+            var info = new ProcessStartInfo("mono", $"\"{ExePath}\" --host {Host} --port {port} --discovery-port 0{library} --parent-pid {Process.GetCurrentProcess().Id}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -371,6 +381,7 @@ namespace callevo.Tests
             _process.OutputDataReceived += (_, e) =>
             {
                 if (e.Data == null) ready.TrySetResult(false);
+                else if (e.Data.Contains(" << ") && !e.Data.EndsWith("...")) _received.Enqueue(e.Data.Substring(e.Data.IndexOf(" << ") + 4));
                 else if (e.Data.StartsWith("listening on ")) Port = int.Parse(e.Data.Substring(e.Data.LastIndexOf(':') + 1));
                 else if (e.Data.StartsWith("discovery on "))
                 {

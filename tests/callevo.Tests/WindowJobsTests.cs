@@ -113,7 +113,7 @@ public class WindowJobsTests
     [Fact]
     public void PlaylistsTabLoadsTheStandInsPlaylistsAndPlaysOrQueuesThem() => UiThread.Run(() =>
     {
-        using var player = DataTests.PlayerProcess.Start(StandInLibrary);
+        using var player = new StandIn(library: StandInLibrary);
         using var app = new App(player.Port);
         app.Key(Keys.Control | Keys.D3);
         var view = (PlaylistView)app.Field<TabControl>(app.Window, "mainTabControl").TabPages[2].Controls[0];
@@ -151,7 +151,7 @@ public class WindowJobsTests
     [Fact]
     public void LyricsDialogShowsTheStandInsLyricsAndSavesEdits() => UiThread.Run(() =>
     {
-        using var player = DataTests.PlayerProcess.Start(StandInLibrary);
+        using var player = new StandIn(library: StandInLibrary);
         using var app = new App(player.Port);
         using var boxes = new MessageBoxes();
         app.Click(app.NowPlaying, "btnConnect");
@@ -202,7 +202,7 @@ public class WindowJobsTests
     [Fact]
     public void ProtocolTestDialogRunsAgainstTheStandInAndReports() => UiThread.Run(() =>
     {
-        var player = DataTests.PlayerProcess.Start(StandInLibrary);
+        var player = new StandIn(library: StandInLibrary);
         var playerStopped = false;
         using var app = new App(player.Port);
         string? report = null;

@@ -286,7 +286,7 @@ public class PartyModeTests : IClassFixture<PartyModeFixture>
         Assert.Contains("Invalid PIN", await response.Content.ReadAsStringAsync());
         Assert.Equal("/", Location(await guest.GetAsync("/browse")));
         // An unset party PIN (the settings default) lets nobody in.
-        Assert.False(new PinService(NullLogger<PinService>.Instance, "", callevo.UX.PartyInviteDialog.GenerateAccessToken).ValidatePin(""));
+        Assert.False(new PinService(NullLogger<PinService>.Instance, () => "", callevo.UX.PartyInviteDialog.GenerateAccessToken).ValidatePin(""));
     }
 
     [Fact]

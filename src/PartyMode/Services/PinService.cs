@@ -12,16 +12,11 @@ public class PinService
     private readonly Func<string, string> _accessTokenFor;
     private readonly ConcurrentDictionary<string, int> _failedAttempts = new();
 
+    /// <param name="pin">Read at every check, so a PIN regenerated while the server runs applies at once.</param>
     /// <param name="accessTokenFor">
     /// The app's token derivation for a PIN (the app owns the install secrets it is keyed with), so the
     /// tokens issued here are the ones the login page accepts.
     /// </param>
-    public PinService(ILogger<PinService> logger, string pin, Func<string, string> accessTokenFor)
-        : this(logger, () => pin, accessTokenFor)
-    {
-    }
-
-    /// <param name="pin">Read at every check, so a PIN regenerated while the server runs applies at once.</param>
     public PinService(ILogger<PinService> logger, Func<string> pin, Func<string, string> accessTokenFor)
     {
         _logger = logger;

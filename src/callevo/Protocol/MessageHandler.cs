@@ -36,11 +36,9 @@ namespace callevo.Protocol
         // Plugin instance ID event (received on connection)
         public event EventHandler<InstanceIdEventArgs>? InstanceIdReceived;
 
-        public MessageHandler() { }
-
         /// <summary>
-        /// Feeds every line the socket receives into ProcessMessage. DI picks this constructor,
-        /// so the one MessageHandler singleton is joined to the SocketClient singleton once.
+        /// Feeds every line the socket receives into ProcessMessage, so the one MessageHandler
+        /// singleton is joined to the SocketClient singleton once.
         /// </summary>
         public MessageHandler(RemoteViewer.Networking.SocketClient client)
         {

@@ -64,6 +64,18 @@ namespace callevo.Tests
         }
 
         [Fact]
+        public async Task Two_connects_at_once_keep_one_connection_whose_replies_arrive()
+        {
+            using var rig = new PlayerRig();
+
+            Assert.Equal(new[] { true, true }, await Task.WhenAll(rig.ConnectAsync(), rig.ConnectAsync()).WaitAsync(TimeSpan.FromSeconds(20)));
+
+            await rig.After<string>(() => rig.Controller.PingAsync(), l => l.Contains("\"context\":\"pong\""));
+            Assert.Single(rig.Player.Received("player"));
+            Assert.True(rig.Client.IsConnected);
+        }
+
+        [Fact]
         public async Task Ping_gets_pong_and_the_client_reconnects_after_the_player_restarts()
         {
             using var rig = new PlayerRig();

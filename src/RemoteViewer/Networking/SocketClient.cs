@@ -25,6 +25,9 @@ namespace RemoteViewer.Networking
         // One write at a time: a StreamWriter throws when a second async write starts before the
         // first has finished, and SendMessageAsync then drops the link.
         private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
+        // One connect at a time: a second connect at start-up would dispose the first's TcpClient
+        // or start a second receive thread on the same link.
+        private readonly SemaphoreSlim _connectLock = new SemaphoreSlim(1, 1);
         private Thread? _receiveThread;
         /// <summary>
         /// Created once per instance and cancelled only in Dispose. Every receive thread started by
@@ -216,6 +219,25 @@ namespace RemoteViewer.Networking
         {
             ThrowIfDisposed();
 
+            await _connectLock.WaitAsync();
+            try
+            {
+                // A connect to the target already connected keeps that link.
+                if (_isConnected && _connectedHost == host && _connectedPort == port)
+                {
+                    return true;
+                }
+
+                return await ConnectLockedAsync(host, port, skipHandshake);
+            }
+            finally
+            {
+                _connectLock.Release();
+            }
+        }
+
+        private async Task<bool> ConnectLockedAsync(string host, int port, bool skipHandshake)
+        {
             // Switching targets first tears down the current socket without scheduling an
             // auto-reconnect to the old one.
             if (_isConnected)
@@ -285,8 +307,9 @@ namespace RemoteViewer.Networking
                 ConnectionChanged?.Invoke(this, true);
                 Connected?.Invoke(this, EventArgs.Empty);
 
-                // Start receive thread
-                _receiveThread = new Thread(() => ReceiveLoop(_disposeCts!.Token))
+                // Start receive thread, reading this connection's reader only
+                var reader = _reader;
+                _receiveThread = new Thread(() => ReceiveLoop(reader, _disposeCts!.Token))
                 {
                     IsBackground = true,
                     Name = "SocketClient.ReceiveLoop"
@@ -647,8 +670,11 @@ namespace RemoteViewer.Networking
         /// <summary>
         /// Background thread loop to receive messages from server
         /// </summary>
-        private void ReceiveLoop(CancellationToken cancellationToken)
+        private void ReceiveLoop(StreamReader reader, CancellationToken cancellationToken)
         {
+            // A loop whose connection has been replaced leaves the new one alone.
+            bool current() => _isConnected && _reader == reader;
+
             try
             {
                 // The loop blocks in ReadLine, so it notices Disconnect only when closing the
@@ -659,18 +685,18 @@ namespace RemoteViewer.Networking
                 // NetworkActivity and MessageReceived are raised on this background thread.
                 // Windows Forms subscribers must marshal to the UI thread before touching
                 // controls.
-                while (_isConnected && _reader != null && !cancellationToken.IsCancellationRequested)
+                while (current() && !cancellationToken.IsCancellationRequested)
                 {
                     try
                     {
-                        string? line = _reader.ReadLine();
+                        string? line = reader.ReadLine();
 
                         // Null means the server closed its side, and this path asks for
                         // auto-reconnect.
                         if (line == null)
                         {
                             // Connection closed
-                            if (_isConnected)
+                            if (current())
                             {
                                 Logger.Info("Connection closed by server");
                                 Disconnect(allowAutoReconnect: true);
@@ -758,7 +784,7 @@ namespace RemoteViewer.Networking
                         // Covers both a broken connection and the 30 s ReceiveTimeout, and both
                         // disconnect with auto-reconnect.
                         Logger.Warn($"Connection lost: {ioEx.Message}");
-                        if (_isConnected)
+                        if (current())
                         {
                             Disconnect(allowAutoReconnect: true);
                         }
@@ -770,7 +796,7 @@ namespace RemoteViewer.Networking
             {
                 // An exception thrown by a MessageReceived or NetworkActivity subscriber escapes
                 // the inner IOException catch and ends the loop here.
-                if (_isConnected)
+                if (current())
                 {
                     Logger.Error(ex, "Receive loop error");
                 }
@@ -779,7 +805,7 @@ namespace RemoteViewer.Networking
             {
                 // Reached after cancellation by Dispose or a non-IO exception while still flagged
                 // connected. Teardown then happens without auto-reconnect.
-                if (_isConnected)
+                if (current())
                 {
                     Disconnect(allowAutoReconnect: false);
                 }

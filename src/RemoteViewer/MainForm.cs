@@ -34,6 +34,7 @@ public class MainForm : Form
     private Label lblConnection;
     private Button btnConnect;
     private Button btnFavorites;
+    private Button btnConnections;
     private Button btnDiscover;
     private Button btnLyrics;
     private Button btnLog;
@@ -201,6 +202,8 @@ public class MainForm : Form
         btnConnect.Click += (s, e) => Run(() => _viewModel.ToggleConnectionAsync());
         btnFavorites = NewButton("⭐ Favorites", 100);
         btnFavorites.Click += (s, e) => ShowFavorites();
+        btnConnections = NewButton("🔌 Saved", 80);
+        btnConnections.Click += (s, e) => ShowConnections();
         btnDiscover = NewButton("📡 Find", 80);
         btnDiscover.Click += (s, e) => Run(DiscoverAsync);
         btnLyrics = NewButton("🎤 Lyrics", 85);
@@ -218,9 +221,10 @@ public class MainForm : Form
 
         connectionPanel.Controls.AddRange(new Control[]
         {
-            lblDevice, lblConnection, btnConnect, btnFavorites, btnDiscover, btnLyrics, btnLog, btnZoom, volumeControl
+            lblDevice, lblConnection, btnConnect, btnFavorites, btnConnections, btnDiscover, btnLyrics, btnLog, btnZoom, volumeControl
         });
         toolTip.SetToolTip(btnFavorites, "Pick a saved or scanned player");
+        toolTip.SetToolTip(btnConnections, "Saved connections: add, test, delete or connect, and set the default");
         toolTip.SetToolTip(btnDiscover, "Find players on the network");
         toolTip.SetToolTip(btnZoom, "Zoom the Now Playing view");
 
@@ -651,6 +655,13 @@ public class MainForm : Form
         {
             Run(() => ConnectToAsync(dialog.SelectedHost, dialog.SelectedPort));
         }
+    }
+
+    private void ShowConnections()
+    {
+        using var dialog = new ConnectionsDialog(_viewModel.ConnectionManager);
+        _themeManager.ApplyThemeToForm(dialog);
+        dialog.ShowDialog(TopLevelControl as Form);
     }
 
     private async Task ConnectToAsync(string host, int port)

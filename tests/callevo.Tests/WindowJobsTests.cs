@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using RemoteViewer;
 using RemoteViewer.Networking;
+using callevo.Data.Repositories;
 using callevo.Services;
 using callevo.Testing;
 using callevo.UX;
@@ -280,6 +281,67 @@ public class WindowJobsTests
             gallery.Close();
             await Task.Yield();
         });
+    });
+
+    [Fact]
+    public void SavedConnectionsAreAddedTestedMadeDefaultDeletedAndConnectedFromNowPlaying() => UiThread.Run(() =>
+    {
+        var configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "callevo-connections-" + Guid.NewGuid().ToString("N")));
+        try
+        {
+            using var player = new StandIn();
+            var deadPort = TestPorts.Free();
+            using (var app = new App())
+            {
+                var table = app.Services.GetRequiredService<IConnectionRepository>();
+                string Rows() => string.Join(", ", table.GetAllAsync().GetAwaiter().GetResult().OrderBy(c => c.Id).Select(c => $"{c.Name}:{c.Port}{(c.IsDefault ? "*" : "")}"));
+                WhileModal(() => app.Click(app.NowPlaying, "btnConnections"), async () =>
+                {
+                    var dialog = Application.OpenForms.OfType<ConnectionsDialog>().Single();
+                    var status = app.Field<Label>(dialog, "lblStatus");
+                    void Press(string button) => app.Field<Button>(dialog, button).PerformClick();
+                    void Pick(string name) => app.Field<ListView>(dialog, "lstConnections").Items.Cast<ListViewItem>().Single(i => i.Text == name).Selected = true;
+                    foreach (var (name, port) in new[] { ("Den", player.Port), ("Attic", deadPort) })
+                    {
+                        app.Field<TextBox>(dialog, "txtName").Text = name;
+                        app.Field<TextBox>(dialog, "txtPort").Text = port.ToString();
+                        Assert.False(app.Field<Button>(dialog, "btnAdd").Enabled, "Add with an empty host");
+                        app.Field<TextBox>(dialog, "txtHost").Text = "127.0.0.1";
+                        Press("btnAdd");
+                        await Until(() => status.Text == $"Added connection: {name}", name + " added");
+                    }
+                    Assert.Equal($"Den:{player.Port}, Attic:{deadPort}", Rows());
+
+                    Pick("Den");
+                    Press("btnTest");
+                    await Until(() => status.Text == "Connection test successful for Den", "Den tested");
+                    Pick("Attic");
+                    Press("btnTest");
+                    await Until(() => status.Text == "Connection test failed for Attic", "Attic tested");
+
+                    Pick("Den");
+                    Press("btnSetDefault");
+                    await Until(() => Rows() == $"Den:{player.Port}*, Attic:{deadPort}", "Den default");
+                    Pick("Attic");
+                    Press("btnDelete");
+                    await Until(() => Rows() == $"Den:{player.Port}*", "Attic deleted");
+
+                    Pick("Den");
+                    Press("btnConnect");
+                    await Until(() => app.Field<SocketClient>(app.NowPlaying, "_client").RemoteEndpoint == $"127.0.0.1:{player.Port}", "connected to Den");
+                    await Until(() => !app.Field<Button>(dialog, "btnDelete").Enabled, "no Delete while connected");
+                    dialog.Close();
+                });
+            }
+
+            using var restarted = new App();
+            Assert.True(restarted.Pump(() => restarted.Field<SocketClient>(restarted.NowPlaying, "_client").RemoteEndpoint == $"127.0.0.1:{player.Port}"), "auto-connected to the default");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+        }
     });
 
     #region Harness

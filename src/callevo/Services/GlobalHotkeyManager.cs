@@ -135,8 +135,12 @@ namespace callevo.Services
         /// </summary>
         public void LoadDefaultHotkeys()
         {
-            // Standard ids are 1 to 7 and initiator ids start at 1000. They cannot collide as long
-            // as the defaults stay below 1000.
+            // Nothing is registered while global hotkeys are turned off in Settings.
+            if (!_appSettings.EnableGlobalHotkeys)
+                return;
+
+            // Standard ids start at 1 (one per default or enabled saved binding) and initiator ids
+            // at 1000. They cannot collide as long as the standard ones stay below 1000.
             LoadStandardHotkeys();
 
             // Załaduj skróty dla akcji prowadzącego
@@ -148,6 +152,13 @@ namespace callevo.Services
         /// </summary>
         private void LoadStandardHotkeys()
         {
+            // A reload releases the standard ids of the previous load first.
+            foreach (var hotkeyId in _registeredHotkeys.Keys.Where(id => id < 1000).ToList())
+            {
+                UnregisterHotkey(hotkeyId);
+                _registeredHotkeys.Remove(hotkeyId);
+            }
+
             // Domyślne skróty
             var defaults = new[]
             {
@@ -216,8 +227,22 @@ namespace callevo.Services
                 }
             };
 
+            // The saved bindings (Settings -> Hotkeys -> Customize) replace the defaults when any
+            // are saved; only the enabled ones are registered.
+            var hotkeys = _appSettings.HotkeyBindings.Count > 0
+                ? _appSettings.HotkeyBindings.Where(h => h.IsEnabled).Select((h, i) => new HotkeyBinding
+                {
+                    Id = i + 1,
+                    Name = h.Name,
+                    Description = h.Description,
+                    Modifiers = h.GetModifiers(),
+                    Key = h.Key,
+                    Action = h.Action
+                }).ToArray()
+                : defaults;
+
             // Załaduj domyślne skróty klawiszowe
-            foreach (var hotkey in defaults)
+            foreach (var hotkey in hotkeys)
             {
                 // The entry is stored before registering so that RegisterHotkey finds it and
                 // updates it.

@@ -2260,6 +2260,9 @@ namespace callevo.UX
                             }
                             hotkeyList.Items.Add(item);
                         }
+
+                        // The manager registers the saved bindings at once, without a restart.
+                        _globalHotkeyManager?.LoadDefaultHotkeys();
                     }
                 }
             };

@@ -10,9 +10,11 @@ using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using QRCoder;
 using RemoteViewer;
 using RemoteViewer.Models;
+using RemoteViewer.Networking;
 using callevo.Data;
 using callevo.Data.Entities;
 using callevo.Services;
@@ -23,8 +25,8 @@ namespace callevo.Tests;
 
 /// <summary>
 /// The Settings tab's jobs, from the program's start (App): the toolbar, the General tab's
-/// options, logging, PartyMode and its invite dialog, the Database tab. Message boxes the code
-/// shows are answered by MessageBoxes.
+/// options, logging, custom hotkeys, PartyMode and its invite dialog, the Database tab. Message
+/// boxes the code shows are answered by MessageBoxes.
 /// </summary>
 public class SettingsJobsTests
 {
@@ -231,6 +233,49 @@ public class SettingsJobsTests
         Assert.Equal(0, DatabaseUtilities.GetStatsAsync().GetAwaiter().GetResult().TrackCount);
         AddTracks(app, Track("Crossing", 3));
         Assert.Equal(1, DatabaseUtilities.GetStatsAsync().GetAwaiter().GetResult().TrackCount);
+    });
+
+    [Fact]
+    public void CustomizedHotkeysAreRegisteredAndReachThePlayerUnlessTurnedOff() => UiThread.Run(() =>
+    {
+        using var player = new StandIn();
+        JObject saved;
+        using (var app = new App(player.Port))
+        {
+            app.Click(app.NowPlaying, "btnConnect");
+            Assert.True(app.Pump(() => app.Services.GetRequiredService<SocketClient>().IsConnected), "connected");
+            var view = OpenSettings(app, 1);
+            var failure = WhenShown<HotkeyCustomizationDialog>(dialog =>
+            {
+                var list = app.Find<ListView>(dialog, l => true);
+                foreach (var (name, key) in new[] { ("Play/Pause", Keys.P), ("Next Track", Keys.N) })
+                {
+                    list.Items.Cast<ListViewItem>().Single(i => i.Text == name).Selected = true;
+                    app.Raise(app.Find<TextBox>(dialog, t => true), "OnKeyDown", new KeyEventArgs(key | Keys.Control | Keys.Alt));
+                }
+                app.Find<Button>(dialog, b => b.Text.Contains("Save")).PerformClick();
+            });
+            app.Find<Button>(view, b => b.Text.Contains("Customize Hotkeys")).PerformClick();
+            if (failure.Value != null) ExceptionDispatchInfo.Capture(failure.Value).Throw();
+
+            // Without a restart: each combination is registered, and its WM_HOTKEY reaches the player.
+            var hotkeys = app.Services.GetRequiredService<IGlobalHotkeyManager>().GetRegisteredHotkeys();
+            foreach (var (key, context) in new[] { (Keys.P, "playerplaypause"), (Keys.N, "playernext") })
+            {
+                var id = hotkeys.Single(h => h.Value.Key == key && h.Value.Modifiers == (ModifierKeys.Control | ModifierKeys.Alt)).Key;
+                app.Raise(app.Window, "WndProc", Message.Create(app.Window.Handle, 0x0312, (IntPtr)id, IntPtr.Zero));
+                Assert.True(app.Pump(() => player.Received(context).Count == 1), context);
+            }
+
+            Check(app, view, "Enable Global Hotkeys").Checked = false;
+            using (new MessageBoxes(DialogResult.OK))
+                Toolbar(app, view, "Save Settings").PerformClick();
+            saved = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "settings.json")));
+        }
+
+        // Started again with the saved settings: nothing is registered.
+        using var restarted = new App(player.Port, saved);
+        Assert.Empty(restarted.Services.GetRequiredService<IGlobalHotkeyManager>().GetRegisteredHotkeys());
     });
 
     #region Harness

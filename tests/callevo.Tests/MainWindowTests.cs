@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -68,6 +69,17 @@ public class MainWindowTests
 
         app.Key(Keys.Control | Keys.D1);
         Assert.Equal(0, tabs.SelectedIndex);
+
+        // Alt+Left/Alt+Right typed with the tab strip focused move one step through the visited
+        // tabs from each tab, not one more by the strip's own arrow keys.
+        app.Key(Keys.Control | Keys.D2);
+        app.Key(Keys.Control | Keys.D4);
+        tabs.Focus();
+        foreach (var (key, index) in new[] { (Left, 1), (Left, 0), (Left, 2), (Left, 4), (Left, 0), (Right, 4), (Right, 2), (Right, 0), (Right, 1), (Right, 3) })
+        {
+            Press(app, 0xffe9, key);
+            Assert.Equal(index, tabs.SelectedIndex);
+        }
     });
 
     [Fact]
@@ -215,6 +227,36 @@ public class MainWindowTests
     }
 
     private static void OnUiThread(Action test) => UiThread.Run(test);
+
+    private const int Left = 0xff51, Right = 0xff53;
+
+    /// <summary>
+    /// Types a key chord through the X server (XTest) into the window, so it arrives as a typed
+    /// key does: at the focused control, with Mono's modifier state set.
+    /// </summary>
+    private static void Press(App app, params int[] keysyms)
+    {
+        var display = XOpenDisplay(null);
+        try
+        {
+            XSetInputFocus(display, app.Window.Handle, 1, IntPtr.Zero);
+            foreach (var k in keysyms) XTestFakeKeyEvent(display, XKeysymToKeycode(display, (IntPtr)k), true, IntPtr.Zero);
+            foreach (var k in keysyms.Reverse()) XTestFakeKeyEvent(display, XKeysymToKeycode(display, (IntPtr)k), false, IntPtr.Zero);
+            XSync(display, false);
+        }
+        finally
+        {
+            XCloseDisplay(display);
+        }
+        app.Pump(() => false, 300);
+    }
+
+    [DllImport("libX11")] private static extern IntPtr XOpenDisplay(string? name);
+    [DllImport("libX11")] private static extern int XCloseDisplay(IntPtr display);
+    [DllImport("libX11")] private static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
+    [DllImport("libX11")] private static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+    [DllImport("libX11")] private static extern int XSync(IntPtr display, bool discard);
+    [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool isPress, IntPtr delay);
 
     #endregion
 }

@@ -540,18 +540,23 @@ public class TabbedMainForm : Form
                 // are not handled. The manager raises TabChanged, which moves the tab control.
                 case Keys.D1:
                     _navigationManager.NavigateToTab(NavigationTab.NowPlaying);
+                    e.Handled = e.SuppressKeyPress = true;
                     break;
                 case Keys.D2:
                     _navigationManager.NavigateToTab(NavigationTab.Queue);
+                    e.Handled = e.SuppressKeyPress = true;
                     break;
                 case Keys.D3:
                     _navigationManager.NavigateToTab(NavigationTab.Playlists);
+                    e.Handled = e.SuppressKeyPress = true;
                     break;
                 case Keys.D4:
                     _navigationManager.NavigateToTab(NavigationTab.Library);
+                    e.Handled = e.SuppressKeyPress = true;
                     break;
                 case Keys.D5:
                     _navigationManager.NavigateToTab(NavigationTab.Settings);
+                    e.Handled = e.SuppressKeyPress = true;
                     break;
             }
         }
@@ -586,10 +591,12 @@ public class TabbedMainForm : Form
                 case Keys.Left:
                     if (_navigationManager.CanNavigateBack)
                         _navigationManager.NavigateBack();
+                    e.Handled = e.SuppressKeyPress = true;
                     break;
                 case Keys.Right:
                     if (_navigationManager.CanNavigateForward)
                         _navigationManager.NavigateForward();
+                    e.Handled = e.SuppressKeyPress = true;
                     break;
             }
         }

@@ -301,24 +301,31 @@ namespace PlayerStub
                     break;
 
                 // Transport
+                // Each transport command is answered with the player state it leaves.
                 case "playerplay":
                     Play(o);
+                    Reply(_state);
                     break;
                 case "playerpause":
                     Pause(o);
+                    Reply(_state);
                     break;
                 case "playerplaypause":
                     if (_state == "playing") Pause(o); else Play(o);
+                    Reply(_state);
                     break;
                 case "playerstop":
                     Stop(o);
+                    Reply(_state);
                     break;
                 case "playernext":
                     Next(o, finished: false);
+                    Reply(_state);
                     break;
                 case "playerprevious":
                     if (_queue.Count > 0)
                         PlayIndex(o, _index > 0 ? _index - 1 : _repeat == "all" ? _queue.Count - 1 : 0);
+                    Reply(_state);
                     break;
 
                 // Volume and modes
@@ -335,6 +342,11 @@ namespace PlayerStub
                     StatusChanged(o);
                     break;
                 case "playermute":
+                    if (Str(data) == "")
+                    {
+                        Reply(_mute);
+                        break;
+                    }
                     _mute = Toggle(data, _mute);
                     StatusChanged(o);
                     break;
@@ -445,6 +457,7 @@ namespace PlayerStub
                     if (tracks.Count == 0) { Error("no known path"); break; }
                     var where = Str(data?["action"] ?? data?["queue"]).ToLowerInvariant();
                     Insert(o, tracks, where == "next" || where == "now" ? "next" : "last", where == "now" || Str(data?["play"]) == "true");
+                    Reply(new { success = true, total = _queue.Count });
                     break;
                 case "libraryqueuetrack":
                     var track = Find(Str(data?["filePath"] ?? data?["path"]));
@@ -479,12 +492,20 @@ namespace PlayerStub
                     var rated = Find(Str(data?["path"]));
                     var stars = Dbl(data?["rating"]);
                     if (rated == null || stars == null) Error("path and rating are required");
-                    else SetRating(o, rated, stars.Value);
+                    else
+                    {
+                        SetRating(o, rated, stars.Value);
+                        Reply(new { success = true, path = rated.Src, rating = rated.Rating });
+                    }
                     break;
                 case "librarysetlove":
                     var loved = Find(Str(data?["path"]));
                     if (loved == null) Error("no known path");
-                    else SetLove(o, loved, Str(data?["status"]).ToLowerInvariant());
+                    else
+                    {
+                        SetLove(o, loved, Str(data?["status"]).ToLowerInvariant());
+                        Reply(new { success = true, path = loved.Src, loved = loved.Loved });
+                    }
                     break;
                 case "librarysubscribe":
                     s.Events.Clear();
@@ -725,11 +746,16 @@ namespace PlayerStub
             if (track == Current) o.Add(new Outgoing { Line = Line("nowplayinglfmrating", track.Loved == "L") });
         }
 
-        /// <summary>Runs an initiator-action script; the stand-in knows sndKeys(keys).</summary>
+        /// <summary>Runs an initiator-action script; the stand-in knows sndKeys(keys) and delay(ms).</summary>
         private object RunAction(string script)
         {
             var match = Regex.Match(script, @"^\s*(\w+)\s*\((.*)\)\s*$");
             if (!match.Success) return new { success = false, message = $"cannot parse '{script}'" };
+            if (match.Groups[1].Value.Equals("delay", StringComparison.OrdinalIgnoreCase) && int.TryParse(match.Groups[2].Value.Trim(), out var ms))
+            {
+                Thread.Sleep(ms);
+                return new { success = true, message = $"waited {ms} ms" };
+            }
             if (!match.Groups[1].Value.Equals("sndKeys", StringComparison.OrdinalIgnoreCase))
                 return new { success = false, message = $"unknown command {match.Groups[1].Value}" };
             Console.WriteLine($"keys: {match.Groups[2].Value}");

@@ -317,6 +317,7 @@ namespace callevo.Tests
     {
         private Process? _process;
         private readonly string? _library;
+        private readonly int _discoveryPort;
         private readonly System.Collections.Concurrent.ConcurrentQueue<string> _received = new();
 
         public string Host { get; }
@@ -339,10 +340,11 @@ namespace callevo.Tests
 
         public static JObject Library => JObject.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(ExePath)!, "library.json")));
 
-        public StandIn(string host = "127.0.0.1", int port = 0, string? library = null)
+        public StandIn(string host = "127.0.0.1", int port = 0, string? library = null, int discoveryPort = 0)
         {
             Host = host;
             _library = library;
+            _discoveryPort = discoveryPort;
             if (!Start(port)) throw new InvalidOperationException($"stand-in did not start on {host}:{port}");
         }
 
@@ -370,7 +372,7 @@ namespace callevo.Tests
         private bool Start(int port)
         {
             var library = _library == null ? "" : $" --library \"{_library}\"";
-            var info = new ProcessStartInfo("mono", $"\"{ExePath}\" --host {Host} --port {port} --discovery-port 0{library} --parent-pid {Process.GetCurrentProcess().Id}")
+            var info = new ProcessStartInfo("mono", $"\"{ExePath}\" --host {Host} --port {port} --discovery-port {_discoveryPort}{library} --parent-pid {Process.GetCurrentProcess().Id}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

@@ -202,19 +202,31 @@ public class WindowJobsTests
     [Fact]
     public void ProtocolTestDialogRunsAgainstTheStandInAndReports() => UiThread.Run(() =>
     {
-        var player = new StandIn(library: StandInLibrary);
+        // The discovery check probes port 45345 at the tester's multicast address: here a loopback
+        // address of the stand-in's own, so another stand-in on 45345 is no clash.
+        var host = $"127.0.0.{new Random().Next(2, 255)}";
+        var player = new StandIn(host, library: StandInLibrary, discoveryPort: 45345);
         var playerStopped = false;
-        using var app = new App(player.Port);
-        string? report = null;
+        using var app = new App(player.Port, new JObject { ["LastConnection"] = new JObject { ["Host"] = host }, ["ProtocolTesterMulticastAddress"] = host });
+        var reports = new List<string>();
         try
         {
             WhileModal(() => app.Key(Keys.Control | Keys.Shift | Keys.Alt | Keys.T), async () =>
             {
                 var dialog = Application.OpenForms.OfType<ProtocolTestDialog>().Single();
-                Assert.Equal("127.0.0.1", app.Field<TextBox>(dialog, "_hostBox").Text);
+                Assert.Equal(host, app.Field<TextBox>(dialog, "_hostBox").Text);
                 Assert.Equal(player.Port, (int)app.Field<NumericUpDown>(dialog, "_portBox").Value);
                 var output = app.Field<RichTextBox>(dialog, "_outputBox");
                 var status = app.Field<Label>(dialog, "_statusLabel");
+                void Saved() => reports.AddRange(output.Lines.Where(l => l.StartsWith("Auto-saved: ")).Select(l => l.Substring(12)));
+
+                // Only the checks that contradict the handshake check or the app's own protocol fail
+                // (README).
+                app.Field<Button>(dialog, "_runButton").PerformClick();
+                await Until(() => status.Text.StartsWith("Complete: "), "full run complete", 90);
+                Saved();
+                Assert.Equal(new[] { "Protocol Negotiation v4", "Protocol Negotiation v4.5", "Extended Metadata Negotiation" },
+                    app.Field<ProtocolTester.TestReport>(dialog, "_lastReport").Results.Where(r => !r.Success).Select(r => r.TestName));
 
                 app.Field<Button>(dialog, "_runButton").PerformClick();
                 await Until(() => output.Text.Contains("Plugin Version: PASS") && output.Text.Contains("Player Status: PASS"), "tests answered", 30);
@@ -225,15 +237,15 @@ public class WindowJobsTests
                 playerStopped = true;
                 await Until(() => status.Text.StartsWith("Complete: "), "run complete", 90);
                 Assert.Contains("Sync error:", output.Text);
-                report = output.Lines.Single(l => l.StartsWith("Auto-saved: ")).Substring(12);
-                Assert.Contains($"Host:             127.0.0.1:{player.Port}", File.ReadAllText(report));
+                Saved();
+                Assert.Contains($"Host:             {host}:{player.Port}", File.ReadAllText(reports.Last()));
                 dialog.Close();
             });
         }
         finally
         {
             if (!playerStopped) player.Dispose();
-            if (report != null) File.Delete(report);
+            reports.ForEach(File.Delete);
         }
     });
 

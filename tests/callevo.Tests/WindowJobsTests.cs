@@ -16,6 +16,7 @@ using callevo.Data.Repositories;
 using callevo.Services;
 using callevo.Testing;
 using callevo.UX;
+using callevo.ViewModels;
 using Xunit;
 
 namespace callevo.Tests;
@@ -347,8 +348,17 @@ public class WindowJobsTests
                 });
             }
 
+            using var other = new StandIn();
             using var restarted = new App();
-            Assert.True(restarted.Pump(() => restarted.Field<SocketClient>(restarted.NowPlaying, "_client").RemoteEndpoint == $"127.0.0.1:{player.Port}"), "auto-connected to the default");
+            var client = restarted.Field<SocketClient>(restarted.NowPlaying, "_client");
+            var saved = restarted.Services.GetRequiredService<EnhancedMainViewModel>().ConnectionManager;
+            Assert.True(restarted.Pump(() => saved.StatusMessage == "Connected successfully" && client.RemoteEndpoint == $"127.0.0.1:{player.Port}"), "auto-connected to the default");
+
+            // Another player picked as in Favorites shows as itself, not as the saved default.
+            restarted.Raise(restarted.NowPlaying, "ConnectToAsync", "127.0.0.1", other.Port);
+            Assert.True(restarted.Pump(() => client.IsConnected && client.RemoteEndpoint == $"127.0.0.1:{other.Port}"), "switched");
+            restarted.Pump(() => false, 300);
+            Assert.EndsWith($":{other.Port}", restarted.Field<Label>(restarted.NowPlaying, "lblConnection").Text);
         }
         finally
         {

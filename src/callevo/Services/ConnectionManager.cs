@@ -271,6 +271,14 @@ namespace callevo.Services
 
         private void OnSocketConnected(object? sender, EventArgs e)
         {
+            // A connect to another target from another path (Favorites, Find) is not the saved
+            // connection: it is neither reported nor reconnected as that one.
+            var current = CurrentConnection;
+            if (current != null && _socketClient.RemoteEndpoint != $"{current.Host}:{current.Port}")
+            {
+                CurrentConnection = null;
+            }
+
             IsConnected = true;
             // A successful connect from any path restores the full reconnect budget for the next
             // drop.

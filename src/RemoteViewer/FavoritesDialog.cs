@@ -299,11 +299,11 @@ public class FavoritesDialog : Form
                                 {
                                     // The task body runs on a pool thread, so list updates are
                                     // posted to the UI thread.
-                                    BeginInvoke(() => lstDiscovered.Items.Add($"{ip}:{port}"));
+                                    PostToUi(() => lstDiscovered.Items.Add($"{ip}:{port}"));
                                 }
                             }
                             
-                            BeginInvoke(() =>
+                            PostToUi(() =>
                             {
                                 if (scanProgress.Value < scanProgress.Maximum)
                                     scanProgress.Value = progress;
@@ -321,6 +321,21 @@ public class FavoritesDialog : Form
         {
             btnScan.Enabled = true;
             scanProgress.Visible = false;
+        }
+    }
+
+    private void PostToUi(Action action)
+    {
+        try
+        {
+            if (!IsDisposed && IsHandleCreated)
+            {
+                BeginInvoke(action);
+            }
+        }
+        catch (InvalidOperationException)
+        {
+            // The dialog was closed while a scan was still running.
         }
     }
 

@@ -251,6 +251,7 @@ namespace RemoteViewer.Networking
             private readonly DateTime _startTime;
             private DateTime _lastActivityTime;
             private int _totalBytes;
+            private readonly object _syncRoot = new object();
 
             public string ContentType { get; }
 
@@ -274,13 +275,16 @@ namespace RemoteViewer.Networking
                 if (index < 0 || index >= _totalChunks)
                     return false;
 
-                if (_receivedChunks[index])
-                    return true; // Already received
+                lock (_syncRoot)
+                {
+                    if (_receivedChunks[index])
+                        return true; // Already received
 
-                _chunks[index] = data;
-                _receivedChunks[index] = true;
-                _totalBytes += data.Length;
-                _lastActivityTime = DateTime.UtcNow;
+                    _chunks[index] = data;
+                    _receivedChunks[index] = true;
+                    _totalBytes += data.Length;
+                    _lastActivityTime = DateTime.UtcNow;
+                }
 
                 return true;
             }
@@ -301,23 +305,26 @@ namespace RemoteViewer.Networking
             /// </summary>
             public byte[] GetCompleteData()
             {
-                if (!IsComplete())
-                    return null;
-
-                var completeData = new byte[_totalBytes];
-                int offset = 0;
-
-                for (int i = 0; i < _totalChunks; i++)
+                lock (_syncRoot)
                 {
-                    var chunk = _chunks[i];
-                    if (chunk != null)
-                    {
-                        Array.Copy(chunk, 0, completeData, offset, chunk.Length);
-                        offset += chunk.Length;
-                    }
-                }
+                    if (!IsComplete())
+                        return null;
 
-                return completeData;
+                    var completeData = new byte[_totalBytes];
+                    int offset = 0;
+
+                    for (int i = 0; i < _totalChunks; i++)
+                    {
+                        var chunk = _chunks[i];
+                        if (chunk != null)
+                        {
+                            Array.Copy(chunk, 0, completeData, offset, chunk.Length);
+                            offset += chunk.Length;
+                        }
+                    }
+
+                    return completeData;
+                }
             }
 
             /// <summary>

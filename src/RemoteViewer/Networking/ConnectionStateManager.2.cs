@@ -160,7 +160,10 @@ namespace RemoteViewer.Networking
             
             // The count is raised before connecting, so attempt numbers in events and logs start
             // at 1.
-            _reconnectAttempts++;
+            lock (_reconnectLock)
+            {
+                _reconnectAttempts++;
+            }
             Logger.Info($"Attempting reconnection {_reconnectAttempts}/{MaxReconnectAttempts} to {_lastHost}:{_lastPort}");
             // After the increment, NextDelayMs is the pause that follows if this attempt fails,
             // e.g. attempt 1 reports 2000 ms.
@@ -192,14 +195,22 @@ namespace RemoteViewer.Networking
                     Logger.Warn($"Reconnection attempt {_reconnectAttempts} failed");
                     // A failed connect schedules the next attempt, or ends the cycle once the
                     // limit is reached.
-                    ScheduleReconnection();
+                    lock (_reconnectLock)
+                    {
+                        if (_isReconnecting)
+                            ScheduleReconnection();
+                    }
                 }
             }
             catch (Exception ex)
             {
                 Logger.Error(ex, $"Reconnection attempt {_reconnectAttempts} failed with exception");
                 // An exception is treated the same as a failed connect.
-                ScheduleReconnection();
+                lock (_reconnectLock)
+                {
+                    if (_isReconnecting)
+                        ScheduleReconnection();
+                }
             }
         }
         

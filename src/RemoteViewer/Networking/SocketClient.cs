@@ -304,8 +304,6 @@ namespace RemoteViewer.Networking
                 // Must be true before the receive thread starts, because the loop ends as soon as
                 // it reads false.
                 _isConnected = true;
-                ConnectionChanged?.Invoke(this, true);
-                Connected?.Invoke(this, EventArgs.Empty);
 
                 // Start receive thread, reading this connection's reader only
                 var reader = _reader;
@@ -328,7 +326,6 @@ namespace RemoteViewer.Networking
                     catch (Exception ex)
                     {
                         Logger.Error(ex, "Handshake failed during connection");
-                        _isConnected = false;
                         Disconnect(allowAutoReconnect: false);
                         return false;
                     }
@@ -336,9 +333,10 @@ namespace RemoteViewer.Networking
                 else
                 {
                     Logger.Info("Skipping handshake (debug mode)");
+                    ConnectionChanged?.Invoke(this, true);
+                    Connected?.Invoke(this, EventArgs.Empty);
                 }
 
-                ConnectionChanged?.Invoke(this, true);
                 Logger.Info("Connected successfully");
                 return true;
             }

@@ -52,6 +52,7 @@ namespace RemoteViewer
                 if (messageHandler != null)
                 {
                     messageHandler.PlaylistDataReceived += OnPlaylistDataReceived;
+                    this.Disposed += (s, e) => messageHandler.PlaylistDataReceived -= OnPlaylistDataReceived;
                 }
             }
         }
@@ -268,6 +269,7 @@ namespace RemoteViewer
             {
                 _themeManager.ApplyThemeToForm(this);
                 _themeManager.ThemeChanged += OnThemeChanged;
+                Disposed += (s, e) => _themeManager.ThemeChanged -= OnThemeChanged;
             }
         }
 

@@ -82,6 +82,7 @@ namespace RemoteViewer.UX.Controls
                 
                 // Calculate position from track bar value
                 int newPosition = (int)((trackBar.Value / 1000.0) * _totalDurationMs);
+                _currentPositionMs = newPosition;
                 
                 // Trigger seek event
                 UserSeeked?.Invoke(this, newPosition);

@@ -355,7 +355,7 @@ namespace callevo.Protocol
 
             // Lyrics come from the "lyrics" field when present. Otherwise the token's own text is
             // used. Only the length is logged, not the text.
-            var lyrics = data["lyrics"]?.ToString() ?? data.ToString() ?? "";
+            var lyrics = (data as JObject)?["lyrics"]?.ToString() ?? data.ToString() ?? "";
             Logger.Debug($"Received lyrics: {lyrics.Length} chars");
 
             // Update NowPlayingStateService to cache the lyrics
@@ -384,9 +384,9 @@ namespace callevo.Protocol
             var eventArgs = new LibraryDataEventArgs
             {
                 DataType = dataType,
-                Offset = data["offset"]?.Value<int>() ?? 0,
-                Limit = data["limit"]?.Value<int>() ?? 0,
-                Total = data["total"]?.Value<int>() ?? 0,
+                Offset = (data as JObject)?["offset"]?.Value<int>() ?? 0,
+                Limit = (data as JObject)?["limit"]?.Value<int>() ?? 0,
+                Total = (data as JObject)?["total"]?.Value<int>() ?? 0,
                 Data = new List<object>()
             };
 
@@ -416,7 +416,7 @@ namespace callevo.Protocol
                 JArray? itemsArray = null;
 
                 // Try different ways to extract items array
-                if (data["data"] is JArray dataArray)
+                if ((data as JObject)?["data"] is JArray dataArray)
                 {
                     itemsArray = dataArray;
                     Logger.Debug($"HandleLibraryData: Found items in data['data'] - {itemsArray.Count} items");
@@ -480,19 +480,19 @@ namespace callevo.Protocol
                                 // "artist" is read first, then "name". Failing both, the item's
                                 // own text is used as the name, which is how a bare string item
                                 // becomes an artist.
-                                if (item["artist"] != null)
+                                if (item is JObject && item["artist"] != null)
                                 {
                                     artistName = item["artist"]?.ToString();
                                 }
                                 else
                                 {
-                                    artistName = item?["name"]?.ToString() ?? item?.ToString();
+                                    artistName = (item as JObject)?["name"]?.ToString() ?? item?.ToString();
                                 }
 
-                                var albumCount = item?["albumCount"]?.Value<int>() ?? item?["AlbumCount"]?.Value<int>() ?? 0;
+                                var albumCount = (item as JObject)?["albumCount"]?.Value<int>() ?? (item as JObject)?["AlbumCount"]?.Value<int>() ?? 0;
                                 // Track count prefers "count", then "trackCount", then "Count". If
                                 // none is present it is 0.
-                                var trackCount = item?["count"]?.Value<int>() ?? item?["trackCount"]?.Value<int>() ?? item?["Count"]?.Value<int>() ?? 0;
+                                var trackCount = (item as JObject)?["count"]?.Value<int>() ?? (item as JObject)?["trackCount"]?.Value<int>() ?? (item as JObject)?["Count"]?.Value<int>() ?? 0;
                                 eventArgs.Data.Add(new
                                 {
                                     Artist = artistName,
@@ -549,25 +549,25 @@ namespace callevo.Protocol
                                 string? genreName = null;
                                 // The genre name tries "genre", "name" and "Genre" in turn, then
                                 // the item's own text. An empty result becomes "".
-                                if (item["genre"] != null)
+                                if (item is JObject && item["genre"] != null)
                                 {
                                     genreName = item["genre"]?.ToString();
                                 }
                                 else
                                 {
                                     // Try other possible field names
-                                    genreName = item?["name"]?.ToString() ?? item?["Genre"]?.ToString() ?? item?.ToString();
+                                    genreName = (item as JObject)?["name"]?.ToString() ?? (item as JObject)?["Genre"]?.ToString() ?? item?.ToString();
                                 }
                                 if (string.IsNullOrEmpty(genreName)) genreName = "";
 
                                 var genreObj = new
                                 {
                                     Genre = genreName,
-                                    TrackCount = item?["count"]?.Value<int>()
-                                        ?? item?["Count"]?.Value<int>()
+                                    TrackCount = (item as JObject)?["count"]?.Value<int>()
+                                        ?? (item as JObject)?["Count"]?.Value<int>()
                                         ?? 0,
-                                    ArtistCount = item?["artistCount"]?.Value<int>()
-                                        ?? item?["ArtistCount"]?.Value<int>()
+                                    ArtistCount = (item as JObject)?["artistCount"]?.Value<int>()
+                                        ?? (item as JObject)?["ArtistCount"]?.Value<int>()
                                         ?? 0
                                 };
                                 eventArgs.Data.Add(genreObj);
@@ -615,13 +615,13 @@ namespace callevo.Protocol
             var eventArgs = new QueueDataEventArgs
             {
                 QueueItems = new List<QueueItem>(),
-                CurrentIndex = data["playingIndex"]?.Value<int>() ?? -1,
-                TotalTracks = data["total"]?.Value<int>() ?? data["count"]?.Value<int>() ?? 0
+                CurrentIndex = (data as JObject)?["playingIndex"]?.Value<int>() ?? -1,
+                TotalTracks = (data as JObject)?["total"]?.Value<int>() ?? (data as JObject)?["count"]?.Value<int>() ?? 0
             };
 
             // Try to handle both direct tracks array and nested data structure
-            var tracks = data?["data"] as JArray ?? 
-                        data?["tracks"] as JArray ??
+            var tracks = (data as JObject)?["data"] as JArray ?? 
+                        (data as JObject)?["tracks"] as JArray ??
                         data as JArray;
 
             if (tracks != null)
@@ -747,8 +747,8 @@ namespace callevo.Protocol
             // IsMuted is false when "mute" is absent.
             var eventArgs = new VolumeEventArgs
             {
-                Volume = data["volume"]?.Value<int>() ?? data.Value<int>(),
-                IsMuted = data["mute"]?.Value<bool>() ?? false
+                Volume = (data as JObject)?["volume"]?.Value<int>() ?? data.Value<int>(),
+                IsMuted = (data as JObject)?["mute"]?.Value<bool>() ?? false
             };
 
             VolumeChanged?.Invoke(this, eventArgs);
@@ -766,10 +766,10 @@ namespace callevo.Protocol
             // cached.
             var eventArgs = new PlayStateEventArgs
             {
-                State = data["state"]?.ToString() ?? data.ToString() ?? "",
-                Shuffle = data["shuffle"]?.Value<bool>() ?? false,
-                Repeat = data["repeat"]?.ToString() ?? "none",
-                Scrobble = data["scrobble"]?.Value<bool>() ?? false
+                State = (data as JObject)?["state"]?.ToString() ?? data.ToString() ?? "",
+                Shuffle = (data as JObject)?["shuffle"]?.Value<bool>() ?? false,
+                Repeat = (data as JObject)?["repeat"]?.ToString() ?? "none",
+                Scrobble = (data as JObject)?["scrobble"]?.Value<bool>() ?? false
             };
 
             // Update NowPlayingStateService
@@ -786,7 +786,7 @@ namespace callevo.Protocol
             // touched.
             var eventArgs = new PlayStateEventArgs
             {
-                Shuffle = data["shuffle"]?.Value<bool>() ?? data.Value<bool>()
+                Shuffle = (data as JObject)?["shuffle"]?.Value<bool>() ?? data.Value<bool>()
             };
 
             PlayStateChanged?.Invoke(this, eventArgs);
@@ -799,7 +799,7 @@ namespace callevo.Protocol
             // Only Repeat is set. The cache is not touched.
             var eventArgs = new PlayStateEventArgs
             {
-                Repeat = data["repeat"]?.ToString() ?? data.ToString() ?? "none"
+                Repeat = (data as JObject)?["repeat"]?.ToString() ?? data.ToString() ?? "none"
             };
 
             PlayStateChanged?.Invoke(this, eventArgs);

@@ -327,7 +327,13 @@ namespace callevo.Services
                     OnStatusChanged($"Auto-connection to {defaultConnection?.Name ?? defaultConnection?.Host ?? "unknown"} error (attempt {attemptNumber}): {ex.Message}, retrying in {retryDelay.TotalSeconds:F0} seconds", false,
                                    defaultConnection, attemptNumber, _maxRetryAttempts);
 
-                    _retryTimer.Change(retryDelay, Timeout.InfiniteTimeSpan);
+                    try
+                    {
+                        _retryTimer.Change(retryDelay, Timeout.InfiniteTimeSpan);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                 }
                 else
                 {

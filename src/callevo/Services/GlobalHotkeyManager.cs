@@ -256,10 +256,16 @@ namespace callevo.Services
         /// </summary>
         private void LoadInitiatorActionHotkeys()
         {
+            foreach (var oldId in _registeredHotkeys.Keys.Where(id => id >= 1000).ToList())
+            {
+                UnregisterHotkey(oldId);
+                _registeredHotkeys.Remove(oldId);
+            }
+
             if (_appSettings.InitiatorActions?.Count > 0)
             {
-                // The counter restarts on every load. Three actions take 1000 to 1002. A reload
-                // with two actions overwrites 1000 and 1001, and 1002 stays in the dictionary.
+                // The counter restarts on every load. Entries from an earlier load are released
+                // and removed above, so no old id stays in the dictionary.
                 int nextId = 1000; // Start ID for initiator actions
 
                 foreach (var action in _appSettings.InitiatorActions.Where(a => 
@@ -337,10 +343,15 @@ namespace callevo.Services
                         break;
                     default:
                         // Try to parse as Keys
-                        if (Enum.TryParse<Keys>(part, true, out var parsedKey))
+                        if (part.Length == 1 && part[0] >= '0' && part[0] <= '9')
+                        {
+                            key = Keys.D0 + (part[0] - '0');
+                        }
+                        else if (Enum.TryParse<Keys>(part, true, out var parsedKey))
                         {
                             // The last part that parses as a key wins, so "Ctrl+A+B" gives B.
-                            // Numeric parts parse as raw values, so "65" gives Keys.A.
+                            // Single digits map to the digit keys. Other numeric parts parse as
+                            // raw values, so "65" gives Keys.A.
                             key = parsedKey;
                         }
                         break;

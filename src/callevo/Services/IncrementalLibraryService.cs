@@ -572,7 +572,9 @@ namespace callevo.Services
             
             foreach (var dataType in dataTypes)
             {
-                await UpdateSyncMetadata(dataType, 0, 0, cancellationToken);
+                var existing = await _context.SyncMetadata
+                    .FirstOrDefaultAsync(m => m.DataType == dataType, cancellationToken);
+                await UpdateSyncMetadata(dataType, existing?.TotalCount ?? 0, 0, cancellationToken);
             }
         }
         

@@ -448,6 +448,7 @@ namespace callevo.Services
             }
             catch (Exception ex)
             {
+                Logger.Error(ex, $"SyncTracksAsync: Track sync failed - {ex.Message}");
                 _syncProgress?.Report(new LibrarySyncProgress { Category = "Tracks", Status = $"Error: {ex.Message}", IsComplete = true });
             }
             finally
@@ -745,8 +746,6 @@ namespace callevo.Services
                 {
                     Logger.Error(ex, $"HandleArtistData: Failed to save artists: {ex.Message}");
                     Logger.Error(ex, $"HandleArtistData: Stack trace: {ex.StackTrace}");
-                    // Rethrowing skips the page completion below.
-                    throw;
                 }
             }
 
@@ -793,8 +792,15 @@ namespace callevo.Services
 
             if (albums.Any())
             {
-                await _libraryRepository.AddAlbumsAsync(albums);
-                Logger.Info($"HandleAlbumData: Batch saved {albums.Count} albums");
+                try
+                {
+                    await _libraryRepository.AddAlbumsAsync(albums);
+                    Logger.Info($"HandleAlbumData: Batch saved {albums.Count} albums");
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, $"HandleAlbumData: Failed to save albums - {ex.Message}");
+                }
                 OnSyncProgress("Syncing Albums", e.Offset + albums.Count, e.Total, $"{albums.Count} items");
             }
 
@@ -868,12 +874,19 @@ namespace callevo.Services
 
             if (tracks.Any())
             {
-                await _libraryRepository.AddTracksAsync(tracks);
-                Logger.Info($"HandleTrackData: Batch saved {tracks.Count} tracks");
+                try
+                {
+                    await _libraryRepository.AddTracksAsync(tracks);
+                    Logger.Info($"HandleTrackData: Batch saved {tracks.Count} tracks");
 
-                // Verify save by counting
-                var count = await _libraryRepository.GetTracksCountAsync();
-                Logger.Info($"HandleTrackData: Total tracks in database after save: {count}");
+                    // Verify save by counting
+                    var count = await _libraryRepository.GetTracksCountAsync();
+                    Logger.Info($"HandleTrackData: Total tracks in database after save: {count}");
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, $"HandleTrackData: Failed to save tracks - {ex.Message}");
+                }
 
                 OnSyncProgress("Syncing Tracks", e.Offset + tracks.Count, e.Total, $"{tracks.Count} items");
             }

@@ -235,7 +235,7 @@ namespace callevo.Services
                     StatusBarBackground = Color.FromArgb(12, 28, 50), // Darker blue
 
                     BorderColor = Color.FromArgb(0, 100, 120),       // Medium cyan
-                    SelectionBackground = Color.FromArgb(0, 229, 255, 60), // Cyan with transparency
+                    SelectionBackground = Color.FromArgb(60, 0, 229, 255), // Cyan with transparency
                     SelectionText = Color.FromArgb(255, 255, 255),   // White
 
                     IsDarkTheme = true
@@ -269,8 +269,8 @@ namespace callevo.Services
                     ToolbarBackground = Color.FromArgb(28, 28, 38),  // Dark gray
                     StatusBarBackground = Color.FromArgb(22, 22, 30), // Darker gray
 
-                    BorderColor = Color.FromArgb(63, 81, 181, 100),  // Transparent indigo
-                    SelectionBackground = Color.FromArgb(63, 81, 181, 80), // Transparent indigo
+                    BorderColor = Color.FromArgb(100, 63, 81, 181),  // Transparent indigo
+                    SelectionBackground = Color.FromArgb(80, 63, 81, 181), // Transparent indigo
                     SelectionText = Color.White,
 
                     IsDarkTheme = true
@@ -304,8 +304,8 @@ namespace callevo.Services
                     ToolbarBackground = Color.FromArgb(30, 10, 40),  // Dark purple
                     StatusBarBackground = Color.FromArgb(25, 5, 35), // Very dark purple
 
-                    BorderColor = Color.FromArgb(255, 0, 255, 100),  // Transparent magenta
-                    SelectionBackground = Color.FromArgb(255, 0, 255, 60), // Transparent magenta
+                    BorderColor = Color.FromArgb(100, 255, 0, 255),  // Transparent magenta
+                    SelectionBackground = Color.FromArgb(60, 255, 0, 255), // Transparent magenta
                     SelectionText = Color.White,
 
                     IsDarkTheme = true
@@ -339,8 +339,8 @@ namespace callevo.Services
                     ToolbarBackground = Color.FromArgb(12, 18, 30),  // Dark blue
                     StatusBarBackground = Color.FromArgb(10, 15, 25), // Very dark blue
 
-                    BorderColor = Color.FromArgb(0, 255, 146, 80),   // Transparent aurora green
-                    SelectionBackground = Color.FromArgb(0, 255, 146, 50), // Transparent aurora green
+                    BorderColor = Color.FromArgb(80, 0, 255, 146),   // Transparent aurora green
+                    SelectionBackground = Color.FromArgb(50, 0, 255, 146), // Transparent aurora green
                     SelectionText = Color.White,
 
                     IsDarkTheme = true

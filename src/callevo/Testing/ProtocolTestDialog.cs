@@ -307,6 +307,7 @@ public class ProtocolTestDialog : Form
         _saveButton.Enabled = false;
         _progressBar.Visible = true;
         _outputBox.Clear();
+        _lastXmlComparison = null;
 
         // Host and port are read here, on the UI thread, before work moves to the background.
         var host = _hostBox.Text;
@@ -549,7 +550,8 @@ public class ProtocolTestDialog : Form
             // Blank lines are skipped, and the next non-empty line is taken as the reply to this
             // page request.
             do { line = await reader.ReadLineAsync(); }
-            while (string.IsNullOrEmpty(line));
+            while (line != null && line.Length == 0);
+            if (line == null) throw new IOException("Connection closed during library sync.");
 
             // The expected reply shape is {"data":{"data":[tracks],"total":n}}.
             var response = Newtonsoft.Json.Linq.JObject.Parse(line);

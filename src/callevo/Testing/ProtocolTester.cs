@@ -32,6 +32,12 @@ public class ProtocolTester : IDisposable
     private StreamWriter? _writer;
 
     /// <summary>
+    /// A read that outlived the deadline of the ReceiveAsync that started it. The reader allows one
+    /// read at a time, so the next read awaits this one and gets its line.
+    /// </summary>
+    private Task<string?>? _pendingLine;
+
+    /// <summary>
     ///     Log message event for UI display
     /// </summary>
     public event EventHandler<string>? LogMessage;
@@ -285,11 +291,11 @@ public class ProtocolTester : IDisposable
             var ariaResult = await TestAriaAvailabilityAsync(report.PluginVersion);
             _results.Add(ariaResult);
 
-            // Analyze backwards compatibility
-            GenerateBackwardsCompatibilityNotes(report);
-
             // Generate summary
             report.Results = _results;
+
+            // Analyze backwards compatibility
+            GenerateBackwardsCompatibilityNotes(report);
             report.TotalTests = _results.Count;
             // Skipped tests are counted as passed.
             report.PassedTests = _results.Count(r => r.Success);
@@ -337,6 +343,7 @@ public class ProtocolTester : IDisposable
             // No preamble, so the first request is not preceded by a byte-order mark.
             var encoding = new UTF8Encoding(false);
             _reader = new StreamReader(stream, encoding);
+            _pendingLine = null;
             // Each request is one JSON object on a CRLF-terminated line, sent as soon as it is
             // written.
             _writer = new StreamWriter(stream, encoding) { AutoFlush = true, NewLine = "\r\n" };
@@ -656,7 +663,8 @@ public class ProtocolTester : IDisposable
                 // added to the raw log. If no connection was ever opened, the null-forgiving
                 // access throws into the catch and fails the test.
                 await _writer!.WriteLineAsync(request);
-                var line = await _reader!.ReadLineAsync();
+                var line = await (_pendingLine ?? _reader!.ReadLineAsync());
+                _pendingLine = null;
 
                 if (string.IsNullOrEmpty(line))
                 {
@@ -1989,11 +1997,13 @@ public class ProtocolTester : IDisposable
 
         try
         {
-            // The deadline is tested only before each read. ReadLineAsync is not given the token,
-            // so a read that is already waiting for data is not ended by it.
+            // The wait for each read ends at the deadline. A read still waiting for data then is
+            // kept in _pendingLine, and the next read takes its line.
             while (!cts.Token.IsCancellationRequested)
             {
-                var line = await _reader.ReadLineAsync();
+                _pendingLine ??= _reader.ReadLineAsync();
+                var line = await _pendingLine.WaitAsync(cts.Token);
+                _pendingLine = null;
                 // Null here means the server closed the stream, so the loop stops at once instead
                 // of waiting out the timeout.
                 if (line == null)

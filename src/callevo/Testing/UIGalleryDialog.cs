@@ -259,7 +259,15 @@ public class UIGalleryDialog : Form
         // Set capture folder
         _captureFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "screenshots");
         // Does nothing if the folder exists. PNGs with the same names are overwritten on each run.
-        Directory.CreateDirectory(_captureFolder);
+        try
+        {
+            Directory.CreateDirectory(_captureFolder);
+        }
+        catch (Exception ex)
+        {
+            Log($"Failed to create capture folder: {ex.Message}");
+            return;
+        }
         // Cleared on each run so the counts and the report cover only this run.
         _captureResults.Clear();
         Log($"Capturing to: {_captureFolder}");
@@ -322,7 +330,14 @@ public class UIGalleryDialog : Form
         }
 
         // Write results file
-        WriteResultsFile();
+        try
+        {
+            WriteResultsFile();
+        }
+        catch (Exception ex)
+        {
+            Log($"Failed to write results file: {ex.Message}");
+        }
 
         var passed = _captureResults.Count(r => r.Success);
         var failed = _captureResults.Count(r => !r.Success);

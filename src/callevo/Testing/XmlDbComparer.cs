@@ -178,7 +178,8 @@ namespace callevo.Testing
                         CompareField(comparison, "Rating", xmlTrack.Rating.ToString(), dbTrack.Rating.ToString());
                         
                         // Duration comparison with tolerance (1 second)
-                        if (Math.Abs(xmlTrack.Duration - dbTrack.Duration) > 1000)
+                        if (Math.Abs(xmlTrack.Duration - dbTrack.Duration) > 1000 &&
+                            Math.Abs(xmlTrack.Duration * 1000 - dbTrack.Duration) > 1000)
                         {
                             comparison.Differences.Add(new TrackDifference
                             {
@@ -321,8 +322,8 @@ namespace callevo.Testing
 
                 if (long.TryParse(GetElementValue(trackEl, "Duration", "TotalTime", "Time"), out var duration))
                 {
-                    // Convert to ms if needed (MusicBee uses seconds sometimes)
-                    track.Duration = duration > 1000000 ? duration / 1000 : duration * 1000;
+                    // Kept as read; MusicBee uses seconds sometimes, which the comparison allows for
+                    track.Duration = duration;
                 }
 
                 int.TryParse(GetElementValue(trackEl, "PlayCount", "Plays", "Play Count"), out var playCount);

@@ -162,6 +162,7 @@ namespace callevo.UX.Controls
                 
             // Save current state before navigation
             navigationHistory.Push(new NavigationState(new List<BreadcrumbItem>(items)));
+            forwardHistory.Clear();
             
             // Each removed item takes two controls off the end: its label and the separator before
             // it. For example, three items (5 controls) cut to level 0 leave one label.

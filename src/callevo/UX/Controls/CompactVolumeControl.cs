@@ -190,9 +190,9 @@ namespace callevo.UX.Controls
                     Dock = DockStyle.Fill
                 };
 
-                // Also fires when code assigns the slider value, so showing the popup or changing
-                // Volume can run this handler.
-                _popupSlider.ValueChanged += (s, e) =>
+                // Raised only by user input on the slider, so showing the popup or changing
+                // Volume does not run this handler.
+                _popupSlider.Scroll += (s, e) =>
                 {
                     if (_isMuted)
                         IsMuted = false;

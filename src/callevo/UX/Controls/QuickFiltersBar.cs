@@ -235,8 +235,8 @@ namespace callevo.UX.Controls
 
         private void InitializeGenreList()
         {
-            // The list belongs to this control rather than the flow panel, so it can drop over the
-            // filters without being clipped or reflowed. BringToFront keeps it above the panel.
+            // The list belongs to this control rather than the flow panel, so it is not reflowed, and
+            // moves to the form when opened so the bar's bounds do not clip it. BringToFront keeps it above the panel.
             genreList = new CheckedListBox
             {
                 Font = new Font("Segoe UI", 8F),
@@ -253,6 +253,8 @@ namespace callevo.UX.Controls
             genreList.ItemCheck += OnGenreItemCheck;
             // Hides the drop-down as soon as focus moves elsewhere.
             genreList.Leave += (s, e) => genreList.Visible = false;
+            // Once opened it lives on the form, so it goes with this control rather than with its parent.
+            Disposed += (s, e) => genreList.Dispose();
             this.Controls.Add(genreList);
             genreList.BringToFront();
         }
@@ -281,7 +283,10 @@ namespace callevo.UX.Controls
             {
                 // Converts the button's bottom-left corner through screen coordinates so the list
                 // opens directly beneath the button.
-                genreList.Location = filterPanel.PointToClient(btn.PointToScreen(new Point(0, btn.Height)));
+                Control host = (Control)FindForm() ?? this;
+                if (genreList.Parent != host) host.Controls.Add(genreList);
+                genreList.Location = host.PointToClient(btn.PointToScreen(new Point(0, btn.Height)));
+                genreList.BringToFront();
                 genreList.Visible = !genreList.Visible;
                 if (genreList.Visible) genreList.Focus();
             }
@@ -371,8 +376,11 @@ namespace callevo.UX.Controls
         public void SetGenres(IEnumerable<string> genres)
         {
             // Replaces every genre and drops existing check marks. A null sequence throws.
+            bool hadSelection = SelectedGenres.Count > 0;
             genreList.Items.Clear();
+            SelectedGenres.Clear();
             genreList.Items.AddRange(genres.ToArray());
+            if (hadSelection) OnFilterChanged(this, EventArgs.Empty);
         }
     }
 

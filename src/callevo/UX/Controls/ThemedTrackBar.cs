@@ -118,7 +118,7 @@ namespace callevo.UX.Controls
             }
 
             // Calculate thumb position
-            float thumbPercent = (float)(_value - _minimum) / (_maximum - _minimum);
+            float thumbPercent = _maximum == _minimum ? 0f : (float)(_value - _minimum) / (_maximum - _minimum);
             // Centres the thumb on the value's track position, e.g. 50 of 0–100 on that track
             // gives 8 + 92 - 8 = 92.
             int thumbX = trackLeft + (int)(trackWidth * thumbPercent) - thumbRadius;
@@ -142,7 +142,7 @@ namespace callevo.UX.Controls
                     // evenly, e.g. 0–100 with step 30 marks 0, 30, 60 and 90.
                     for (int tick = _minimum; tick <= _maximum; tick += TickFrequency)
                     {
-                        float tickPercent = (float)(tick - _minimum) / (_maximum - _minimum);
+                        float tickPercent = _maximum == _minimum ? 0f : (float)(tick - _minimum) / (_maximum - _minimum);
                         int tickX = trackLeft + (int)(trackWidth * tickPercent);
                         int tickTop = trackY + trackHeight + 2;
                         int tickBottom = tickTop + 3;

@@ -31,6 +31,11 @@ namespace callevo.UX.Controls
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         private static extern int GetScrollPos(IntPtr hWnd, int nBar);
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+
+        private const int LVM_SCROLL = 0x1000 + 20;
+
         private const int SB_VERT = 1;
 
         /// <summary>
@@ -289,7 +294,12 @@ namespace callevo.UX.Controls
             _currentScrollPosition += step;
 
             // 스크롤 위치 업데이트
-            SetScrollPos(Handle, SB_VERT, (int)_currentScrollPosition, true);
+            int rowDelta = (int)_currentScrollPosition - GetScrollPos(Handle, SB_VERT);
+            if (rowDelta != 0 && VirtualListSize > 0)
+            {
+                int rowHeight = GetItemRect(0).Height;
+                SendMessage(Handle, LVM_SCROLL, IntPtr.Zero, (IntPtr)(rowDelta * rowHeight));
+            }
             Invalidate();
         }
 
@@ -457,7 +467,7 @@ namespace callevo.UX.Controls
                 // disposed control.
                 _smoothScrollTimer?.Stop();
                 _smoothScrollTimer?.Dispose();
-                _virtualItems?.Clear();
+                _virtualItems = null;
                 _itemCache?.Clear();
             }
             base.Dispose(disposing);

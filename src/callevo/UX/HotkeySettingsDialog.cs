@@ -67,7 +67,7 @@ namespace callevo.UX
             dgvHotkeys = new DataGridView
             {
                 Location = new System.Drawing.Point(12, 140),
-                Size = new System.Drawing.Size(800, 420),
+                Size = new System.Drawing.Size(800, 370),
                 AllowUserToAddRows = false,
                 AllowUserToDeleteRows = false,
                 SelectionMode = DataGridViewSelectionMode.FullRowSelect,
@@ -213,6 +213,7 @@ namespace callevo.UX
                         Description = action.Description ?? "",
                         CallevoHotkey = action.Hotkey ?? "",
                         MusicBeeHotkey = ExtractSendKeysFromScript(action.ActionScript ?? ""),
+                        OriginalScript = action.ActionScript ?? "",
                         IsEnabled = action.IsEnabled,
                         IsBuiltIn = false
                     });
@@ -271,6 +272,22 @@ namespace callevo.UX
             return "";
         }
 
+        private string ApplySendKeysToScript(string script, string keys)
+        {
+            const string marker = "sndKeys(";
+            int startIdx = script.IndexOf(marker);
+            if (startIdx >= 0)
+            {
+                startIdx += marker.Length;
+                int endIdx = script.IndexOf(")", startIdx);
+                if (endIdx >= startIdx)
+                    return script.Substring(0, startIdx) + keys + script.Substring(endIdx);
+            }
+            if (string.IsNullOrEmpty(script) && !string.IsNullOrEmpty(keys))
+                return $"sndKeys({keys})";
+            return script;
+        }
+
         private void BtnResetDefaults_Click(object? sender, EventArgs e)
         {
             var result = MessageBox.Show(
@@ -306,15 +323,15 @@ namespace callevo.UX
                         Name = mapping.Action,
                         Description = mapping.Description,
                         Hotkey = mapping.CallevoHotkey,
-                        ActionScript = $"sndKeys({mapping.MusicBeeHotkey})",
+                        ActionScript = ApplySendKeysToScript(mapping.OriginalScript, mapping.MusicBeeHotkey),
                         IsEnabled = mapping.IsEnabled,
                         IsGlobal = true
                     });
                 }
             }
 
-            // Replaces the whole list with only the custom rows, and every ActionScript is
-            // rewritten as "sndKeys(...)", so any other script text is dropped.
+            // Replaces the whole list with only the custom rows; only the sndKeys(...) argument of
+            // each ActionScript is updated, and other script text is kept.
             _settings.InitiatorActions = initiatorActions;
             _settings.Save();
 
@@ -334,6 +351,7 @@ namespace callevo.UX
             public string Description { get; set; } = "";
             public string CallevoHotkey { get; set; } = "";
             public string MusicBeeHotkey { get; set; } = "";
+            internal string OriginalScript { get; set; } = "";
             public bool IsEnabled { get; set; } = true;
             /// <summary>
             /// Defaults to true, so custom rows must set it to false or Save skips them.

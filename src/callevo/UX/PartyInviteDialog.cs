@@ -280,7 +280,8 @@ public class PartyInviteDialog : Form
             // 260x260.
             var qrBytesPng = qrCode.GetGraphic(10);
             using var ms = new MemoryStream(qrBytesPng);
-            _qrImage = Image.FromStream(ms);
+            using var loaded = Image.FromStream(ms);
+            _qrImage = new Bitmap(loaded);
             _qrPictureBox.Image = _qrImage;
         }
         catch (Exception ex)

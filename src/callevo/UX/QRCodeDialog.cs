@@ -207,7 +207,8 @@ public class QRCodeDialog : Form
             // 280x280.
             var qrBytesPng = qrCode.GetGraphic(10);
             using var ms = new MemoryStream(qrBytesPng);
-            _qrImage = Image.FromStream(ms);
+            using var loadedImage = Image.FromStream(ms);
+            _qrImage = new Bitmap(loadedImage);
             _qrPictureBox.Image = _qrImage;
         }
         catch (Exception ex)

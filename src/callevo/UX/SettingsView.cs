@@ -1122,12 +1122,12 @@ namespace callevo.UX
             }
         }
 
-        private async void ResetDatabase()
+        private void ResetDatabase()
         {
             try
             {
                 // Errors are reported here and not rethrown to the caller.
-                await DatabaseUtilities.ResetDatabaseAsync();
+                Task.Run(() => DatabaseUtilities.ResetDatabaseAsync()).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {

@@ -718,7 +718,8 @@ namespace callevo.ViewModels;
                     // art.
                     var bytes = Convert.FromBase64String(base64Data);
                     using var ms = new MemoryStream(bytes);
-                    Track.AlbumArt = Image.FromStream(ms);
+                    using var img = Image.FromStream(ms);
+                    Track.AlbumArt = new Bitmap(img);
                     StatusMessage = "Album art loaded";
                 }
                 else

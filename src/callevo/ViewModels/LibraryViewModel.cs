@@ -43,6 +43,8 @@ public class LibraryViewModel : INotifyPropertyChanged
     private int _selectedTabIndex;
     private int _currentPage;
     private int _syncProgressValue;
+    private int _searchVersion;
+    private readonly SemaphoreSlim _searchGate = new SemaphoreSlim(1, 1);
 
     /// <summary>
     /// Every load asks the service for offset 0 with this count, so one call returns all rows.
@@ -67,10 +69,13 @@ public class LibraryViewModel : INotifyPropertyChanged
             {
                 // Runs only when the value actually changed. Nothing awaits this task, so errors
                 // are logged here.
+                var version = Interlocked.Increment(ref _searchVersion);
                 _ = Task.Run(async () =>
                 {
-                    try { await PerformSearchAsync(); }
+                    await _searchGate.WaitAsync();
+                    try { if (version == Volatile.Read(ref _searchVersion)) await PerformSearchAsync(); }
                     catch (Exception ex) { Logger.Error(ex, "Search failed"); }
+                    finally { _searchGate.Release(); }
                 });
             }
         }
@@ -293,19 +298,19 @@ public class LibraryViewModel : INotifyPropertyChanged
             switch (SelectedTabIndex)
             {
                 case 0:
-                    await LoadArtistsAsync(append: true);
+                    await LoadArtistsAsync(append: false);
                     break;
                 case 1:
-                    await LoadAlbumsAsync(append: true);
+                    await LoadAlbumsAsync(append: false);
                     break;
                 case 2:
-                    await LoadTracksAsync(append: true);
+                    await LoadTracksAsync(append: false);
                     break;
                 case 3:
-                    await LoadGenresAsync(append: true);
+                    await LoadGenresAsync(append: false);
                     break;
                 case 4:
-                    await LoadPlaylistsAsync(append: true);
+                    await LoadPlaylistsAsync(append: false);
                     break;
             }
         }
@@ -326,7 +331,10 @@ public class LibraryViewModel : INotifyPropertyChanged
         // awaited call makes sure the caller gets a completed reload, even if the query was
         // already empty.
         SearchQuery = string.Empty;
-        await LoadCurrentTabDataAsync();
+        Interlocked.Increment(ref _searchVersion);
+        await _searchGate.WaitAsync();
+        try { await LoadCurrentTabDataAsync(); }
+        finally { _searchGate.Release(); }
     }
     
     public async Task ClearCacheAsync()

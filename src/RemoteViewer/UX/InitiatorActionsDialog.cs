@@ -187,7 +187,9 @@ public class InitiatorActionsDialog : Form
                     modifiers |= HotkeyModifiers.Win;
                     break;
                 default:
-                    if (Enum.TryParse<Keys>(part, true, out var parsed))
+                    if (part.Length == 1 && part[0] >= '0' && part[0] <= '9')
+                        key = Keys.D0 + (part[0] - '0');
+                    else if (Enum.TryParse<Keys>(part, true, out var parsed))
                         key = parsed;
                     break;
             }

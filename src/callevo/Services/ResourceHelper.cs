@@ -71,7 +71,8 @@ public static class ResourceHelper
             
             if (stream != null)
             {
-                var img = Image.FromStream(stream);
+                using var loaded = Image.FromStream(stream);
+                var img = new Bitmap(loaded);
                 stream.Dispose();
                 return img;
             }
@@ -80,7 +81,8 @@ public static class ResourceHelper
             var stream2 = Assembly.GetManifestResourceStream($"assets.{resourceName}");
             if (stream2 != null)
             {
-                var img = Image.FromStream(stream2);
+                using var loaded = Image.FromStream(stream2);
+                var img = new Bitmap(loaded);
                 stream2.Dispose();
                 return img;
             }

@@ -223,6 +223,7 @@ public class DialogTests
     [InlineData("CTRL ALT", "is not a hotkey")]
     [InlineData("CTRL ALT B", "already used by RIA2")]
     [InlineData("Ctrl+Alt+Space", "already used by Play/Pause")]
+    [InlineData("CTRL ALT 0", "already used by Mute")]
     public void InitiatorActions_RefusesUnusableHotkeys(string hotkey, string message)
     {
         UiThread.Run(() =>

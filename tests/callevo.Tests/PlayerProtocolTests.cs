@@ -11,6 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using RemoteViewer;
 using RemoteViewer.Networking;
+using callevo.Models;
 using callevo.Protocol;
 using callevo.Services;
 using callevo.ViewModels;
@@ -37,10 +38,14 @@ namespace callevo.Tests
             var vm = rig.ViewModel;
             vm.Connection.Host = rig.Player.Host;
             vm.Connection.Port = rig.Player.Port;
+            var connectedIn = new List<NetState>();
+            rig.Client.Connected += (_, _) => connectedIn.Add(rig.Client.ConnectionState);
 
             var id = await rig.After<InstanceIdEventArgs>(async () => Assert.True(await vm.ConnectAsync()));
 
             Assert.Equal(NetState.Connected, rig.Client.ConnectionState);
+            // Raised once, after the handshake.
+            Assert.Equal(NetState.Connected, Assert.Single(connectedIn));
             Assert.Equal((string)Lib["instanceId"]!, id.InstanceId);
             Assert.True(await PlayerRig.Eventually(() => vm.Player.PluginVersion == (string)Lib["pluginVersion"]!
                 && vm.Player.PluginInstanceId == id.InstanceId && vm.Player.Volume == (int)Lib["volume"]!));
@@ -130,6 +135,11 @@ namespace callevo.Tests
             Assert.True(await PlayerRig.Eventually(() => vm.Player.IsShuffled));
             await rig.Controller.SetRepeatAsync(RepeatMode.One);
             Assert.True(await PlayerRig.Eventually(() => vm.Player.RepeatMode == RepeatMode.One));
+
+            // A bare value as the data is the status itself.
+            var handler = rig.Get<MessageHandler>();
+            await rig.After<VolumeEventArgs>(async () => handler.ProcessMessage("{\"context\":\"volume\",\"data\":55}"), e => e.Volume == 55);
+            await rig.After<PlayStateEventArgs>(async () => handler.ProcessMessage("{\"context\":\"playerrepeat\",\"data\":\"all\"}"), e => e.Repeat == "all");
         }
 
         [Fact]
@@ -250,6 +260,11 @@ namespace callevo.Tests
             var data = JObject.Parse(reply)["data"]!;
             Assert.True((bool)data["success"]!);
             Assert.Contains(action.ActionScript!.Split('(', ')')[1], (string)data["message"]!);
+
+            // A reload with fewer actions leaves none of the earlier ones; a digit is the digit key.
+            rig.Settings.InitiatorActions = new List<InitiatorAction> { new InitiatorAction { Name = "One", Hotkey = "CTRL ALT 1", ActionScript = "sndKeys(1)", IsEnabled = true, IsGlobal = true } };
+            hotkeys.LoadDefaultHotkeys();
+            Assert.Equal(Keys.D1, hotkeys.GetRegisteredHotkeys().Single(h => h.Key >= 1000).Value.Key);
         }
 
         [Fact]

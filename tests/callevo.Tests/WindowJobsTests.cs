@@ -202,6 +202,31 @@ public class WindowJobsTests
     });
 
     [Fact]
+    public async Task ProtocolTesterStopsWaitingForASilentPlayerAndKeepsItsLateReply()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        using var tester = new ProtocolTester();
+        Task<T> Call<T>(string method, params object[] args) =>
+            (Task<T>)typeof(ProtocolTester).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tester, args)!;
+        var connected = Call<bool>("ConnectAsync", "127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port);
+        using var player = await listener.AcceptTcpClientAsync();
+        listener.Stop();
+        Assert.True(await connected);
+
+        // No reply: the wait ends at its deadline.
+        var silent = Call<string?>("ReceiveAsync", "pong", 300);
+        Assert.Same(silent, await Task.WhenAny(silent, Task.Delay(10000)));
+        Assert.Null(await silent);
+
+        // A reply that comes later is read by the next wait.
+        var line = "{\"context\":\"pong\",\"data\":\"\"}";
+        var bytes = System.Text.Encoding.UTF8.GetBytes(line + "\r\n");
+        await player.GetStream().WriteAsync(bytes, 0, bytes.Length);
+        Assert.Equal(line, await Call<string?>("ReceiveAsync", "pong", 5000));
+    }
+
+    [Fact]
     public void ProtocolTestDialogRunsAgainstTheStandInAndReports() => UiThread.Run(() =>
     {
         // The discovery check probes port 45345 at the tester's multicast address: here a loopback

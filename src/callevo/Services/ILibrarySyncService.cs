@@ -1,110 +1,90 @@
-using callevo.Data.Entities;
 using callevo.Protocol;
 
 namespace callevo.Services;
 
 /// <summary>
-/// Represents the progress of a library sync operation.
+/// Interface for managing library event synchronization with the Party Mode server.
+/// Handles subscription status, event processing, and activity logging.
 /// </summary>
-public class LibrarySyncProgress {
+public interface ILibrarySyncService
+{
     /// <summary>
-    /// Category being synced: "artist", "album", or "genre".
+    /// Event raised when a track's metadata is updated
     /// </summary>
-    public string Category { get; set; } = "";
+    event EventHandler<LibrarySyncUpdateEventArgs> TrackUpdated;
 
     /// <summary>
-    /// Number of items processed so far.
+    /// Event raised when a new track is added to the library
     /// </summary>
-    public int Current { get; set; }
+    event EventHandler<LibrarySyncUpdateEventArgs> TrackAdded;
 
     /// <summary>
-    /// Total number of items to process.
+    /// Event raised when a track is removed from the library
     /// </summary>
-    public int Total { get; set; }
+    event EventHandler<LibrarySyncUpdateEventArgs> TrackRemoved;
 
     /// <summary>
-    /// Whether the sync is complete.
+    /// Event raised when subscription status changes
     /// </summary>
-    public bool IsComplete { get; set; }
+    event EventHandler<LibrarySubscriptionStatusEventArgs> SubscriptionStatusChanged;
 
     /// <summary>
-    /// Status message describing current operation.
+    /// Current subscription status
     /// </summary>
-    public string Status { get; set; } = "";
+    bool IsSubscribed { get; }
 
     /// <summary>
-    /// Percentage complete (0-100).
+    /// Events currently subscribed to
     /// </summary>
-    public double PercentComplete => Total > 0 ? (double)Current / Total * 100 : 0;
-}
-
-/// <summary>
-/// Event args for library sync status updates.
-/// </summary>
-public class LibrarySyncUpdateEventArgs : EventArgs {
-    /// <summary>
-    /// The track that was updated/added/removed.
-    /// Null for Removed operations if track data not available.
-    /// </summary>
-    public CachedTrack? Track { get; set; }
+    IReadOnlyList<string> SubscribedEvents { get; }
 
     /// <summary>
-    /// The file path of the affected track.
+    /// Total number of events processed in current session
     /// </summary>
-    public string FilePath { get; set; } = "";
+    int EventsProcessed { get; }
 
     /// <summary>
-    /// The type of update that occurred.
+    /// Timestamp of last successful sync
     /// </summary>
-    public string UpdateType { get; set; } = "";
+    DateTime? LastSyncTime { get; }
 
     /// <summary>
-    /// Timestamp of when the event was processed.
+    /// Timestamp when subscription was started
     /// </summary>
-    public DateTime Timestamp { get; set; } = DateTime.Now;
-}
-
-/// <summary>
-/// Represents a single sync activity entry for logging.
-/// </summary>
-public class SyncActivityEntry {
-    /// <summary>
-    /// When the event was received.
-    /// </summary>
-    public DateTime Timestamp { get; set; }
+    DateTime? SubscriptionStartTime { get; }
 
     /// <summary>
-    /// Type of event (TagChanged, FileAdded, FileDeleted).
+    /// Recent sync activity log entries
     /// </summary>
-    public string EventType { get; set; } = "";
+    IReadOnlyList<SyncActivityEntry> ActivityLog { get; }
 
     /// <summary>
-    /// File path of the affected track.
+    /// Process a library subscription status change
     /// </summary>
-    public string FilePath { get; set; } = "";
+    Task HandleSubscriptionAsync(LibrarySubscriptionEventArgs args);
 
     /// <summary>
-    /// Description of what was changed.
+    /// Process a library tag change event
     /// </summary>
-    public string Description { get; set; } = "";
+    Task HandleTagChangedAsync(LibraryTagChangedEventArgs args);
 
     /// <summary>
-    /// Track info after the change (if available).
+    /// Process a library file added event
     /// </summary>
-    public string TrackInfo { get; set; } = "";
-}
-
-/// <summary>
-/// Event args for subscription status changes.
-/// </summary>
-public class LibrarySubscriptionStatusEventArgs : EventArgs {
-    /// <summary>
-    /// Whether the subscription is active.
-    /// </summary>
-    public bool IsSubscribed { get; set; }
+    Task HandleFileAddedAsync(LibraryFileAddedEventArgs args);
 
     /// <summary>
-    /// List of subscribed events.
+    /// Process a library file deleted event
     /// </summary>
-    public List<string> Events { get; set; } = new();
+    Task HandleFileDeletedAsync(LibraryFileDeletedEventArgs args);
+
+    /// <summary>
+    /// Process a library rating change event
+    /// </summary>
+    Task HandleRatingChangedAsync(LibraryRatingChangedEventArgs args);
+
+    /// <summary>
+    /// Process a play count change event
+    /// </summary>
+    Task HandlePlayCountChangedAsync(LibraryPlayCountChangedEventArgs args);
 }

@@ -59,7 +59,7 @@ public class TabbedMainForm : Form
     private AdvancedQueueView queueControl;  // Enhanced queue with tabs and drag-and-drop
     private global::RemoteViewer.PlaylistView playlistsControl;
     private LibraryView libraryControl;      // Library browser with search
-    private SettingsView settingsControl;    // Phase 2.4 Settings View
+    private SettingsView settingsControl;    // Settings View
     /// <summary>
     /// _forceExit is set only by the tray Exit handler. _isShowingExitDialog guards OnFormClosing
     /// against re-entry while its modal dialog is open.
@@ -1124,7 +1124,7 @@ public class TabbedMainForm : Form
     }
 
     /// <summary>
-    /// Initialize PartyMode web server (Phase 3)
+    /// Initialize PartyMode web server
     /// </summary>
     private async Task InitializePartyModeAsync()
     {

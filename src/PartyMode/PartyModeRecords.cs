@@ -20,4 +20,4 @@ public record AdminAnalyticsInfo(int TotalRequestsToday, int UniqueSessions, int
 public record TopTrackEntry(string TrackTitle, string TrackArtist, int RequestCount);
 
 /// <summary>A JSON body with a single "value" member.</summary>
-public record ValueResponse2<T>(T Value);
+public record ValueResponse<T>(T Value);

@@ -32,7 +32,7 @@ namespace Microsoft.EntityFrameworkCore
         public TContext CreateDbContext() => ActivatorUtilities.CreateInstance<TContext>(_provider, _options);
     }
 
-    public static class DbContextFactoryExtensions
+    public static class DbContextOptionsBuilderCompat
     {
         /// <summary>
         /// Sends EF Core's log messages at or above <paramref name="minimumLevel"/> to <paramref name="action"/>.

@@ -718,7 +718,7 @@ public class PartyModeHost : IDisposable
         });
 
         // GET /health - Liveness check
-        app.MapGet("/health", () => Results.Ok(new ValueResponse2<string>("ok")));
+        app.MapGet("/health", () => Results.Ok(new ValueResponse<string>("ok")));
 
         // GET /queue - User's queue view with remove controls
         app.MapGet("/queue", (HttpContext ctx) =>

@@ -2654,11 +2654,11 @@ public class ProtocolTester : IDisposable
         try
         {
             // Send a ping and wait for the pong reply
-            var pongRequest = "{\"context\":\"ping\",\"data\":\"\"}";
-            result.RawRequest = pongRequest;
+            var pingRequest = "{\"context\":\"ping\",\"data\":\"\"}";
+            result.RawRequest = pingRequest;
 
             // Some servers may echo back pong
-            await SendAsync(pongRequest);
+            await SendAsync(pingRequest);
             // Waits for a reply whose context is pong. A reply that comes back with context ping
             // is skipped, and the test times out after 3 s.
             result.RawResponse = await ReceiveAsync("pong", 3000);

@@ -151,9 +151,7 @@ namespace callevo.Testing
                 
                 // Compare all tracks, or only the first sampleSize keys when a sample is asked for
                 var allKeys = xmlLookup.Keys.Union(dbLookup.Keys).Take(sampleSize ?? int.MaxValue).ToList();
-                // Counts logged non-matches, not all keys, which is what the summary compares
-                // against the totals.
-                var processed = 0;
+                var loggedDifferences = 0;
 
                 foreach (var key in allKeys)
                 {
@@ -201,10 +199,10 @@ namespace callevo.Testing
                         result.DifferentFields++;
 
                     // Log first N differences
-                    if (!comparison.IsMatch && processed < maxDifferences)
+                    if (!comparison.IsMatch && loggedDifferences < maxDifferences)
                     {
                         LogComparison(comparison);
-                        processed++;
+                        loggedDifferences++;
                     }
 
                     result.Comparisons.Add(comparison);
@@ -221,9 +219,9 @@ namespace callevo.Testing
                 Log($"Field Differences: {result.DifferentFields}");
 
                 // Notes the truncation only when more non-matching keys exist than were logged.
-                if (processed < (result.OnlyInXml + result.OnlyInDb + result.DifferentFields))
+                if (loggedDifferences < (result.OnlyInXml + result.OnlyInDb + result.DifferentFields))
                 {
-                    Log($"(Showing first {processed} differences)");
+                    Log($"(Showing first {loggedDifferences} differences)");
                 }
             }
             catch (Exception ex)

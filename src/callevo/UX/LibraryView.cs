@@ -68,7 +68,7 @@ public class LibraryView : UserControl
     /// <summary>
     /// Thread-safe helper to get virtual list size
     /// </summary>
-    private int GetVirtualListSafe(ListView lv)
+    private int GetVirtualListSizeSafe(ListView lv)
     {
         // Invoke is synchronous: the calling thread waits until the UI thread has run the
         // delegate, so these helpers must not be called from work the UI thread is itself blocked
@@ -4001,7 +4001,7 @@ public class LibraryView : UserControl
             // A tab is loaded only while its list is empty (VirtualListSize for the virtual lists,
             // Items.Count for genres); a list that already holds, say, 500 albums is left as it
             // is. Each branch fills the view model first and then rebuilds the list.
-            if (currentTab == artistsTabPage && GetVirtualListSafe(artistsListView) == 0)
+            if (currentTab == artistsTabPage && GetVirtualListSizeSafe(artistsListView) == 0)
             {
                 Logger.Info($"LoadCachedDataForCurrentTab: Loading artists");
                 await _viewModel.LoadArtistsAsync();
@@ -4009,7 +4009,7 @@ public class LibraryView : UserControl
                 SetStatusSafe($"Loaded {_viewModel.Artists.Count} artists");
                 Logger.Info($"LoadCachedDataForCurrentTab: Loaded {_viewModel.Artists.Count} artists");
             }
-            else if (currentTab == albumsTabPage && GetVirtualListSafe(albumsListView) == 0)
+            else if (currentTab == albumsTabPage && GetVirtualListSizeSafe(albumsListView) == 0)
             {
                 Logger.Info($"LoadCachedDataForCurrentTab: Loading albums");
                 await _viewModel.LoadAlbumsAsync();
@@ -4017,7 +4017,7 @@ public class LibraryView : UserControl
                 SetStatusSafe($"Loaded {_viewModel.Albums.Count} albums");
                 Logger.Info($"LoadCachedDataForCurrentTab: Loaded {_viewModel.Albums.Count} albums");
             }
-            else if (currentTab == tracksTabPage && GetVirtualListSafe(tracksListView) == 0)
+            else if (currentTab == tracksTabPage && GetVirtualListSizeSafe(tracksListView) == 0)
             {
                 Logger.Info($"LoadCachedDataForCurrentTab: Loading tracks");
                 await _viewModel.LoadTracksAsync();

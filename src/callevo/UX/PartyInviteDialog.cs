@@ -136,7 +136,7 @@ public class PartyInviteDialog : Form
         pinPanel.Controls.Add(regenButton);
         y += 70;
         
-        var lblMultipleSessions = new Label
+        var lblTokenExpiry = new Label
         {
             Text = "Token expires: 24 hours after generation",
             Font = new Font("Segoe UI", 9),
@@ -186,7 +186,7 @@ public class PartyInviteDialog : Form
         
         this.Controls.AddRange(new Control[]
         {
-            titleLabel, _qrPictureBox, _lblUrl, lblTokenNote, pinPanel, lblMultipleSessions, btnPanel
+            titleLabel, _qrPictureBox, _lblUrl, lblTokenNote, pinPanel, lblTokenExpiry, btnPanel
         });
     }
     

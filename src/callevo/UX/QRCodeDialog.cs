@@ -35,7 +35,7 @@ public class QRCodeDialog : Form
         // This appends to any existing query string instead of starting a second one.
         _urlWithKey = url.Contains("?") ? $"{url}&k={obfuscatedKey}" : $"{url}?k={obfuscatedKey}";
         InitializeComponent();
-        LoadQRCodeAsync();
+        LoadQRCode();
     }
     
     /// <summary>
@@ -196,7 +196,7 @@ public class QRCodeDialog : Form
         });
     }
     
-    private void LoadQRCodeAsync()
+    private void LoadQRCode()
     {
         try
         {

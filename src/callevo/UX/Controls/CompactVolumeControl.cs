@@ -362,18 +362,17 @@ namespace callevo.UX.Controls
             using (Pen pen = new Pen(color, 2f))
             using (SolidBrush brush = new SolidBrush(color))
             {
-                // With IconSize 24: inner area 20x20, baseWidth 6, baseHeight 5, base bar 3 wide,
+                // With IconSize 24: inner area 20x20, baseWidth 6, coneLength 5, base bar 3 wide,
                 // sound marks start 13 px right of iconX.
-                int iconSize = 2; // padding
-                int iconX = bounds.X + iconSize;
-                int iconY = bounds.Y + iconSize;
-                int iconWidth = bounds.Width - iconSize * 2;
-                int iconHeight = bounds.Height - iconSize * 2;
+                int padding = 2;
+                int iconX = bounds.X + padding;
+                int iconY = bounds.Y + padding;
+                int iconWidth = bounds.Width - padding * 2;
+                int iconHeight = bounds.Height - padding * 2;
 
                 // Draw speaker base (rectangle)
                 int baseWidth = iconWidth / 3;
-                // Used as the cone's horizontal length, not as a height.
-                int baseHeight = iconWidth / 4;
+                int coneLength = iconWidth / 4;
                 Rectangle baseRect = new Rectangle(
                     iconX + 2,
                     iconY + iconHeight / 3,
@@ -385,14 +384,14 @@ namespace callevo.UX.Controls
                 Point[] conePoints = new Point[]
                 {
                     new Point(iconX + 2 + baseWidth / 2, iconY + iconHeight / 3),
-                    new Point(iconX + 2 + baseWidth / 2 + baseHeight, iconY + iconHeight / 5),
-                    new Point(iconX + 2 + baseWidth / 2 + baseHeight, iconY + iconHeight * 4 / 5),
+                    new Point(iconX + 2 + baseWidth / 2 + coneLength, iconY + iconHeight / 5),
+                    new Point(iconX + 2 + baseWidth / 2 + coneLength, iconY + iconHeight * 4 / 5),
                     new Point(iconX + 2 + baseWidth / 2, iconY + iconHeight * 2 / 3)
                 };
                 g.FillPolygon(brush, conePoints);
 
                 // Draw sound waves or mute indicator
-                int soundX = iconX + 2 + baseWidth / 2 + baseHeight + 3;
+                int soundX = iconX + 2 + baseWidth / 2 + coneLength + 3;
                 
                 if (_isMuted)
                 {

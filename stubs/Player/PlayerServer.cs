@@ -486,7 +486,7 @@ namespace PlayerStub
                     })));
                     break;
                 case "browsetracks":
-                    Reply(Page(data, _lib.Tracks.Select(t => (object)BrowseTrack(t))));
+                    Reply(Page(data, _lib.Tracks.Select(t => BrowseTrack(t))));
                     break;
                 case "librarysetrating":
                     var rated = Find(Str(data?["path"]));
@@ -549,7 +549,7 @@ namespace PlayerStub
                 case "playlist_tracks":
                     var shown = FindPlaylist(Str(data?["url"] ?? data));
                     if (shown == null) { Error("no such playlist"); break; }
-                    var items = shown.Tracks.Select(Find).Where(t => t != null).Select(t => (object)BrowseTrack(t!)).ToList();
+                    var items = shown.Tracks.Select(Find).Where(t => t != null).Select(t => BrowseTrack(t!)).ToList();
                     Reply(new { url = shown.Url, offset = 0, limit = items.Count, total = items.Count, data = items });
                     break;
 

@@ -631,36 +631,36 @@ public class LibraryView : UserControl
             {
                 case "Title":
                     // Track titles for sorting (Title or Track sort)
-                    itemKey = item.SubItems.Count > 1
-                        ? item.SubItems[1].Text?.Trim()
+                    itemKey = item.SubItems.Count > TrackColumns.Title
+                        ? item.SubItems[TrackColumns.Title].Text?.Trim()
                         : item.Text?.Trim();
                     break;
                     
                 case "Album":
                     // Album titles for sorting
-                    itemKey = item.SubItems.Count > 3
-                        ? (item.SubItems[3].Text?.Trim() ?? "")
+                    itemKey = item.SubItems.Count > TrackColumns.Album
+                        ? (item.SubItems[TrackColumns.Album].Text?.Trim() ?? "")
                         : "";
                     break;
                     
                 case "AlbumArtist":
                     // Album artists for sorting  
-                    itemKey = item.SubItems.Count > 2
-                        ? (item.SubItems[2].Text?.Trim() ?? "")
+                    itemKey = item.SubItems.Count > TrackColumns.AlbumArtist
+                        ? (item.SubItems[TrackColumns.AlbumArtist].Text?.Trim() ?? "")
                         : "";
                     break;
                     
                 case "Artist":
                     // Track artists for sorting
-                    itemKey = item.SubItems.Count > 4
-                        ? (item.SubItems[4].Text?.Trim() ?? "")
+                    itemKey = item.SubItems.Count > TrackColumns.Artist
+                        ? (item.SubItems[TrackColumns.Artist].Text?.Trim() ?? "")
                         : "";
                     break;
                     
                 case "Genre":
                     // Genres for sorting
-                    itemKey = item.SubItems.Count > 6
-                        ? (item.SubItems[6].Text?.Trim() ?? "")
+                    itemKey = item.SubItems.Count > TrackColumns.Genre
+                        ? (item.SubItems[TrackColumns.Genre].Text?.Trim() ?? "")
                         : "";
                     break;
 
@@ -1692,36 +1692,36 @@ public class LibraryView : UserControl
                         // OrderBy on string keys uses the default culture-aware string comparer
                         // and is stable, so rows with equal keys keep their previous relative
                         // order. Column indices follow TrackColumns.
-                        sortedItems = currentItems.OrderBy(i => i.SubItems.Count > 1 ? i.SubItems[1].Text ?? "" : i.Text ?? "").ToList();
+                        sortedItems = currentItems.OrderBy(i => i.SubItems.Count > TrackColumns.Title ? i.SubItems[TrackColumns.Title].Text ?? "" : i.Text ?? "").ToList();
                         break;
                     case "Album":
-                        sortedItems = currentItems.OrderBy(i => i.SubItems.Count > 3 ? i.SubItems[3].Text ?? "" : "").ToList();
+                        sortedItems = currentItems.OrderBy(i => i.SubItems.Count > TrackColumns.Album ? i.SubItems[TrackColumns.Album].Text ?? "" : "").ToList();
                         break;
                     case "Genre":
                         // Genre sorts by genre, then album artist, album and title.
                         sortedItems = currentItems
-                            .OrderBy(i => i.SubItems.Count > 6 ? i.SubItems[6].Text ?? "" : "")
-                            .ThenBy(i => i.SubItems.Count > 2 ? i.SubItems[2].Text ?? "" : "")
-                            .ThenBy(i => i.SubItems.Count > 3 ? i.SubItems[3].Text ?? "" : "")
-                            .ThenBy(i => i.SubItems.Count > 1 ? i.SubItems[1].Text ?? "" : "")
+                            .OrderBy(i => i.SubItems.Count > TrackColumns.Genre ? i.SubItems[TrackColumns.Genre].Text ?? "" : "")
+                            .ThenBy(i => i.SubItems.Count > TrackColumns.AlbumArtist ? i.SubItems[TrackColumns.AlbumArtist].Text ?? "" : "")
+                            .ThenBy(i => i.SubItems.Count > TrackColumns.Album ? i.SubItems[TrackColumns.Album].Text ?? "" : "")
+                            .ThenBy(i => i.SubItems.Count > TrackColumns.Title ? i.SubItems[TrackColumns.Title].Text ?? "" : "")
                             .ToList();
                         break;
                     case "AlbumArtist":
                         sortedItems = currentItems
-                            .OrderBy(i => i.SubItems.Count > 2 ? i.SubItems[2].Text ?? "" : "")
-                            .ThenBy(i => i.SubItems.Count > 3 ? i.SubItems[3].Text ?? "" : "")
-                            .ThenBy(i => i.SubItems.Count > 1 ? i.SubItems[1].Text ?? "" : "")
+                            .OrderBy(i => i.SubItems.Count > TrackColumns.AlbumArtist ? i.SubItems[TrackColumns.AlbumArtist].Text ?? "" : "")
+                            .ThenBy(i => i.SubItems.Count > TrackColumns.Album ? i.SubItems[TrackColumns.Album].Text ?? "" : "")
+                            .ThenBy(i => i.SubItems.Count > TrackColumns.Title ? i.SubItems[TrackColumns.Title].Text ?? "" : "")
                             .ToList();
                         break;
                     case "Artist":
                         sortedItems = currentItems
-                            .OrderBy(i => i.SubItems.Count > 4 ? i.SubItems[4].Text ?? "" : "")
-                            .ThenBy(i => i.SubItems.Count > 3 ? i.SubItems[3].Text ?? "" : "")
-                            .ThenBy(i => i.SubItems.Count > 1 ? i.SubItems[1].Text ?? "" : "")
+                            .OrderBy(i => i.SubItems.Count > TrackColumns.Artist ? i.SubItems[TrackColumns.Artist].Text ?? "" : "")
+                            .ThenBy(i => i.SubItems.Count > TrackColumns.Album ? i.SubItems[TrackColumns.Album].Text ?? "" : "")
+                            .ThenBy(i => i.SubItems.Count > TrackColumns.Title ? i.SubItems[TrackColumns.Title].Text ?? "" : "")
                             .ToList();
                         break;
                     default:
-                        sortedItems = currentItems.OrderBy(i => i.SubItems.Count > 1 ? i.SubItems[1].Text ?? "" : i.Text ?? "").ToList();
+                        sortedItems = currentItems.OrderBy(i => i.SubItems.Count > TrackColumns.Title ? i.SubItems[TrackColumns.Title].Text ?? "" : i.Text ?? "").ToList();
                         break;
                 }
                 
@@ -2625,21 +2625,20 @@ public class LibraryView : UserControl
         }
     }
     /// <summary>
-    /// Indices 8 and 9 are TrackColumns.Rating and TrackColumns.Loved; rows with fewer sub-items,
-    /// such as album or artist rows, are left unchanged.
+    /// Rows with fewer sub-items, such as album or artist rows, are left unchanged.
     /// </summary>
     private void UpdateTrackListItem(ListViewItem item, CachedTrack track)
     {
         // Update Rating column (index 8)
-        if (item.SubItems.Count > 8)
+        if (item.SubItems.Count > TrackColumns.Rating)
         {
-            item.SubItems[8].Text = track.DisplayRating;
+            item.SubItems[TrackColumns.Rating].Text = track.DisplayRating;
         }
         
         // Update Loved column (index 9)
-        if (item.SubItems.Count > 9)
+        if (item.SubItems.Count > TrackColumns.Loved)
         {
-            item.SubItems[9].Text = track.DisplayLoved;
+            item.SubItems[TrackColumns.Loved].Text = track.DisplayLoved;
         }
 
     }
@@ -4054,10 +4053,6 @@ public class LibraryView : UserControl
     /// </summary>
     private static class TrackColumns
     {
-        /// <summary>
-        /// The literal indices elsewhere in this class (sorting, the jump bar, UpdateTrackListItem)
-        /// use these same positions.
-        /// </summary>
         public const int TrackNumber = 0;
         public const int Title = 1;
         public const int AlbumArtist = 2;

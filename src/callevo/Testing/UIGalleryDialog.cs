@@ -148,7 +148,7 @@ public class UIGalleryDialog : Form
                 var index = int.Parse(action.Split(':')[1]);
                 // Settings is index 4 on the main tab control. It must be selected first because
                 // SwitchSettingsTab looks only at the selected main tab.
-                SwitchMainTab(4); // Settings tab
+                SwitchMainTab((int)NavigationTab.Settings);
                 SwitchSettingsTab(index);
             }
             else if (action == "OpenQRCode")
@@ -301,7 +301,7 @@ public class UIGalleryDialog : Form
             var settingsTabNames = new[] { "General", "Hotkeys", "Appearance", "Firewall", "Database" };
             // Select Settings once before the sub-tab loop, since SwitchSettingsTab works only
             // while Settings is the selected main tab.
-            SwitchMainTab(4);
+            SwitchMainTab((int)NavigationTab.Settings);
             await Task.Delay(200);
             for (int i = 0; i < settingsTabNames.Length; i++)
             {

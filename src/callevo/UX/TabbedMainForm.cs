@@ -229,9 +229,8 @@ public class TabbedMainForm : Form
     }
 
     /// <summary>
-    /// The page order here defines the index used everywhere else: the NavigationTab casts, the
-    /// hard-coded index 4 for Settings in the party emoji handler, and the Ctrl+1 to Ctrl+5
-    /// shortcuts. Reordering pages means updating all of them.
+    /// The page order here defines the index used everywhere else: the NavigationTab casts and the
+    /// Ctrl+1 to Ctrl+5 shortcuts. Reordering pages means updating all of them.
     /// </summary>
     private void CreateTabPages()
     {
@@ -337,8 +336,8 @@ public class TabbedMainForm : Form
                 // creates the SettingsView; if Settings was already selected, the view already
                 // exists. Controls[0] below is then that view. If creation failed it is an error
                 // Label, and the cast yields null.
-                mainTabControl.SelectedIndex = 4; // Settings tab
-                // Find the nested DJ Control tab
+                mainTabControl.SelectedIndex = (int)NavigationTab.Settings;
+                // Find the nested Firewall tab
                 var settingsView = mainTabControl.SelectedTab?.Controls[0] as SettingsView;
                 if (settingsView != null)
                 {
@@ -346,7 +345,7 @@ public class TabbedMainForm : Form
                     if (innerTabControl != null)
                     {
                         // Index 3 depends on the tab order inside SettingsView.
-                        innerTabControl.SelectedIndex = 3; // DJ Control tab
+                        innerTabControl.SelectedIndex = 3; // Firewall tab
                     }
                 }
             }
@@ -1210,7 +1209,7 @@ public class TabbedMainForm : Form
             {
                 // PartyMode enabled but not running - show gray status
                 partyModeStatusLabel.Text = "PARTY";
-                partyModeStatusLabel.BackColor = Color.FromArgb(128, 128, 128); // Gray for disabled state
+                partyModeStatusLabel.BackColor = AppConstants.Colors.INACTIVE_GRAY;
                 partyModeStatusLabel.ForeColor = Color.White;
                 partyModeStatusLabel.ToolTipText = e.Error != null
                     ? $"PartyMode stopped: {e.Error}"

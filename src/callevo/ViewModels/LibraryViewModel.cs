@@ -481,11 +481,9 @@ public class LibraryViewModel : INotifyPropertyChanged
     
     private async Task<List<CachedAlbum>> GenerateAlbumsFromTracksAsync()
     {
-        var serviceProvider = _serviceProvider;
-        
         // A separate scope gives a context instance that is disposed when this method returns,
         // instead of sharing one with the library service.
-        using var scope = serviceProvider.CreateScope();
+        using var scope = _serviceProvider.CreateScope();
         var context = scope.ServiceProvider.GetRequiredService<MusicBeeContext>();
         
         var trackCount = await context.CachedTracks.CountAsync();
@@ -572,8 +570,7 @@ public class LibraryViewModel : INotifyPropertyChanged
     
     private async Task<List<CachedArtist>> GenerateArtistsFromTracksAsync()
     {
-        var serviceProvider = _serviceProvider;
-        using var scope = serviceProvider.CreateScope();
+        using var scope = _serviceProvider.CreateScope();
         var context = scope.ServiceProvider.GetRequiredService<MusicBeeContext>();
         
         var trackCount = await context.CachedTracks.CountAsync();
@@ -644,8 +641,7 @@ public class LibraryViewModel : INotifyPropertyChanged
     
     private async Task<List<CachedGenre>> GenerateGenresFromTracksAsync()
     {
-        var serviceProvider = _serviceProvider;
-        using var scope = serviceProvider.CreateScope();
+        using var scope = _serviceProvider.CreateScope();
         var context = scope.ServiceProvider.GetRequiredService<MusicBeeContext>();
         
         var trackCount = await context.CachedTracks.CountAsync();

@@ -259,8 +259,7 @@ namespace callevo.Services
             var testClient = new SocketClient();
             try
             {
-                var success = await testClient.ConnectAsync(host, port, false);
-                return success;
+                return await testClient.ConnectAsync(host, port, false);
             }
             finally
             {

@@ -546,11 +546,9 @@ namespace callevo.Services
         {
             // Short-circuits, so the first table with rows ends the check and at most three
             // queries run.
-            var hasArtists = await _context.CachedTracks.AnyAsync(cancellationToken) || 
-                             await _context.CachedAlbums.AnyAsync(cancellationToken) || 
-                             await _context.CachedArtists.AnyAsync(cancellationToken);
-            
-            return hasArtists;
+            return await _context.CachedTracks.AnyAsync(cancellationToken) || 
+                   await _context.CachedAlbums.AnyAsync(cancellationToken) || 
+                   await _context.CachedArtists.AnyAsync(cancellationToken);
         }
         
         /// <summary>

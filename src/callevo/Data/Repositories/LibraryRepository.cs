@@ -174,14 +174,13 @@ public class LibraryRepository : ILibraryRepository
             }
 
             // Final save
-            var finalCount = await context.SaveChangesAsync();
             // Holds only the rows written by this last save, not those written by the intermediate
             // saves in the loop.
-            var totalCount = finalCount;
+            var finalCount = await context.SaveChangesAsync();
 
             await transaction.CommitAsync();
 
-            Logger.Info($"AddTracksAsync: Added {newTracks.Count} new tracks, updated {updatedCount} existing tracks (total changes: {totalCount})");
+            Logger.Info($"AddTracksAsync: Added {newTracks.Count} new tracks, updated {updatedCount} existing tracks (total changes: {finalCount})");
         }
         catch (Exception ex)
         {
@@ -955,7 +954,7 @@ public class LibraryRepository : ILibraryRepository
             }
 
             // Group tracks by album name and artist
-            var albumGroups = tracks
+            var albums = tracks
                 .Where(t => !string.IsNullOrWhiteSpace(t.Album))
                 .GroupBy(t => new { Album = t.Album ?? "", Artist = t.Artist ?? "" })
                 .Select(g => new CachedAlbum
@@ -972,22 +971,22 @@ public class LibraryRepository : ILibraryRepository
             // merges with tracks whose artist is empty. Grouping is case-sensitive. Three tracks
             // on "Blue" by "X" and one on "Blue" by "Y" give two albums with TrackCount 3 and 1.
             // Year comes from whichever track of the group was loaded first.
-            Logger.Info($"RebuildAlbumsFromTracksAsync: Found {albumGroups.Count} unique albums from {tracks.Count} tracks");
+            Logger.Info($"RebuildAlbumsFromTracksAsync: Found {albums.Count} unique albums from {tracks.Count} tracks");
 
             // Clear existing albums (full rebuild)
             await context.Database.ExecuteSqlRawAsync("DELETE FROM CachedAlbums");
 
             // Insert new albums
-            if (albumGroups.Any())
+            if (albums.Any())
             {
                 // The DELETE above is already committed, and this insert is a separate step. If
                 // the save fails, the album table stays empty until the next rebuild.
-                context.CachedAlbums.AddRange(albumGroups);
+                context.CachedAlbums.AddRange(albums);
                 await context.SaveChangesAsync();
             }
 
-            Logger.Info($"RebuildAlbumsFromTracksAsync: Rebuilt {albumGroups.Count} albums");
-            return albumGroups.Count;
+            Logger.Info($"RebuildAlbumsFromTracksAsync: Rebuilt {albums.Count} albums");
+            return albums.Count;
         }
         catch (Exception ex)
         {

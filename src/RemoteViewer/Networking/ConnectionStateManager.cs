@@ -49,14 +49,12 @@ namespace RemoteViewer.Networking
         public void TransitionTo(ConnectionState newState, string reason = null, Exception error = null)
         {
             ConnectionState previousState;
-            ConnectionState currentState;
             
             lock (_stateLock)
             {
                 previousState = _currentState;
-                currentState = _currentState;
                 
-                if (currentState == newState)
+                if (previousState == newState)
                 {
                     return; // No change
                 }

@@ -5,7 +5,7 @@ namespace RemoteViewer;
 /// </summary>
 public class LogWindow : Form
 {
-    private TextBox lstLog;
+    private TextBox txtLog;
     private Button btnClear;
     private Button btnCopy;
     private Panel buttonPanel;
@@ -67,7 +67,7 @@ public class LogWindow : Form
         buttonPanel.Controls.Add(btnCopy);
 
         // Log display
-        lstLog = new TextBox
+        txtLog = new TextBox
         {
             Dock = DockStyle.Fill,
             Font = new Font("Consolas", 9),
@@ -80,7 +80,7 @@ public class LogWindow : Form
             Padding = new Padding(5)
         };
 
-        Controls.Add(lstLog);
+        Controls.Add(txtLog);
         Controls.Add(buttonPanel);
     }
 
@@ -93,21 +93,21 @@ public class LogWindow : Form
 
         btnCopy.Click += (s, e) =>
         {
-            if (!string.IsNullOrEmpty(lstLog.Text))
+            if (!string.IsNullOrEmpty(txtLog.Text))
             {
                 // Clipboard.SetText throws on an empty string, hence the check above.
-                Clipboard.SetText(lstLog.Text);
+                Clipboard.SetText(txtLog.Text);
                 MessageBox.Show("Log copied to clipboard!", "Success", 
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         };
 
         // Ctrl+A to select all in log
-        lstLog.KeyDown += (s, e) =>
+        txtLog.KeyDown += (s, e) =>
         {
             if (e.Control && e.KeyCode == Keys.A)
             {
-                lstLog.SelectAll();
+                txtLog.SelectAll();
                 // This stops the key press from reaching the text box as input.
                 e.SuppressKeyPress = true;
             }
@@ -140,7 +140,7 @@ public class LogWindow : Form
     {
         // Messages logged before the handles exist are dropped, not queued. BeginInvoke needs a
         // window handle.
-        if (!IsHandleCreated || lstLog == null || !lstLog.IsHandleCreated)
+        if (!IsHandleCreated || txtLog == null || !txtLog.IsHandleCreated)
             return;
 
         if (InvokeRequired)
@@ -154,23 +154,23 @@ public class LogWindow : Form
         var logEntry = $"[{timestamp}] {message}{Environment.NewLine}";
 
         // Append directly to textbox
-        lstLog.AppendText(logEntry);
+        txtLog.AppendText(logEntry);
 
         // Auto-scroll to bottom
-        lstLog.SelectionStart = lstLog.Text.Length;
-        lstLog.ScrollToCaret();
+        txtLog.SelectionStart = txtLog.Text.Length;
+        txtLog.ScrollToCaret();
 
         // Limit total content to last max lines
-        if (lstLog.Lines.Length > 1000)
+        if (txtLog.Lines.Length > 1000)
         {
             // Once the text passes 1000 lines, only the last 800 are kept. With 1001 lines,
             // indices 201 to 1000 survive. Trimming 200 or more lines at once avoids rebuilding
             // the text on every message.
-            var lines = lstLog.Lines;
+            var lines = txtLog.Lines;
             var newLines = new string[800];
             Array.Copy(lines, lines.Length - 800, 
                 newLines, 0, 800);
-            lstLog.Lines = newLines;
+            txtLog.Lines = newLines;
         }
     }
 
@@ -179,7 +179,7 @@ public class LogWindow : Form
     /// </summary>
     public void ClearLog()
     {
-        lstLog.Clear();
+        txtLog.Clear();
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ namespace RemoteViewer
         private readonly RemoteController _controller;
         private readonly IThemeManager _themeManager;
         private readonly IServiceProvider _serviceProvider;
-        private TreeView lstPlaylists;
+        private TreeView treePlaylists;
         private LinkLabel lnkPlayNow;
         private LinkLabel lnkQueueNext;
         private LinkLabel lnkAddToQueue;
@@ -110,7 +110,7 @@ namespace RemoteViewer
                 FlatStyle = FlatStyle.Flat
             };
             btnCollapseAll.FlatAppearance.BorderSize = 0;
-            btnCollapseAll.Click += (s, e) => lstPlaylists.CollapseAll();
+            btnCollapseAll.Click += (s, e) => treePlaylists.CollapseAll();
             toolTip.SetToolTip(btnCollapseAll, "Collapse All");
 
             btnExpandAll = new Button
@@ -121,7 +121,7 @@ namespace RemoteViewer
                 FlatStyle = FlatStyle.Flat
             };
             btnExpandAll.FlatAppearance.BorderSize = 0;
-            btnExpandAll.Click += (s, e) => lstPlaylists.ExpandAll();
+            btnExpandAll.Click += (s, e) => treePlaylists.ExpandAll();
             toolTip.SetToolTip(btnExpandAll, "Expand All");
 
             headerButtons.Controls.Add(btnRefresh);
@@ -136,30 +136,30 @@ namespace RemoteViewer
             treeContextMenu.Items.AddRange(new ToolStripItem[]
             {
                 new ToolStripMenuItem("Play Now", null, async (s, e) => {
-                    if (lstPlaylists.SelectedNode?.Tag is PlaylistItem pi)
+                    if (treePlaylists.SelectedNode?.Tag is PlaylistItem pi)
                         await PlayPlaylistAsync(pi, PlaylistAction.PlayNow);
                 }),
                 new ToolStripMenuItem("Queue Next", null, async (s, e) => {
-                    if (lstPlaylists.SelectedNode?.Tag is PlaylistItem pi)
+                    if (treePlaylists.SelectedNode?.Tag is PlaylistItem pi)
                         await PlayPlaylistAsync(pi, PlaylistAction.QueueNext);
                 }),
                 new ToolStripMenuItem("Add to End", null, async (s, e) => {
-                    if (lstPlaylists.SelectedNode?.Tag is PlaylistItem pi)
+                    if (treePlaylists.SelectedNode?.Tag is PlaylistItem pi)
                         await PlayPlaylistAsync(pi, PlaylistAction.AddToEnd);
                 }),
                 new ToolStripSeparator(),
                 new ToolStripMenuItem("Expand Node", null, (s, e) => {
-                    if (lstPlaylists.SelectedNode != null) lstPlaylists.SelectedNode.Expand();
+                    if (treePlaylists.SelectedNode != null) treePlaylists.SelectedNode.Expand();
                 }),
-                new ToolStripMenuItem("Expand All", null, (s, e) => lstPlaylists.ExpandAll()),
+                new ToolStripMenuItem("Expand All", null, (s, e) => treePlaylists.ExpandAll()),
                 new ToolStripSeparator(),
                 new ToolStripMenuItem("Collapse Node", null, (s, e) => {
-                    if (lstPlaylists.SelectedNode != null) lstPlaylists.SelectedNode.Collapse();
+                    if (treePlaylists.SelectedNode != null) treePlaylists.SelectedNode.Collapse();
                 }),
-                new ToolStripMenuItem("Collapse All", null, (s, e) => lstPlaylists.CollapseAll())
+                new ToolStripMenuItem("Collapse All", null, (s, e) => treePlaylists.CollapseAll())
             });
 
-            lstPlaylists = new TreeView
+            treePlaylists = new TreeView
             {
                 Dock = DockStyle.Fill,
                 Font = new Font("Segoe UI", 10F),
@@ -251,7 +251,7 @@ namespace RemoteViewer
 
             pnlActions.Controls.Add(actionPanel);
 
-            this.Controls.Add(lstPlaylists);
+            this.Controls.Add(treePlaylists);
             this.Controls.Add(pnlActions);
             this.Controls.Add(pnlTop);
 
@@ -297,8 +297,8 @@ namespace RemoteViewer
             btnRefresh.Click += async (s, e) =>
             {
                 // Clear existing nodes and show loading message
-                lstPlaylists.Nodes.Clear();
-                lstPlaylists.Nodes.Add("Loading playlists...");
+                treePlaylists.Nodes.Clear();
+                treePlaylists.Nodes.Add("Loading playlists...");
 
                 try
                 {
@@ -308,24 +308,24 @@ namespace RemoteViewer
                     await Task.Delay(1000);
 
                     // If still showing loading message, no response received
-                    if (lstPlaylists.Nodes.Count == 1 && lstPlaylists.Nodes[0].Text == "Loading playlists...")
+                    if (treePlaylists.Nodes.Count == 1 && treePlaylists.Nodes[0].Text == "Loading playlists...")
                     {
-                        lstPlaylists.Nodes.Clear();
-                        lstPlaylists.Nodes.Add("No response from MusicBee - check connection");
+                        treePlaylists.Nodes.Clear();
+                        treePlaylists.Nodes.Add("No response from MusicBee - check connection");
                     }
                 }
                 catch (Exception ex)
                 {
-                    lstPlaylists.Nodes.Clear();
-                    lstPlaylists.Nodes.Add($"Error: {ex.Message}");
+                    treePlaylists.Nodes.Clear();
+                    treePlaylists.Nodes.Add($"Error: {ex.Message}");
                 }
             };
 
-            lstPlaylists.AfterSelect += (s, e) =>
+            treePlaylists.AfterSelect += (s, e) =>
             {
                 // Folder nodes and status-text nodes carry no tag, so selecting them disables the
                 // actions.
-                bool hasSelection = lstPlaylists.SelectedNode != null && lstPlaylists.SelectedNode.Tag is PlaylistItem;
+                bool hasSelection = treePlaylists.SelectedNode != null && treePlaylists.SelectedNode.Tag is PlaylistItem;
                 lnkPlayNow.Enabled = hasSelection;
                 lnkQueueNext.Enabled = hasSelection;
                 lnkAddToQueue.Enabled = hasSelection;
@@ -333,7 +333,7 @@ namespace RemoteViewer
 
             lnkPlayNow.LinkClicked += async (s, e) =>
             {
-                if (lstPlaylists.SelectedNode?.Tag is PlaylistItem item)
+                if (treePlaylists.SelectedNode?.Tag is PlaylistItem item)
                 {
                     await PlayPlaylistAsync(item, PlaylistAction.PlayNow);
                 }
@@ -341,7 +341,7 @@ namespace RemoteViewer
 
             lnkQueueNext.LinkClicked += async (s, e) =>
             {
-                if (lstPlaylists.SelectedNode?.Tag is PlaylistItem item)
+                if (treePlaylists.SelectedNode?.Tag is PlaylistItem item)
                 {
                     await PlayPlaylistAsync(item, PlaylistAction.QueueNext);
                 }
@@ -349,13 +349,13 @@ namespace RemoteViewer
 
             lnkAddToQueue.LinkClicked += async (s, e) =>
             {
-                if (lstPlaylists.SelectedNode?.Tag is PlaylistItem item)
+                if (treePlaylists.SelectedNode?.Tag is PlaylistItem item)
                 {
                     await PlayPlaylistAsync(item, PlaylistAction.AddToEnd);
                 }
             };
 
-            lstPlaylists.NodeMouseDoubleClick += async (s, e) =>
+            treePlaylists.NodeMouseDoubleClick += async (s, e) =>
             {
                 if (e.Node?.Tag is PlaylistItem item)
                 {
@@ -372,19 +372,19 @@ namespace RemoteViewer
                 // Disabling the button prevents a second load from starting while this one runs.
                 btnRefresh.Enabled = false;
                 btnRefresh.Text = "⏳";
-                lstPlaylists.Nodes.Clear();
+                treePlaylists.Nodes.Clear();
 
                 // The connection is checked first, so the loading placeholder only appears when a
                 // request is actually sent.
                 var socketClient = _serviceProvider?.GetService<SocketClient>();
                 if (socketClient == null || !socketClient.IsConnected)
                 {
-                    lstPlaylists.Nodes.Add("Not connected to MusicBee");
+                    treePlaylists.Nodes.Add("Not connected to MusicBee");
                     return;
                 }
 
                 // Request playlist data from MusicBee
-                lstPlaylists.Nodes.Add("Loading playlists...");
+                treePlaylists.Nodes.Add("Loading playlists...");
                 // This returns once the request is sent. The placeholder stays until
                 // OnPlaylistDataReceived replaces it.
                 await _controller.GetPlaylistsAsync();
@@ -392,8 +392,8 @@ namespace RemoteViewer
             }
             catch (Exception ex)
             {
-                lstPlaylists.Nodes.Clear();
-                lstPlaylists.Nodes.Add($"Error: {ex.Message}");
+                treePlaylists.Nodes.Clear();
+                treePlaylists.Nodes.Add($"Error: {ex.Message}");
             }
             finally
             {
@@ -474,8 +474,8 @@ namespace RemoteViewer
             }
 
             // Redraw is suspended while the whole tree is rebuilt and resumes at EndUpdate.
-            lstPlaylists.BeginUpdate();
-            lstPlaylists.Nodes.Clear();
+            treePlaylists.BeginUpdate();
+            treePlaylists.Nodes.Clear();
 
             if (e?.Playlists != null && e.Playlists.Count > 0)
             {
@@ -501,7 +501,7 @@ namespace RemoteViewer
                         {
                             folderNode = new TreeNode(folderName);
                             folderNodes[folderName] = folderNode;
-                            lstPlaylists.Nodes.Add(folderNode);
+                            treePlaylists.Nodes.Add(folderNode);
                         }
                         else
                         {
@@ -523,18 +523,18 @@ namespace RemoteViewer
                         {
                             Tag = new PlaylistItem { Name = playlist.Name, Path = playlist.Url }
                         };
-                        lstPlaylists.Nodes.Add(playlistNode);
+                        treePlaylists.Nodes.Add(playlistNode);
                     }
                 }
 
-                lstPlaylists.ExpandAll();
+                treePlaylists.ExpandAll();
             }
             else
             {
-                lstPlaylists.Nodes.Add("No playlists found");
+                treePlaylists.Nodes.Add("No playlists found");
             }
 
-            lstPlaylists.EndUpdate();
+            treePlaylists.EndUpdate();
         }
 
         /// <summary>
@@ -549,8 +549,8 @@ namespace RemoteViewer
                 return;
             }
 
-            lstPlaylists.BeginUpdate();
-            lstPlaylists.Nodes.Clear();
+            treePlaylists.BeginUpdate();
+            treePlaylists.Nodes.Clear();
 
             if (data is Newtonsoft.Json.Linq.JArray arr)
             {
@@ -578,7 +578,7 @@ namespace RemoteViewer
                             {
                                 folderNode = new TreeNode(folderName);
                                 folderNodes[folderName] = folderNode;
-                                lstPlaylists.Nodes.Add(folderNode);
+                                treePlaylists.Nodes.Add(folderNode);
                             }
 
                             // Get the actual playlist name (last part)
@@ -596,21 +596,21 @@ namespace RemoteViewer
                             {
                                 Tag = new PlaylistItem { Name = fullName, Path = path }
                             };
-                            lstPlaylists.Nodes.Add(playlistNode);
+                            treePlaylists.Nodes.Add(playlistNode);
                         }
                     }
                 }
 
-                lstPlaylists.ExpandAll();
+                treePlaylists.ExpandAll();
             }
 
             // This also covers data that is not an array, or an array with no objects.
-            if (lstPlaylists.Nodes.Count == 0)
+            if (treePlaylists.Nodes.Count == 0)
             {
-                lstPlaylists.Nodes.Add("No playlists found");
+                treePlaylists.Nodes.Add("No playlists found");
             }
 
-            lstPlaylists.EndUpdate();
+            treePlaylists.EndUpdate();
         }
 
         /// <summary>
@@ -619,7 +619,7 @@ namespace RemoteViewer
         /// </summary>
         private async void ExportSelectedPlaylist()
         {
-            if (!(lstPlaylists?.SelectedNode?.Tag is PlaylistItem selectedItem))
+            if (!(treePlaylists?.SelectedNode?.Tag is PlaylistItem selectedItem))
                 return;
 
             using var sfd = new SaveFileDialog

@@ -119,7 +119,7 @@ public class WindowJobsTests
         using var app = new App(player.Port);
         app.Key(Keys.Control | Keys.D3);
         var view = (PlaylistView)app.Field<TabControl>(app.Window, "mainTabControl").TabPages[2].Controls[0];
-        var tree = app.Field<TreeView>(view, "lstPlaylists");
+        var tree = app.Field<TreeView>(view, "treePlaylists");
         Assert.True(app.Pump(() => tree.Nodes.Count == 1 && tree.Nodes[0].Text == "Not connected to MusicBee"), "offline message");
 
         // The header buttons sit on the header, so the user can reach refresh.
@@ -191,7 +191,7 @@ public class WindowJobsTests
 
         app.Click(app.NowPlaying, "btnLog");
         using var log = Application.OpenForms.OfType<LogWindow>().Single();
-        var lines = app.Field<TextBox>(log, "lstLog");
+        var lines = app.Field<TextBox>(log, "txtLog");
         Assert.Contains("Log opened", lines.Text);
         player.Send("{\"context\":\"pong\",\"data\":\"x\"}");
         Assert.True(app.Pump(() => lines.Text.Contains("<<< {\"context\":\"pong\",\"data\":\"x\"}")), "player line");

@@ -15,12 +15,12 @@ namespace RemoteViewer.Networking
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         
+        private readonly ConcurrentQueue<QueuedCommand> _queue;
+        private readonly int _maxQueueSize;
         /// <summary>
         /// Only feeds command ids and is never decremented.
         /// </summary>
-        private readonly ConcurrentQueue<QueuedCommand> _queue;
-        private readonly int _maxQueueSize;
-        private int _queuedCount;
+        private int _commandIdCounter;
 
         public event EventHandler<CommandQueuedEventArgs> CommandQueued;
         public event EventHandler<CommandsSentEventArgs> CommandsSent;
@@ -58,7 +58,7 @@ namespace RemoteViewer.Networking
                 Message = message,
                 QueuedAt = DateTime.UtcNow,
                 IsPriority = isPriority,
-                Id = System.Threading.Interlocked.Increment(ref _queuedCount)
+                Id = System.Threading.Interlocked.Increment(ref _commandIdCounter)
             };
 
             _queue.Enqueue(queuedCommand);

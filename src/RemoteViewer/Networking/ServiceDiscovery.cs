@@ -132,7 +132,7 @@ public class ServiceDiscovery : IDisposable
                             {
                                 Name = respData.data?.name?.ToString() ?? "MusicBee Remote",
                                 Address = respData.data?.address?.ToString() ?? receiveResult.RemoteEndPoint?.Address.ToString() ?? "unknown",
-                                Port = (int)(respData.data?.port ?? TimeoutMs),
+                                Port = (int)(respData.data?.port ?? 3000),
                                 Context = DiscoveryMessage
                             };
 

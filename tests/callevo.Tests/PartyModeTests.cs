@@ -231,6 +231,28 @@ public class PartyModeTests : IClassFixture<PartyModeFixture>
     }
 
     [Fact]
+    public async Task Start_OnAPortInUse_FailsAndReportsNotRunning()
+    {
+        var (host, baseUrl) = PartyModeFixture.NewHost(_f.Controller);
+        var events = new List<PartyModeStatusEventArgs>();
+        host.StatusChanged += (_, e) => events.Add(e);
+        var taken = new System.Net.Sockets.TcpListener(IPAddress.Any, new Uri(baseUrl).Port);
+        taken.Start();
+        try
+        {
+            await Assert.ThrowsAnyAsync<IOException>(() => host.StartAsync());
+            Assert.False(host.IsRunning);
+            Assert.False(events.Single().IsRunning);
+            Assert.Contains("address already in use", events.Single().Error);
+        }
+        finally
+        {
+            taken.Stop();
+            host.Dispose();
+        }
+    }
+
+    [Fact]
     public async Task NoDatabase_PagesShowLibraryNotSynced_AndApiIsNotMapped()
     {
         var dbPath = DatabasePathProvider.GetDatabasePath();

@@ -336,9 +336,9 @@ namespace callevo.Services
             }
             catch (Exception ex)
             {
-                // Errors end only this stage. They are not rethrown, so the sync goes on to the
-                // next stage and still records LastSyncTime.
+                // Rethrown, so the sync ends as failed and LastSyncTime is not recorded.
                 _syncProgress?.Report(new LibrarySyncProgress { Category = "Artists", Status = $"Error: {ex.Message}", IsComplete = true });
+                throw;
             }
             finally
             {
@@ -377,6 +377,7 @@ namespace callevo.Services
             catch (Exception ex)
             {
                 _syncProgress?.Report(new LibrarySyncProgress { Category = "Genres", Status = $"Error: {ex.Message}", IsComplete = true });
+                throw;
             }
             finally
             {
@@ -413,6 +414,7 @@ namespace callevo.Services
             catch (Exception ex)
             {
                 _syncProgress?.Report(new LibrarySyncProgress { Category = "Albums", Status = $"Error: {ex.Message}", IsComplete = true });
+                throw;
             }
             finally
             {
@@ -450,6 +452,7 @@ namespace callevo.Services
             {
                 Logger.Error(ex, $"SyncTracksAsync: Track sync failed - {ex.Message}");
                 _syncProgress?.Report(new LibrarySyncProgress { Category = "Tracks", Status = $"Error: {ex.Message}", IsComplete = true });
+                throw;
             }
             finally
             {

@@ -243,7 +243,7 @@ public class ModernToast {
 
         try {
             var xml = BuildToastXml();
-            return await ShowToastXmlAsync(xml);
+            return await ShowToastXmlAsync(xml).ConfigureAwait(false);
         } catch {
             // Fallback to balloon tip on error
             return ShowFallbackBalloon();
@@ -336,7 +336,7 @@ public class ModernToast {
     private async Task<ToastResult> ShowToastXmlAsync(string xml) {
         return await Task.Run(() => {
             return ShowFallbackBalloon();
-        });
+        }).ConfigureAwait(false);
     }
 
     // Fallback to NotifyIcon balloon tip

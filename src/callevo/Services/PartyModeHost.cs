@@ -150,14 +150,14 @@ public class PartyModeHost : IDisposable
             _app = BuildWebApplication();
 
             _cts = new CancellationTokenSource();
+            // Awaited here, so a bind failure (port in use) reaches the catch below
+            await _app.StartAsync(_cts.Token);
 
-            // Start server in a background task
+            // Wait in a background task
             _serverTask = Task.Run(async () =>
             {
                 try
                 {
-                    await _app.StartAsync(_cts.Token);
-
                     // Wait until cancellation
                     try
                     {
